@@ -1,0 +1,171 @@
+namespace FlexyUSSDWindows;
+
+using System.Text;
+using System.Text.Json;
+
+/// <summary>
+/// Persists the customer phonebook as one JSON file and, on every save, writes a timestamped copy
+/// into the Dropbox folder if one can be found.
+/// </summary>
+public static class PhonebookStore
+{
+    private const string PhonebookFileName = "phonebook.json";
+    private const int MaxDropboxBackups = 30;
+
+    public static string GetPhonebookPath()
+    {
+        return ApplicationDataPaths.GetFilePath(PhonebookFileName);
+    }
+
+    /// <summary>
+    /// Returns an empty list both when the file is missing and when it cannot be read or parsed, so
+    /// a corrupt file looks like an empty phonebook.
+    /// </summary>
+    public static List<PhonebookEntry> Load()
+    {
+        var path = GetPhonebookPath();
+
+        if (!File.Exists(path))
+        {
+            return new List<PhonebookEntry>();
+        }
+
+        try
+        {
+            var json = File.ReadAllText(path, Encoding.UTF8);
+            var entries = JsonSerializer.Deserialize<List<PhonebookEntry>>(json) ?? new List<PhonebookEntry>();
+
+            foreach (var entry in entries)
+            {
+                // Older or hand-edited files may lack the list; after this loop PhoneNumbers is
+                // never null.
+                entry.PhoneNumbers ??= new List<string>();
+
+                // Folds the single PhoneNumber field into the list as its first item, skipping it
+                // when the list already holds it in any letter case, so loading twice adds no
+                // duplicate.
+                if (!string.IsNullOrWhiteSpace(entry.PhoneNumber)
+                    && !entry.PhoneNumbers.Contains(entry.PhoneNumber, StringComparer.OrdinalIgnoreCase))
+                {
+                    entry.PhoneNumbers.Insert(0, entry.PhoneNumber);
+                }
+            }
+
+            return entries;
+        }
+        catch
+        {
+            return new List<PhonebookEntry>();
+        }
+    }
+
+    public static void Save(IEnumerable<PhonebookEntry> entries)
+    {
+        var path = GetPhonebookPath();
+        // Entries are written sorted by name, so the file order never depends on the caller's
+        // order.
+        var json = JsonSerializer.Serialize(
+            entries.OrderBy(entry => entry, PhonebookEntryComparer.ByName)
+                .ToList(),
+            new JsonSerializerOptions { WriteIndented = true });
+
+        File.WriteAllText(path, json, Encoding.UTF8);
+        // The backup runs only after the main file is written; if that write throws, no backup is
+        // made.
+        SaveDropboxBackup(json);
+    }
+
+    /// <summary>
+    /// Any failure here is swallowed: a missing or locked sync folder must never make a phonebook
+    /// save fail.
+    /// </summary>
+    private static void SaveDropboxBackup(string json)
+    {
+        try
+        {
+            var dropboxPath = GetDropboxPath();
+            if (string.IsNullOrWhiteSpace(dropboxPath))
+            {
+                return;
+            }
+
+            var backupDirectory = Path.Combine(dropboxPath, "FlexyUSSDWindows", "phonebook-backups");
+            Directory.CreateDirectory(backupDirectory);
+
+            // Seven fractional-second digits keep names unique for saves within the same second,
+            // e.g. phonebook-20240102-030405-1234567.json.
+            var backupFileName = $"phonebook-{DateTime.Now:yyyyMMdd-HHmmss-fffffff}.json";
+            File.WriteAllText(Path.Combine(backupDirectory, backupFileName), json, Encoding.UTF8);
+
+            // Keeps the 30 newest backups by last write time and deletes the rest; the list is
+            // materialised before deleting so the directory is not changed while it is enumerated.
+            foreach (var oldBackup in Directory.EnumerateFiles(backupDirectory, "phonebook-*.json")
+                         .Select(path => new FileInfo(path))
+                         .OrderByDescending(file => file.LastWriteTimeUtc)
+                         .Skip(MaxDropboxBackups)
+                         .ToList())
+            {
+                oldBackup.Delete();
+            }
+        }
+        catch
+        {
+        }
+    }
+
+    /// <summary>
+    /// Tries the info.json in roaming then local application data, and only then falls back to a
+    /// Dropbox folder in the user profile; returns null when none exists.
+    /// </summary>
+    private static string? GetDropboxPath()
+    {
+        var infoPaths = new[]
+        {
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Dropbox", "info.json"),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dropbox", "info.json")
+        };
+
+        foreach (var infoPath in infoPaths)
+        {
+            var dropboxPath = GetDropboxPathFromInfoFile(infoPath);
+            if (!string.IsNullOrWhiteSpace(dropboxPath))
+            {
+                return dropboxPath;
+            }
+        }
+
+        var fallbackPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Dropbox");
+        return Directory.Exists(fallbackPath) ? fallbackPath : null;
+    }
+
+    private static string? GetDropboxPathFromInfoFile(string infoFile)
+    {
+        if (!File.Exists(infoFile))
+        {
+            return null;
+        }
+
+        try
+        {
+            using var json = JsonDocument.Parse(File.ReadAllText(infoFile, Encoding.UTF8));
+            // Each top-level property is treated as an account; the first one whose path names an
+            // existing directory wins, and a malformed file just yields null.
+            foreach (var account in json.RootElement.EnumerateObject())
+            {
+                if (account.Value.TryGetProperty("path", out var pathElement))
+                {
+                    var path = pathElement.GetString();
+                    if (!string.IsNullOrWhiteSpace(path) && Directory.Exists(path))
+                    {
+                        return path;
+                    }
+                }
+            }
+        }
+        catch
+        {
+        }
+
+        return null;
+    }
+}
