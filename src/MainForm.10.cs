@@ -16,6 +16,32 @@ public partial class MainForm : Form
 {
     private sealed partial class aq
     {
+        public MainForm xe;
+
+        public ListView accountsList;
+
+        public ListView paymentsList;
+
+        public Label summaryLabel;
+
+        public SplitContainer split;
+
+        public ComboBox payerFilter;
+
+        /// <summary>
+        /// The payer filter of the dialog: index 0 "Tous les payeurs" keeps every payer, index 1
+        /// "Sans payeur" keeps a blank payer, any other entry keeps that name ignoring case.
+        /// </summary>
+        internal bool xg(string payer)
+        {
+            return payerFilter.SelectedIndex switch
+            {
+                0 => true,
+                1 => string.IsNullOrWhiteSpace(payer),
+                _ => string.Equals(payer, payerFilter.SelectedItem?.ToString(), StringComparison.OrdinalIgnoreCase)
+            };
+        }
+
         internal void RefreshAccounts()
         {
             // Both stores are reloaded on each refresh, so changes saved by the settlement dialog
@@ -452,12 +478,17 @@ public partial class MainForm : Form
 
         internal async void DjezzySoldButton_Click(object a, EventArgs b)
         {
-            await form.RefreshOperatorSoldButtonAsync("DJEZZY", force: true);
+            await form.RefreshOperatorSoldButtonAsync("DJEZZY", showMessageOnError: true);
         }
 
         internal async void DjezzyVerificationButton_Click(object a, EventArgs b)
         {
             await form.SendDjezzyUtilityAsync(form.ussdSettings.DjezzyVerificationTemplate, "DJEZZY VÉRIFICATION");
+        }
+
+        internal async void DjezzyActivButton_Click(object a, EventArgs b)
+        {
+            await form.SendDjezzyActivationAsync();
         }
     }
 }

@@ -179,9 +179,9 @@ namespace FlexyUSSDWindows
             {
                 Left = 14,
                 Top = 14,
-                Width = 590,
-                PlaceholderText = "Rechercher un nom ou un numéro"
+                Width = 590
             };
+            SetPlaceholder(searchBox, "Rechercher un nom ou un numéro");
             ListView list = new()
             {
                 Left = 14,
@@ -214,9 +214,9 @@ namespace FlexyUSSDWindows
                 Width = 280,
                 Height = 145,
                 Multiline = true,
-                ScrollBars = ScrollBars.Vertical,
-                PlaceholderText = "Un numéro par ligne"
+                ScrollBars = ScrollBars.Vertical
             };
+            SetPlaceholder(numbersBox, "Un numéro par ligne");
             ComboBox payerCombo = new()
             {
                 Left = formLeft,

@@ -399,9 +399,9 @@ public partial class MainForm : Form
     {
         return selectedOperator switch
         {
-            "MOBILIS" => ApplyTemplate(ussdSettings.MobilisSoldTemplate, null, pin, null),
-            "OOREDOO" => ApplyTemplate(ussdSettings.OoredooSoldTemplate, null, pin, null),
-            "DJEZZY" => ApplyTemplate(ussdSettings.DjezzySoldTemplate, null, pin, null),
+            "MOBILIS" => ApplyTemplate(ussdSettings.MobilisSoldTemplate, null, pin, null, null),
+            "OOREDOO" => ApplyTemplate(ussdSettings.OoredooSoldTemplate, null, pin, null, null),
+            "DJEZZY" => ApplyTemplate(ussdSettings.DjezzySoldTemplate, null, pin, null, null),
             _ => null
         };
     }

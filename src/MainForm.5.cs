@@ -718,8 +718,7 @@ namespace FlexyUSSDWindows
             {
                 using FolderBrowserDialog folderDialog = new FolderBrowserDialog
                 {
-                    Description = "Choisir le dossier de backup",
-                    UseDescriptionForTitle = true
+                    Description = "Choisir le dossier de backup"
                 };
 
                 // The browser starts in the current folder only if that folder exists.
@@ -960,23 +959,23 @@ namespace FlexyUSSDWindows
             void RefreshList()
             {
                 listView.Items.Clear();
-                List<ReceivedSmsRecord> records = ReceivedSmsStore.Load();
+                List<ArchivedSmsMessage> records = SmsArchiveStore.LoadRetained();
 
-                foreach (ReceivedSmsRecord record in records.OrderByDescending(item => item.ReceivedAtLocal))
+                foreach (ArchivedSmsMessage record in records.OrderByDescending(item => item.ArchivedAt))
                 {
-                    string category = ReceivedSmsStore.Categorize(record.Message);
+                    string category = record.Category;
                     if (!string.IsNullOrWhiteSpace(categoryFilter) && !string.Equals(category, categoryFilter, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
 
-                    ListViewItem item = new ListViewItem(record.ReceivedAtLocal.ToString("dd/MM/yyyy HH:mm:ss"));
+                    ListViewItem item = new ListViewItem(record.ArchivedAt.ToString("dd/MM/yyyy HH:mm:ss"));
                     item.Tag = record;
-                    item.SubItems.Add(record.SourceOperator);
-                    item.SubItems.Add(record.SourcePort);
+                    item.SubItems.Add(record.Operator);
+                    item.SubItems.Add(record.PortName);
                     item.SubItems.Add(category);
-                    item.SubItems.Add(string.IsNullOrWhiteSpace(record.Sender) ? "-" : record.Sender);
-                    item.SubItems.Add(record.Message.Replace("\r", " ").Replace("\n", " "));
+                    item.SubItems.Add(string.IsNullOrWhiteSpace(record.Header) ? "-" : record.Header);
+                    item.SubItems.Add(record.Body.Replace("\r", " ").Replace("\n", " "));
                     listView.Items.Add(item);
                 }
 
@@ -1053,18 +1052,18 @@ namespace FlexyUSSDWindows
 
             listView.SelectedIndexChanged += (_, _) =>
             {
-                if (listView.SelectedItems.Count == 0 || listView.SelectedItems[0].Tag is not ReceivedSmsRecord record)
+                if (listView.SelectedItems.Count == 0 || listView.SelectedItems[0].Tag is not ArchivedSmsMessage record)
                 {
                     return;
                 }
 
                 details.Text =
-                    $"Date: {record.ReceivedAtLocal:dd/MM/yyyy HH:mm:ss}{Environment.NewLine}" +
-                    $"Opérateur: {record.SourceOperator}{Environment.NewLine}" +
-                    $"Port: {record.SourcePort}{Environment.NewLine}" +
-                    $"Expéditeur: {record.Sender}{Environment.NewLine}" +
-                    $"Catégorie: {ReceivedSmsStore.Categorize(record.Message)}{Environment.NewLine}{Environment.NewLine}" +
-                    record.Message;
+                    $"Date: {record.ArchivedAt:dd/MM/yyyy HH:mm:ss}{Environment.NewLine}" +
+                    $"Opérateur: {record.Operator}{Environment.NewLine}" +
+                    $"Port: {record.PortName}{Environment.NewLine}" +
+                    $"Expéditeur: {record.Header}{Environment.NewLine}" +
+                    $"Catégorie: {record.Category}{Environment.NewLine}{Environment.NewLine}" +
+                    record.Body;
             };
 
             // "Actualiser" reads from the operator chosen in the main window, not from a fixed
@@ -1084,12 +1083,12 @@ namespace FlexyUSSDWindows
             // These two buttons filter the local archive only and do not touch any modem.
             creditButton.Click += (_, _) =>
             {
-                categoryFilter = "Mobilis Credit";
+                categoryFilter = "Crédit reçu fournisseur";
                 RefreshList();
             };
             otherButton.Click += (_, _) =>
             {
-                categoryFilter = "Mobilis Other";
+                categoryFilter = "Autre";
                 RefreshList();
             };
 

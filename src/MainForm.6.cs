@@ -85,15 +85,15 @@ public partial class MainForm : Form
         void LoadRows()
         {
             list.Items.Clear();
-            foreach (var entry in SentSmsHistoryStore.Load().OrderByDescending(x => x.Timestamp))
+            foreach (var entry in SentSmsStore.Load().OrderByDescending(x => x.SentAt))
             {
-                var item = new ListViewItem(entry.Timestamp.ToString("dd/MM/yyyy HH:mm:ss"));
-                item.SubItems.Add(entry.SimOperator);
+                var item = new ListViewItem(entry.SentAt.ToString("dd/MM/yyyy HH:mm:ss"));
+                item.SubItems.Add(entry.Operator);
                 item.SubItems.Add(entry.PortName);
-                item.SubItems.Add(entry.PhoneNumber);
-                item.SubItems.Add(entry.IsFreeSms ? "Free SMS" : "SMS propre");
-                item.SubItems.Add(entry.Message);
-                item.Tag = entry.Message;
+                item.SubItems.Add(entry.Recipient);
+                item.SubItems.Add(entry.Type);
+                item.SubItems.Add(entry.Body);
+                item.Tag = entry.Body;
                 list.Items.Add(item);
             }
         }
@@ -226,16 +226,7 @@ public partial class MainForm : Form
             var builder = new StringBuilder();
 	            builder.AppendLine($"Total operations: {operations.Count}");
 	            builder.AppendLine(new string('-', 72));
-	            foreach (var operation in operations)
-	            {
-	                builder.AppendLine($"{operation.Timestamp:yyyy-MM-dd HH:mm:ss} | {operation.PortName} | {operation.DeviceOperator}");
-	                builder.AppendLine($"Client: {operation.ClientName}");
-	                builder.AppendLine($"Phone: {operation.PhoneNumber}");
-	                builder.AppendLine($"Amount sent: {operation.SentAmount}");
-	                builder.AppendLine($"Your new amount: {operation.RemainingBalance}");
-	                builder.AppendLine($"Expires: {operation.Expire}");
-                builder.AppendLine();
-	            }
+	            builder.Append(BuildOperationHistoryText(operations));
 
 	            historyBox.Text = builder.ToString();
 	        }
@@ -339,7 +330,7 @@ public partial class MainForm : Form
             builder.AppendLine(new string('-', 120));
             foreach (var movement in filteredMovements.OrderByDescending(x => x.Operation.Timestamp))
             {
-                builder.AppendLine($"{movement.Operation.Timestamp:yyyy-MM-dd HH:mm} | {DisplayPayer(movement.Payer),-18} | {movement.Operation.ClientName,-22} | {movement.Operation.PhoneNumber,-13} | {movement.Amount,10:0.00} DA | {movement.Operation.RemainingBalance}");
+                builder.AppendLine($"{movement.Operation.Timestamp:yyyy-MM-dd HH:mm} | {DisplayPayer(movement.Payer),-18} | {movement.Operation.ClientName,-22} | {movement.Operation.PhoneNumber,-13} | {movement.Amount,10:0.00} DA | {movement.Operation.Operator}");
             }
             builder.AppendLine();
             builder.AppendLine("REGLEMENTS / VERSEMENTS");

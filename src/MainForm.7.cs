@@ -100,14 +100,15 @@ public partial class MainForm : Form
         payerFilter.Items.Add("Sans payeur");
         payerFilter.Items.AddRange(payersForFilter.Cast<object>().ToArray());
         payerFilter.SelectedIndex = 0;
-        payerFilter.SelectedIndexChanged += (_, _) => RefreshSettlementDialogData();
+        var context = new aq { xe = this, accountsList = accountsList, paymentsList = paymentsList, summaryLabel = summaryLabel, split = split, payerFilter = payerFilter };
+        payerFilter.SelectedIndexChanged += context.Refresh_Requested;
 
-        totalButton.Click += (_, _) => RecordTotalSettlement(accountsList);
-        partialButton.Click += (_, _) => RecordPartialSettlement(accountsList);
+        totalButton.Click += context.SettlementButton_Click;
+        partialButton.Click += context.DepositButton_Click;
         // Double-clicking a client records a full settlement, the same as the total button.
-        accountsList.DoubleClick += (_, _) => RecordTotalSettlement(accountsList);
-        refreshButton.Click += (_, _) => RefreshSettlementDialogData();
-        deleteButton.Click += (_, _) => DeleteSelectedSettlement(paymentsList);
+        accountsList.DoubleClick += context.AccountsList_ItemActivate;
+        refreshButton.Click += context.RefreshButton_Click;
+        deleteButton.Click += context.DeletePaymentButton_Click;
 
         // Controls docked later are laid out first, so the bottom and top panels take their space
         // before the split fills the rest; changing this order makes the panels overlap.
@@ -119,13 +120,13 @@ public partial class MainForm : Form
             // The splitter can only be set once the form has its real height; the clients list
             // gets 58% of it but never less than 250 pixels.
             split.SplitterDistance = Math.Max(250, (int)(split.Height * 0.58));
-            RefreshSettlementDialogData();
+            context.RefreshAccounts();
         };
         form.AcceptButton = closeButton;
         form.CancelButton = closeButton;
         // Data is loaded before showing and again in Shown, so the lists are filled on both
         // passes.
-        RefreshSettlementDialogData();
+        context.RefreshAccounts();
         form.ShowDialog(this);
     }
 
@@ -367,8 +368,7 @@ public partial class MainForm : Form
     private void RestorePhonebookFromBackup()
     {
         var backupDir = GetPhonebookBackupDirectory();
-        // Ensures the directory exists so the dialog can open there; the backup manager relies on
-        // it existing too, since Directory.GetFiles throws on a missing directory.
+        // Ensures the directory exists so the dialog can open there.
         Directory.CreateDirectory(backupDir);
 
         using var dialog = new OpenFileDialog
@@ -459,65 +459,12 @@ public partial class MainForm : Form
         var deleteButton = new Button { Text = "Delete Selected", Left = 244, Top = 440, Width = 130 };
         var closeButton = new Button { Text = "Close", Left = 757, Top = 440, Width = 75, DialogResult = DialogResult.OK };
 
-        void PopulateBackups()
-        {
-            listView.Items.Clear();
-            var backupDir = GetPhonebookBackupDirectory();
-            // Newest first by last write time, so the backup just created by an import or restore
-            // appears at the top.
-            var files = Directory.GetFiles(backupDir, "*.json")
-                .Select(path => new FileInfo(path))
-                .OrderByDescending(info => info.LastWriteTime);
-
-            foreach (var info in files)
-            {
-                var item = new ListViewItem(info.Name);
-                item.SubItems.Add(info.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss"));
-                // Each file is fully parsed just to count contacts; unreadable or non-list JSON
-                // shows 0 instead of breaking the list.
-                item.SubItems.Add(GetPhonebookBackupContactCount(info.FullName).ToString());
-                // Size in KB with one decimal, e.g. 2560 bytes shows as 2.5.
-                item.SubItems.Add(Math.Round(info.Length / 1024d, 1).ToString("0.0"));
-                // The full path is kept in Tag so restore and delete act on the exact file even if
-                // two rows display similar names.
-                item.Tag = info.FullName;
-                listView.Items.Add(item);
-            }
-        }
-
-        refreshButton.Click += (_, _) => PopulateBackups();
-        restoreButton.Click += (_, _) =>
-        {
-            if (listView.SelectedItems.Count == 0 || listView.SelectedItems[0].Tag is not string backupPath)
-            {
-                MessageBox.Show("Please select a backup file first.", "Backup Manager", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
-            }
-
-            RestorePhonebookFromBackupFile(backupPath);
-            // Refresh after restore because the restore itself adds a before-restore backup to
-            // this directory.
-            PopulateBackups();
-        };
-        deleteButton.Click += (_, _) =>
-        {
-            if (listView.SelectedItems.Count == 0 || listView.SelectedItems[0].Tag is not string backupPath)
-            {
-                MessageBox.Show("Please select a backup file first.", "Backup Manager", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
-            }
-
-            var confirm = MessageBox.Show(
-                $"Delete backup?\r\n{Path.GetFileName(backupPath)}",
-                "Confirm Delete",
-                MessageBoxButtons.YesNo,
-                MessageBoxIcon.Warning);
-            if (confirm != DialogResult.Yes)
-                return;
-
-            File.Delete(backupPath);
-            PopulateBackups();
-        };
+        // The context creates the backup folder before listing it, so a first visit finds an
+        // empty list instead of a missing directory.
+        var context = new BackupManagerContext { listView = listView, owner = this };
+        refreshButton.Click += context.RefreshButton_Click;
+        restoreButton.Click += context.RestoreButton_Click;
+        deleteButton.Click += context.DeleteButton_Click;
 
         form.Controls.Add(listView);
         form.Controls.Add(refreshButton);
@@ -526,7 +473,7 @@ public partial class MainForm : Form
         form.Controls.Add(closeButton);
         form.AcceptButton = closeButton;
 
-        PopulateBackups();
+        context.LoadBackups();
         form.ShowDialog();
     }
 

@@ -378,7 +378,7 @@ public partial class MainForm : Form
             var settings=GetSupplierCreditSettings(op);
             dialog.Controls.Add(new Label{Left=12,Top=y+3,Width=75,Text=op});
             var active=new CheckBox{Left=90,Top=y,Width=52,Text="Actif",Checked=settings.IsActive};
-            var number=new TextBox{Left=148,Top=y,Width=130,Text=settings.SupplierNumber??string.Empty,PlaceholderText="N° fournisseur"};
+            var number=new TextBox{Left=148,Top=y,Width=130,Text=settings.SupplierNumber??string.Empty};SetPlaceholder(number,"N° fournisseur");
             // Stored values are clamped into the control's 1 to 10,000,000 range because
             // NumericUpDown throws when Value lies outside Minimum..Maximum. A requested amount of
             // 0 shows 2000 as its starting value.
@@ -459,7 +459,7 @@ public partial class MainForm : Form
             port.Write(message + char.ConvertFromUtf32(26));
 
             // wait for +CMGS:<id> and OK
-            var resp = WaitForResponse(port, timeoutMs: 30000, expectedTokens: "+CMGS:");
+            var resp = WaitForResponse(port, timeoutMs: 30000, expectedToken: "+CMGS:");
             if (string.IsNullOrEmpty(resp))
                 // also check plain "OK" if +CMGS isn't present
                 resp = port.ReadExisting();

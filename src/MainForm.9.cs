@@ -178,12 +178,12 @@ public partial class MainForm : Form
         };
         foreach (var fournisseur in UssdSettingsStore.MobilisFournisseurs)
         {
-            fournisseurCombo.Items.Add($"{fournisseur.Name} (Code {fournisseur.Code})");
+            fournisseurCombo.Items.Add($"{fournisseur.Label} (Code {fournisseur.Value})");
         }
 
         var selectedFournisseurIndex = Array.FindIndex(
             UssdSettingsStore.MobilisFournisseurs,
-            f => string.Equals(f.Code, current.MobilisFournisseurCode, StringComparison.OrdinalIgnoreCase));
+            f => string.Equals(f.Value, current.MobilisFournisseurCode, StringComparison.OrdinalIgnoreCase));
         // Falls back to the fourth supplier entry when the saved code matches none; this assumes
         // MobilisFournisseurs always holds at least four entries, or setting SelectedIndex throws.
         fournisseurCombo.SelectedIndex = selectedFournisseurIndex >= 0 ? selectedFournisseurIndex : 3;
@@ -281,7 +281,7 @@ public partial class MainForm : Form
         // SelectedIndex is always valid here because the combo is a DropDownList that was given an
         // index before the dialog opened, and its items were added in the same order as
         // MobilisFournisseurs.
-        var selectedFournisseurCode = UssdSettingsStore.MobilisFournisseurs[fournisseurCombo.SelectedIndex].Code;
+        var selectedFournisseurCode = UssdSettingsStore.MobilisFournisseurs[fournisseurCombo.SelectedIndex].Value;
 
         // Each index here matches a position in labels and values; reordering either array without
         // updating these lines saves templates into the wrong fields.

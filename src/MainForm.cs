@@ -204,7 +204,9 @@ public partial class MainForm : Form
     {
         // Design sizes assume 96 DPI. For example, at 144 DPI dpiScale is 1.5, so Scale(14) gives
         // 21 pixels.
-        var dpiScale = DeviceDpi / 96f;
+        // Mono's WinForms has no DeviceDpi; the screen DPI comes from a Graphics of the form.
+        using var graphics = CreateGraphics();
+        var dpiScale = graphics.DpiX / 96f;
         int Scale(int value) => (int)Math.Round(value * dpiScale);
 
         // The first Djezzy row begins below whichever ACTIV button sits lower.
@@ -245,217 +247,13 @@ public partial class MainForm : Form
         djezzyBonusButton.Height = djezzyRechargeButton.Height = djezzyFactureButton.Height = djezzySoldButton.Height = operatorRowHeight;
         connectionGroupBox.Height = row2Top + operatorRowHeight + Scale(12);
 
-        djezzyFactureButton.Click += (_, _) =>
-        {
-            var port = GetSelectedPort();
-            var phone = phoneTextBox.Text.Trim();
-            var pin = pinTextBox.Text.Trim();
-
-            // A null port ends the action here without showing a message.
-            if (port is null) return;
-            if (string.IsNullOrWhiteSpace(phone))
-            {
-                MessageBox.Show("Veuillez saisir le numéro de téléphone.", "Validation", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                phoneTextBox.Focus();
-                return;
-            }
-
-            if (string.IsNullOrWhiteSpace(pin))
-            {
-                MessageBox.Show("Veuillez saisir le code PIN.", "Validation", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                pinTextBox.Focus();
-                return;
-            }
-
-            try
-            {
-                var facture = ParseJ1ProductCommand("*738*3*3#");
-                if (facture is null) throw new InvalidOperationException("Commande DJEZZY FACTURE invalide.");
-                AppendLog("Lecture de la facture Djezzy via *738*3*3#...");
-                // UssdRunner.Run is called synchronously, so the UI thread waits until the session
-                // finishes. Callback payloads go through Invoke before they touch the log or the
-                // balance button.
-                var duration = UssdRunner.Run(port.Port, port.SmsCenterNumber, facture.UssdCode, facture.MenuPath, pin, payload => {
-                    Invoke(() => AppendLog(payload));
-                    var log = payload;
-                    if (BalanceParser.TryExtract(payload + "\n" + log, out var balance))
-                        Invoke(() => UpdateDjezzySold(balance, null));
-                });
-                AppendLog($"Lecture de facture DJEZZY terminée en {duration.TotalSeconds:F1} s");
-            }
-            catch (Exception ex)
-            {
-                AppendLog($"Erreur Djezzy facture: {ex.Message}");
-                MessageBox.Show(ex.Message, "Erreur lecture facture Djezzy", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-        };
-
-        djezzyRechargeButton.Click += (_, _) =>
-        {
-            var port = GetSelectedPort();
-            var phone = phoneTextBox.Text.Trim();
-            var amount = amountTextBox.Text.Trim();
-            var pin = pinTextBox.Text.Trim();
-
-            if (port is null) return;
-            if (string.IsNullOrWhiteSpace(phone))
-            {
-                MessageBox.Show("Veuillez saisir le numéro de téléphone.", "Validation", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                phoneTextBox.Focus();
-                return;
-            }
-
-            // The amount is parsed with the current culture and must be greater than zero. An
-            // empty or non-numeric entry shows the validation message instead.
-            if (string.IsNullOrWhiteSpace(amount) || !decimal.TryParse(amount, out var amountValue) || amountValue <= 0)
-            {
-                MessageBox.Show("Veuillez saisir un montant valide.", "Validation", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                amountTextBox.Focus();
-                return;
-            }
-
-            if (string.IsNullOrWhiteSpace(pin))
-            {
-                MessageBox.Show("Veuillez saisir le code PIN.", "Validation", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                pinTextBox.Focus();
-                return;
-            }
-
-            try
-            {
-                // Only the digits of the PIN are placed in the USSD string. For example, "12 34"
-                // becomes "1234".
-                var pinDigits = new string(pin.Where(char.IsDigit).ToArray());
-                // The flag is "0" when the amount is an exact multiple of 500 and "1" otherwise.
-                // For example, 1000 gives "0" and 1200 gives "1".
-                var rahmaString = amountValue % 500 == 0 ? "0" : "1";
-                var sendInternet = requestInternetCheckBox.Checked;
-                var commandSuffix = sendInternet ? "2" : "1";
-                // The "0.##" format drops trailing zeros, so 1500.00 becomes "1500" and 12.5 stays
-                // "12.5".
-                var ussdCode = $"*800*{phone}*{pinDigits}*{amountValue.ToString("0.##")}*{rahmaString}*{commandSuffix}#";
-                var message = $"DJEZZY RECHARGE RAHMA EDDIL\nNuméro destinataire : {phone}\nMontant : {amountValue.ToString("0.##")} DZD\nRAHMA EDDIL : {rahmaString}\nRequest Internet : {(sendInternet ? "Oui" : "Non")}\nCode USSD : {ussdCode}\nConfirmer l'envoi au {port.SmsCenterNumber} ?";
-            // If the user declines the confirmation, nothing is sent and nothing is recorded.
-            if (!ConfirmSmsRecharge(phone, "Djezzy recharge Internet", amountValue, "Djezzy recharge Internet", message)) return;
-                var duration = UssdRunner.Run(port.Port, port.SmsCenterNumber, ussdCode, "", pin, AppendLog);
-                // The ledger entry is written only after Run returns. If Run throws, the catch
-                // below runs and no operation is recorded.
-                AddLedgerOperation(phone, TransactionHistoryType.DirectRecharge, amountValue, "Djezzy recharge Internet", false);
-                RefreshRecipientsFromOperationHistory(markCurrentCommissionPendingPayment: false);
-                // The logged code shows XXXX in place of the PIN, so the log never contains the
-                // PIN digits.
-                AppendLog($"Code USSD DJEZZY : *800*{phone}*XXXX*{amountValue.ToString("0.##")}*{rahmaString}*{commandSuffix}#");
-                AppendLog($"Recharge DJEZZY terminée en {duration.TotalSeconds:F1} s");
-            }
-            catch (Exception ex)
-            {
-                AppendLog($"Erreur Djezzy recharge: {ex.Message}");
-                MessageBox.Show(ex.Message, "Erreur recharge Djezzy", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-        };
-
-        djezzyBonusButton.Click += (_, _) =>
-        {
-            var port = GetSelectedPort();
-            var pin = pinTextBox.Text.Trim();
-
-            if (port is null) return;
-            if (string.IsNullOrWhiteSpace(pin))
-            {
-                MessageBox.Show("Veuillez saisir le code PIN.", "Validation", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                pinTextBox.Focus();
-                return;
-            }
-
-            try
-            {
-                AppendLog("Opération FLEXY BONUS terminée !");
-            }
-            catch (Exception ex)
-            {
-                AppendLog($"Erreur FLEXY BONUS: {ex.Message}");
-                MessageBox.Show(ex.Message, "Erreur FLEXY BONUS", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-        };
-
-        djezzySoldButton.Click += (_, _) =>
-        {
-            var port = GetSelectedPort();
-            var pin = pinTextBox.Text.Trim();
-
-            if (port is null) return;
-            if (string.IsNullOrWhiteSpace(pin))
-            {
-                MessageBox.Show("Veuillez saisir le code PIN.", "Validation", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                pinTextBox.Focus();
-                return;
-            }
-
-            try
-            {
-                // silent: false lets the balance refresh report its result to the user. Any
-                // exception it raises falls into the catch below.
-                RefreshOperatorBalance(OperatorConfiguration.From(OperatorCode.Djezzy), silent: false);
-            }
-            catch (Exception ex)
-            {
-                AppendLog($"Erreur solde Djezzy: {ex.Message}");
-                MessageBox.Show(ex.Message, "Erreur vérification solde Djezzy", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-        };
-
-        djezzyVerificationButton.Click += (_, _) =>
-        {
-            var port = GetSelectedPort();
-            var pin = pinTextBox.Text.Trim();
-
-            if (port is null) return;
-            if (string.IsNullOrWhiteSpace(pin))
-            {
-                MessageBox.Show("Veuillez saisir le code PIN.", "Validation", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                pinTextBox.Focus();
-                return;
-            }
-
-            try
-            {
-                var verification = ParseJ1ProductCommand("*762#");
-                if (verification is null) throw new InvalidOperationException("Commande DJEZZY VÉRIFICATION invalide.");
-                AppendLog("Lecture de la vérification Djezzy via *762#...");
-                var duration = UssdRunner.Run(port.Port, port.SmsCenterNumber, verification.UssdCode, verification.MenuPath, pin, AppendLog);
-                AppendLog($"Vérification Djezzy terminée en {duration.TotalSeconds:F1} s");
-            }
-            catch (Exception ex)
-            {
-                AppendLog($"Erreur vérification Djezzy: {ex.Message}");
-                MessageBox.Show(ex.Message, "Erreur vérification Djezzy", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-        };
-
-        djezzyActivButton.Click += (_, _) =>
-        {
-            var port = GetSelectedPort();
-            var pin = pinTextBox.Text.Trim();
-
-            if (port is null) return;
-            if (string.IsNullOrWhiteSpace(pin))
-            {
-                MessageBox.Show("Veuillez saisir le code PIN.", "Validation", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                pinTextBox.Focus();
-                return;
-            }
-
-            try
-            {
-                var duration = UssdRunner.Run(port.Port, port.SmsCenterNumber, "*763#", "", pin, AppendLog);
-                AppendLog($"Activation Internet Djezzy terminée en {duration.TotalSeconds:F1} s");
-            }
-            catch (Exception ex)
-            {
-                AppendLog($"Erreur Djezzy activation: {ex.Message}");
-                MessageBox.Show(ex.Message, "Erreur activation Djezzy", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-        };
+        var handlers = new bp { dpiScale = dpiScale, form = this };
+        djezzyFactureButton.Click += handlers.DjezzyFactureButton_Click;
+        djezzyRechargeButton.Click += handlers.DjezzyRechargeButton_Click;
+        djezzyBonusButton.Click += handlers.FlexyBonusButton_Click;
+        djezzySoldButton.Click += handlers.DjezzySoldButton_Click;
+        djezzyVerificationButton.Click += handlers.DjezzyVerificationButton_Click;
+        djezzyActivButton.Click += handlers.DjezzyActivButton_Click;
 
         connectionGroupBox.Controls.Add(djezzyFactureButton);
         connectionGroupBox.Controls.Add(djezzyRechargeButton);
@@ -474,7 +272,9 @@ public partial class MainForm : Form
     /// </summary>
     private void ArrangeUssdControls(Button djezzyFactureButton, Button djezzyRechargeButton, Button djezzyBonusButton, Button djezzyVerificationButton, Button djezzyActiv)
     {
-        var dpiScale = DeviceDpi / 96f;
+        // Mono's WinForms has no DeviceDpi; the screen DPI comes from a Graphics of the form.
+        using var graphics = CreateGraphics();
+        var dpiScale = graphics.DpiX / 96f;
         int Scale(int value) => (int)Math.Round(value * dpiScale);
 
         var margin = Scale(16);
@@ -628,7 +428,7 @@ public partial class MainForm : Form
 
     private void ConfigurePhonebookPayerControls()
     {
-        payerTextBox.PlaceholderText = "Payeur associé — clic droit sur le client pour attacher";
+        SetPlaceholder(payerTextBox, "Payeur associé — clic droit sur le client pour attacher");
         // The payer field is read-only. It is changed only through the attach and detach entries
         // of the context menu.
         payerTextBox.ReadOnly = true;

@@ -76,6 +76,54 @@ public static class PhonebookStore
     }
 
     /// <summary>
+    /// Checks a client about to be saved from the client editor; returns null when it may be saved,
+    /// else the message to show. A number is valid with at least 6 digits and nothing but digits,
+    /// spaces, dots, dashes and a leading plus. otherEntries must not hold the edited entry itself.
+    /// </summary>
+    public static string? ValidateEntry(string name, List<string> numbers, bool isEditing, List<PhonebookEntry> otherEntries)
+    {
+        if (string.IsNullOrWhiteSpace(name))
+        {
+            return "Saisissez le nom du client.";
+        }
+
+        var given = numbers.Where(number => !string.IsNullOrWhiteSpace(number)).ToList();
+        if (given.Count == 0)
+        {
+            return "Saisissez au moins un numéro de téléphone.";
+        }
+
+        foreach (var number in given)
+        {
+            var trimmed = number.Trim();
+            if (trimmed.TrimStart('+').Any(c => !char.IsDigit(c) && c != ' ' && c != '.' && c != '-') || trimmed.Count(char.IsDigit) < 6)
+            {
+                return $"Numéro invalide : {trimmed}";
+            }
+
+            var owner = otherEntries.FirstOrDefault(entry => entry.Numbers.Any(other => ComparableNumber(other) == ComparableNumber(trimmed)));
+            if (owner != null)
+            {
+                return $"Le numéro {trimmed} est déjà enregistré pour le client {owner.Name}.";
+            }
+        }
+
+        if (otherEntries.Any(entry => string.Equals((entry.Name ?? string.Empty).Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase)))
+        {
+            return isEditing ? "Ce nom est déjà utilisé par un autre client." : "Ce client existe déjà dans le carnet.";
+        }
+
+        return null;
+    }
+
+    /// <summary>Digits only, with the +213 form turned into the local one (0…).</summary>
+    private static string ComparableNumber(string number)
+    {
+        var digits = new string(number.Where(char.IsDigit).ToArray());
+        return digits.Length == 12 && digits.StartsWith("213", StringComparison.Ordinal) ? "0" + digits.Substring(3) : digits;
+    }
+
+    /// <summary>
     /// Any failure here is swallowed: a missing or locked sync folder must never make a phonebook
     /// save fail.
     /// </summary>
@@ -117,7 +165,7 @@ public static class PhonebookStore
     /// Tries the info.json in roaming then local application data, and only then falls back to a
     /// Dropbox folder in the user profile; returns null when none exists.
     /// </summary>
-    private static string? GetDropboxPath()
+    internal static string? GetDropboxPath()
     {
         var infoPaths = new[]
         {

@@ -230,12 +230,12 @@ namespace FlexyUSSDWindows
 
         private async void refreshMobilisSoldToolStripMenuItem_Click(object? sender, EventArgs e)
         {
-            await RefreshOperatorSoldButtonAsync("MOBILIS", showMessage: true);
+            await RefreshOperatorSoldButtonAsync("MOBILIS", showMessageOnError: true);
         }
 
         private async void refreshOoredooSoldToolStripMenuItem_Click(object? sender, EventArgs e)
         {
-            await RefreshOperatorSoldButtonAsync("OOREDOO", showMessage: true);
+            await RefreshOperatorSoldButtonAsync("OOREDOO", showMessageOnError: true);
         }
 
         private void exitToolStripMenuItem_Click(object? sender, EventArgs e)
@@ -563,12 +563,12 @@ namespace FlexyUSSDWindows
 
         private async void mobilisSoldButton_Click(object? sender, EventArgs e)
         {
-            await RefreshOperatorSoldButtonAsync("MOBILIS", showMessage: true);
+            await RefreshOperatorSoldButtonAsync("MOBILIS", showMessageOnError: true);
         }
 
         private async void ooredooSoldButton_Click(object? sender, EventArgs e)
         {
-            await RefreshOperatorSoldButtonAsync("OOREDOO", showMessage: true);
+            await RefreshOperatorSoldButtonAsync("OOREDOO", showMessageOnError: true);
         }
 
         private void ooredooActivButton_Click(object? sender, EventArgs e)

@@ -30,6 +30,12 @@ public class UssdSettings
     public SupplierCreditSettings DjezzySupplierCredit { get; set; } = new();
     public string MobilisFournisseurCode { get; set; } = "04";
     public string MobilisActivTemplate { get; set; } = "*696*1*{phone}*{fournisseur}*{amount}*{pin}#";
+    // Partner values copied into the order record of each OOREDOO *585# offer (UssdApiRequest).
+    public string ApiOrderPays { get; set; } = string.Empty;
+    public string ApiOrderWilaya { get; set; } = string.Empty;
+    public string ApiOrderPartnerCode { get; set; } = string.Empty;
+    public string ApiOrderUsername { get; set; } = string.Empty;
+    public string ApiOrderPassword { get; set; } = string.Empty;
 }
 
 /// <summary>

@@ -365,7 +365,7 @@ internal class ClientsView : UserControl
         saveButton = ModernUi.CreateButton("ENREGISTRER LA FICHE", 182, height: 40);
         saveButton.Location = new Point(16, 148);
         saveButton.Click += (_, _) => SaveClient();
-        deleteButton = ModernUi.CreateButton("SUPPRIMER", 182, height: 40, foreground: ModernTheme.Danger);
+        deleteButton = ModernUi.CreateButton("SUPPRIMER", 182, height: 40, color: ModernTheme.Danger);
         deleteButton.Location = new Point(206, 148);
         deleteButton.Click += (_, _) => DeleteClient();
         card.Controls.Add(rechargeButton);

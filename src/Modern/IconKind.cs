@@ -7,5 +7,5 @@ namespace FlexyUSSDWindows.Modern
     /// <summary>
     /// Icon kinds the interface can draw; None is the default value zero.
     /// </summary>
-    internal enum IconKind { None, Sim, Users, Card, Clock, Archive, Gear, Bolt, Refresh, ArrowRight, Check, Alert, List, Search, Plus, Moon, Sun }
+    internal enum IconKind { None, Sim, Users, Card, Clock, Archive, Gear, Bolt, Refresh, ArrowRight, Check, Alert, List, Search, Plus, Moon, Sun, XMark, CheckCircle, Close }
 }

@@ -1,5 +1,3 @@
-using FlexyUSSDWindows.Shared;
-
 namespace FlexyUSSDWindows.Modern;
 
 /// <summary>

@@ -134,6 +134,20 @@ internal static class ModernIcons
                 g.DrawLine(pen, 18.4f, 5.6f, 16.6f, 7.4f);
                 g.DrawLine(pen, 7.4f, 16.6f, 5.6f, 18.4f);
                 break;
+            case IconKind.XMark:   // circle with a cross
+                g.DrawEllipse(pen, 3.5f, 3.5f, 17f, 17f);
+                g.DrawLine(pen, 9f, 9f, 15f, 15f);
+                g.DrawLine(pen, 15f, 9f, 9f, 15f);
+                break;
+            case IconKind.CheckCircle:
+                g.DrawEllipse(pen, 3.5f, 3.5f, 17f, 17f);
+                g.DrawLine(pen, 8f, 12.5f, 10.8f, 15.2f);
+                g.DrawLine(pen, 10.8f, 15.2f, 16.2f, 9.2f);
+                break;
+            case IconKind.Close:   // plain cross
+                g.DrawLine(pen, 6.5f, 6.5f, 17.5f, 17.5f);
+                g.DrawLine(pen, 17.5f, 6.5f, 6.5f, 17.5f);
+                break;
         }
 
         g.Restore(state);

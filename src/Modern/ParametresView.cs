@@ -7,8 +7,6 @@
  * stores in turn. The reset button rereads all three from disk, and StatusChanged reports each
  * outcome to the host.
  */
-using FlexyUSSDWindows.Models;
-
 namespace FlexyUSSDWindows.Modern;
 
 /// Paramètres USSD. Lit et écrit la configuration via <see cref="UssdSettingsStore"/>,

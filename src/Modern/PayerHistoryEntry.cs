@@ -2,8 +2,6 @@
  * Holds one payer cash movement as shown in the log: date, operation, amount, direction, detail,
  * note, reference, and an optional payment identifier and type.
  */
-using FlexyUSSDWindows.Models;
-
 namespace FlexyUSSDWindows.Modern;
 
 /// Un mouvement de caisse du payeur, tel qu'il apparaît dans le journal.

@@ -15,6 +15,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -480,13 +481,17 @@ internal sealed class PayerSmsBroadcastDialog : Form
     /// </summary>
     private string MessageFor(Row row, DateTime now)
     {
-        var text = (template.Text ?? string.Empty)
-            .Replace("{signature}", string.IsNullOrWhiteSpace(smsSettings.Signature) ? "TalvoRio" : smsSettings.Signature.Trim(), StringComparison.OrdinalIgnoreCase)
-            .Replace("{payeur}", row.Payer.Name, StringComparison.OrdinalIgnoreCase)
-            .Replace("{reste}", Money(row.Due), StringComparison.OrdinalIgnoreCase)
-            .Replace("{date}", now.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
-            .Replace("{heure}", now.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
-            .Replace("\r", " ").Replace("\n", " ");
+        var text = template.Text ?? string.Empty;
+        foreach (var (token, value) in new[]
+        {
+            ("{signature}", string.IsNullOrWhiteSpace(smsSettings.Signature) ? "TalvoRio" : smsSettings.Signature.Trim()),
+            ("{payeur}", row.Payer.Name),
+            ("{reste}", Money(row.Due)),
+            ("{date}", now.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)),
+            ("{heure}", now.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture)),
+        })
+            text = Regex.Replace(text, Regex.Escape(token), _ => value, RegexOptions.IgnoreCase);
+        text = text.Replace("\r", " ").Replace("\n", " ");
         return PayerThanksSms.Ascii(text).Trim();
     }
 

@@ -153,7 +153,7 @@ internal static class PhonebookActions
         };
 
         // Close is the only filled button, and the countdown below rewrites its text.
-        var close = ModernUi.CreateButton("FERMER", 140, filled: true);
+        var close = ModernUi.CreateButton("FERMER", 140, primary: true);
         close.Click += (_, _) => form.Close();
 
         // La fenêtre se ferme seule après quelques secondes en cas de succès, comme pour les

@@ -201,7 +201,7 @@ internal class SauvegardesView : UserControl
 
     private void BrowseSharedFolder()
     {
-        using var dialog = new FolderBrowserDialog { Description = "Dossier commun des payeurs (le même dans ADSL&Recharge)", UseDescriptionForTitle = true };
+        using var dialog = new FolderBrowserDialog { Description = "Dossier commun des payeurs (le même dans ADSL&Recharge)" };
         // With an empty box the dialog opens on the suggested folder rather than on nothing.
         dialog.SelectedPath = string.IsNullOrWhiteSpace(sharedBox.Text) ? SharedPayers.SuggestedFolder() : sharedBox.Text;
         if (dialog.ShowDialog(this) == DialogResult.OK)

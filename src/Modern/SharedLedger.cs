@@ -108,6 +108,11 @@ internal sealed class SharedLedger
     /// same transfer after its own Pay applied it once.
     /// </summary>
     public List<Guid> ImportedTransferIds { get; set; } = new();
+
+    /// <summary>
+    /// Client↔payer links published by the app; null in ledgers written before links existed.
+    /// </summary>
+    public List<SharedClientLink>? ClientLinks { get; set; }
 }
 
 internal sealed class SharedPayersConfig
@@ -117,6 +122,12 @@ internal sealed class SharedPayersConfig
 
 internal static class SharedLedgerAccounting
 {
+    /// <summary>
+    /// Set by SelectSnapshot when copies of one app disagree but one of them could still be chosen;
+    /// SharedPayers.LoadOthers clears it before each load.
+    /// </summary>
+    public static string? LastWarning { get; set; }
+
     /// <summary>
     /// Cards Recharge is the visible product name of the ADSL Recharge financial
     /// database. Accept both names, including an empty first equal snapshot, so that
@@ -150,6 +161,7 @@ internal static class SharedLedgerAccounting
                 Payers = group.SelectMany(l => l.Payers).GroupBy(p => p.Name.Trim(), StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList(),
                 Dues = snapshot.Dues,
                 ImportedTransferIds = snapshot.ImportedTransferIds,
+                ClientLinks = group.SelectMany(l => l.ClientLinks ?? []).GroupBy(link => ModernUi.Comparable(link.Phone)).Select(g => g.First()).ToList(),
                 Transfers = MergeTransfers(group.SelectMany(l => l.Transfers.Select(t => CopyTransfer(t, l.App)))).ToList()
             };
         })
@@ -190,7 +202,11 @@ internal static class SharedLedgerAccounting
         var reconciled = ordered.Where(l => ordered.All(peer => ReferenceEquals(l, peer) || Equivalent(l, peer) || Includes(l, peer))).ToList();
         // Zero or several surviving snapshots both mean the sections cannot be ordered, so an
         // exception is raised instead of guessing.
-        if (reconciled.Count == 1) return reconciled[0];
+        if (reconciled.Count == 1)
+        {
+            LastWarning = "Les registres ADSL et Cards Recharge diffèrent : la copie qui reprend la dernière sauvegarde est utilisée. Synchronisez le téléphone ADSL.";
+            return reconciled[0];
+        }
 
         throw new InvalidOperationException("Les registres ADSL et Cards Recharge contiennent des états différents non synchronisés. Synchronisez le PC et le téléphone avant de régler ces dettes.");
     }

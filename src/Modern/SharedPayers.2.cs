@@ -336,8 +336,8 @@ internal static class SharedPayers
                             Payer = client.Payer,
                             Client = client.Name,
                             Phone = ModernUi.ClientNumbers(client).FirstOrDefault() ?? string.Empty,
-                            Date = slice.Earliest,
-                            Amount = slice.Amount
+                            Date = slice.Date,
+                            Amount = slice.Remaining
                         }))
                 .ToList(),
             Transfers = LoadTransfers(),

@@ -1,9 +1,9 @@
 /*
  * Starts the desktop application or, when given a render option on the command line, saves its
  * screens and dialogs as PNG files instead. Main first loads the saved theme flag from ThemeStore
- * and applies it to ModernTheme and to the WinForms color mode, so the render modes and the normal
- * window share one look. In normal mode a named mutex allows only one instance; a second launch
- * brings the first window forward and exits. The running instance checks activation, calls
+ * and applies it to ModernTheme, so the render modes and the normal window share one look. In
+ * normal mode a named mutex allows only one instance; a second launch brings the first window
+ * forward and exits. The running instance checks activation, calls
  * SharedPayers.Sync around the main form's lifetime, then tries an automatic backup. Failures go
  * through LogAndShow, which appends to error.log and shows a message box.
  */
@@ -48,7 +48,6 @@ internal static class ShellProgram
         // chosen palette. A missing or unreadable settings file gives the light theme.
         bool dark = ThemeStore.LoadDark();
         ModernTheme.SetDark(dark);
-        TryApplySystemColorMode(dark);
         try
         {
             // The render modes return before the mutex is taken, so screenshots can be made while
@@ -143,19 +142,6 @@ internal static class ShellProgram
         }
     }
 
-    private static void TryApplySystemColorMode(bool dark)
-    {
-        try
-        {
-            Application.SetColorMode(dark ? SystemColorMode.Dark : SystemColorMode.Classic);
-        }
-        catch
-        {
-            // Une ancienne version de WinForms peut ne pas exposer ce réglage :
-            // l'application repasse alors sur son mode clair explicite.
-        }
-    }
-
     /// <summary>
     /// Shows the real main form off-screen at near-zero opacity, switches to each named screen in
     /// turn, and saves a PNG of each one into directory, which is created if needed.
@@ -186,7 +172,7 @@ internal static class ShellProgram
             Application.DoEvents();
             using System.Drawing.Bitmap image = new(form.ClientSize.Width, form.ClientSize.Height);
             // Only the client area is captured, so the window frame is not in the image.
-            form.DrawToBitmap(image, new System.Drawing.Rectangle(0, 0, image.Width, image.Height));
+            Draw(form, image);
             string path = Path.Combine(directory, name + ".png");
             image.Save(path, System.Drawing.Imaging.ImageFormat.Png);
             Console.WriteLine("rendu : " + path);
@@ -299,13 +285,40 @@ internal static class ShellProgram
             form.Refresh();
             Application.DoEvents();
             using System.Drawing.Bitmap image = new(form.ClientSize.Width, form.ClientSize.Height);
-            form.DrawToBitmap(image, new System.Drawing.Rectangle(0, 0, image.Width, image.Height));
+            Draw(form, image);
             image.Save(path, System.Drawing.Imaging.ImageFormat.Png);
             form.Close();
         }
         // This is printed after disposal, so the line appears only when the PNG was saved without
         // throwing.
         Console.WriteLine("rendu : " + path);
+    }
+
+    /// <summary>
+    /// Mono's DrawToBitmap paints a control without its children, so each child is painted in turn
+    /// at its place, clipped to its parent, the back of the z-order first. Mono keeps the inner
+    /// parts of a control (list rows and headers, scroll bars) out of Controls; its internal
+    /// GetAllControls lists them too.
+    /// </summary>
+    private static void Draw(Control form, Bitmap image)
+    {
+        var allControls = typeof(Control.ControlCollection).GetMethod("GetAllControls", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+        using var graphics = Graphics.FromImage(image);
+        void Paint(Control control, Point at)
+        {
+            using (var own = new Bitmap(Math.Max(1, control.Width), Math.Max(1, control.Height)))
+            {
+                control.DrawToBitmap(own, new Rectangle(0, 0, own.Width, own.Height));
+                graphics.DrawImage(own, at);
+            }
+            var state = graphics.Save();
+            graphics.IntersectClip(new Rectangle(form.PointToClient(control.PointToScreen(Point.Empty)), control.ClientSize));
+            var children = allControls?.Invoke(control.Controls, null) as Control[] ?? control.Controls.Cast<Control>().ToArray();
+            foreach (var child in children.Reverse().Where(child => child.Visible))
+                Paint(child, form.PointToClient(control.PointToScreen(child.Location)));
+            graphics.Restore(state);
+        }
+        Paint(form, Point.Empty);
     }
 
     /// <summary>

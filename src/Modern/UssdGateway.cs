@@ -664,6 +664,44 @@ internal static class UssdGateway
         });
     }
 
+    /// <summary>
+    /// Envoie un SMS texte par AT+CMGS (invite « > », corps terminé par Ctrl-Z). Ne journalise
+    /// rien : l'appelant enregistre l'envoi. Lève une exception si le modem ne confirme pas.
+    /// </summary>
+    public static Task SendSmsAsync(string portName, string phoneNumber, string message)
+    {
+        return Task.Run(() =>
+        {
+            using var port = OpenPort(portName, 20000);
+            port.Open();
+            port.DiscardInBuffer();
+            port.DiscardOutBuffer();
+            Require(SendAtCommand(port, "AT"), "Le modem ne répond pas à la commande AT.");
+            Require(SendAtCommand(port, "AT+CMEE=2"), "Impossible d'activer le rapport d'erreurs du modem.");
+            Require(SendAtCommand(port, "AT+CSCS=\"GSM\""), "Impossible de fixer le jeu de caractères GSM.");
+            Require(SendAtCommand(port, "AT+CMGF=1"), "Impossible de passer le modem en mode texte.");
+
+            var prompt = SendAtCommand(port, $"AT+CMGS=\"{AtArgument(phoneNumber)}\"");
+            if (!prompt.Contains(">", StringComparison.Ordinal))
+            {
+                throw new InvalidOperationException($"Le modem n'a pas demandé le texte du SMS. Réponse : {prompt}");
+            }
+
+            // Ctrl-Z (character 26) ends the body and sends it; the modem answers +CMGS: <ref> and OK.
+            port.Write(message + "\u001A");
+            var response = WaitForResponse(port, 30000, "+CMGS:");
+            if (string.IsNullOrEmpty(response))
+            {
+                response = port.ReadExisting();
+            }
+
+            if (!response.Contains("OK", StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidOperationException($"Le réseau n'a pas accepté le SMS. Réponse : {response}");
+            }
+        });
+    }
+
     /// <summary>Liste les ports COM visibles par le système.</summary>
     public static Task<List<string>> ListPortsAsync()
     {
@@ -942,6 +980,7 @@ internal static class UssdGateway
                 response,
                 "\\+CUSD:\\s*\\d+\\s*,\\s*\"(?<text>[^\"]*)\"",
                 RegexOptions.Singleline | RegexOptions.CultureInvariant)
+            .Cast<Match>()
             .Select(match => DecodeIfHex(match.Groups["text"].Value))
             .Where(text => !string.IsNullOrWhiteSpace(text))
             .Reverse();

@@ -1,0 +1,98 @@
+namespace FlexyUSSDWindows.Tests;
+
+using FlexyUSSDWindows.Modern;
+
+/// <summary>
+/// The payer thank-you SMS through the GSM modem stand-in: PayerThanksSms.NotifyAsync →
+/// UssdGateway.SendSmsAsync → the OOREDOO modem → SentSmsStore, run on a WinForms thread so that
+/// the toast and the failure dialog have a message loop.
+/// </summary>
+public class ModemTests
+{
+    private static ModemStandIn Start()
+    {
+        DataFolder.Fresh();
+        var modem = new ModemStandIn();
+        UssdSettingsStore.Save(modem.Settings());
+        PayerThanksSms.SaveSettings(new PayerSmsSettings { Operator = "OOREDOO" });
+        PayerStore.Save(new[] { new PayerEntry { Name = "KARIM", PhoneNumber = "0555 12 34 56" } });
+        return modem;
+    }
+
+    private static Task NotifyAsync(List<string> statuses)
+        => PayerThanksSms.NotifyAsync(null, "KARIM", 1500, new[] { ("Recharge 0661234567", 1500m) }, DateTime.Now, statuses.Add);
+
+    private static void OnUiThread(Func<Task> test)
+    {
+        Exception? failure = null;
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            test().ContinueWith(done => { failure = done.Exception; Application.ExitThread(); }, TaskScheduler.FromCurrentSynchronizationContext());
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        Assert.True(thread.Join(TimeSpan.FromSeconds(90)), "the UI thread did not finish");
+        if (failure is not null)
+        {
+            throw failure;
+        }
+    }
+
+    [Fact]
+    public void ThanksSmsReachesTheModemAndTheSentHistory()
+    {
+        using var modem = Start();
+        var statuses = new List<string>();
+        int toasts = 0;
+        OnUiThread(async () =>
+        {
+            await NotifyAsync(statuses);
+            var shown = Application.OpenForms.OfType<SmsSentToast>().ToList();
+            toasts = shown.Count;
+            shown.ForEach(toast => toast.Close());
+        });
+
+        var sent = modem.Sim("OOREDOO")["sent"]!.AsArray().Single()!;
+        var stored = SentSmsStore.Load().Single();
+        Assert.Equal("0555123456", (string)sent["to"]!);
+        Assert.Equal((string)sent["body"]!, stored.Body);
+        Assert.Equal(("OOREDOO", modem.Ports["OOREDOO"], "0555123456", "Remerciement payeur"), (stored.Operator, stored.PortName, stored.Recipient, stored.Type));
+        Assert.Equal(1, toasts);
+        Assert.Equal("SMS de remerciement envoyé à KARIM (0555123456)", statuses.Last());
+    }
+
+    [Fact]
+    public void RefusedSmsShowsTheFailureDialogWhoseRetrySendsIt()
+    {
+        using var modem = Start();
+        modem.Change("OOREDOO", sim => sim["network"] = false);
+        var statuses = new List<string>();
+        string? dialogText = null;
+        OnUiThread(async () =>
+        {
+            using var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += delegate
+            {
+                var dialog = Application.OpenForms.OfType<PayerSmsFailureDialog>().FirstOrDefault();
+                if (dialog is null || dialogText is not null)
+                {
+                    return;
+                }
+
+                dialogText = string.Join("\n", dialog.Controls.OfType<Label>().Select(label => label.Text));
+                modem.Change("OOREDOO", sim => sim["network"] = true);
+                dialog.AcceptButton.PerformClick();
+            };
+            timer.Start();
+            await NotifyAsync(statuses);
+        });
+
+        Assert.Contains("Le réseau OOREDOO a refusé le SMS", dialogText);
+        Assert.Contains("SMS au payeur non envoyé", statuses);
+        Assert.Equal("SMS de remerciement envoyé à KARIM (0555123456)", statuses.Last());
+        Assert.Equal("0555123456", SentSmsStore.Load().Single().Recipient);
+        Assert.Single(modem.Sim("OOREDOO")["sent"]!.AsArray());
+    }
+}
