@@ -468,6 +468,8 @@ internal class ClientsView : UserControl
 
     private void OnSelectionChanged()
     {
+        // The client shown again after a number is added or removed keeps the record being typed.
+        var reselected = ReferenceEquals(selected, table.SelectedItems.Count > 0 ? table.SelectedItems[0].Tag : null);
         selected = table.SelectedItems.Count > 0 ? table.SelectedItems[0].Tag as PhonebookEntry : null;
         if (selected is null)
         {
@@ -481,9 +483,9 @@ internal class ClientsView : UserControl
             UpdateButtons();
             return;
         }
-        nameBox.Text = selected.Name;
+        if (!reselected) nameBox.Text = selected.Name;
         feeCombo.Enabled = true;
-        feeCombo.SelectedIndex = !selected.RechargeFeeExempt.HasValue
+        if (!reselected) feeCombo.SelectedIndex = !selected.RechargeFeeExempt.HasValue
             ? 0
             : selected.RechargeFeeExempt.Value ? 2 : 1;
         var payerLabel = string.IsNullOrWhiteSpace(selected.Payer) ? "Direct" : selected.Payer;
@@ -491,7 +493,7 @@ internal class ClientsView : UserControl
         // still be shown and saved unchanged.
         if (!payerCombo.Items.Contains(payerLabel))
             payerCombo.Items.Add(payerLabel);
-        payerCombo.SelectedItem = payerLabel;
+        if (!reselected) payerCombo.SelectedItem = payerLabel;
         numbersList.Items.Clear();
         foreach (var number in ModernUi.ClientNumbers(selected))
             numbersList.Items.Add(ModernUi.Phone(number) + "      " + ModernUi.DescribeOperator(number));
@@ -517,6 +519,7 @@ internal class ClientsView : UserControl
         var detachItem = new ToolStripMenuItem("Détacher du payeur");
         var deleteItem = new ToolStripMenuItem("Supprimer le client");
         var rechargeItem = new ToolStripMenuItem("Recharger ce client");
+        var pastItem = new ToolStripMenuItem("Recharge déjà effectuée...");
         rechargeItem.Click += (_, _) => RequestRecharge();
         chooseItem.Click += (_, _) =>
         {
@@ -527,6 +530,7 @@ internal class ClientsView : UserControl
         };
         settleItem.Click += (_, _) => RunAction(client => PhonebookActions.AddSettlement(this, client, "REGLEMENT"));
         depositItem.Click += (_, _) => RunAction(client => PhonebookActions.AddSettlement(this, client, "VERSEMENT"));
+        pastItem.Click += (_, _) => RunAction(client => PhonebookActions.AddPastRecharge(this, client, clients));
         attachItem.Click += (_, _) => RunAction(client => PhonebookActions.AttachToPayer(this, client, clients));
         detachItem.Click += (_, _) => RunAction(client => PhonebookActions.DetachPayer(this, client, clients));
         deleteItem.Click += (_, _) => DeleteClient();
@@ -535,6 +539,7 @@ internal class ClientsView : UserControl
         {
             var hasSelection = selected is not null;
             rechargeItem.Enabled = hasSelection;
+            pastItem.Enabled = hasSelection;
             // Choosing a number only makes sense when the client has more than one; with a single
             // number, a plain top-up already uses it.
             chooseItem.Enabled = hasSelection && ModernUi.ClientNumbers(selected!).Count > 1;
@@ -546,6 +551,7 @@ internal class ClientsView : UserControl
         };
         menu.Items.Add(rechargeItem);
         menu.Items.Add(chooseItem);
+        menu.Items.Add(pastItem);
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(settleItem);
         menu.Items.Add(depositItem);

@@ -110,17 +110,19 @@ internal class FlatActionButton : Control, IButtonControl
             g.DrawPath(pen, path);
         }
 
-        // Icon and text are centred together; the text is cut with an ellipsis when too long.
-        const TextFormatFlags flags = TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
+        // Icon and text are centred together; a text too long for one line wraps instead.
+        const TextFormatFlags flags = TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter;
         var caption = Uppercase ? Text.ToUpper(ModernUi.French) : Text;
         var iconSize = Height >= 34 ? 17 : 15;
-        var iconRoom = Icon == IconKind.None ? 0 : iconSize + 8;
-        var textWidth = Math.Min(TextRenderer.MeasureText(g, caption, Font, Size.Empty, flags).Width, Width - 24 - iconRoom);
+        var iconRoom = Icon == IconKind.None ? 0 : iconSize + 6;
+        var room = Width - 12 - iconRoom;
+        var measured = TextRenderer.MeasureText(g, caption, Font, Size.Empty, flags | TextFormatFlags.SingleLine).Width;
+        var textWidth = Math.Min(measured, room);
         var x = (Width - iconRoom - textWidth) / 2;
         if (Icon != IconKind.None)
             ModernIcons.Draw(g, Icon, new RectangleF(x, (Height - iconSize) / 2f, iconSize, iconSize), solid || !Enabled ? text : Accented, 1.9f);
         TextRenderer.DrawText(g, caption, Font, new Rectangle(x + iconRoom, 0, textWidth + 2, Height), text,
-            flags | TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+            flags | (measured <= room ? TextFormatFlags.SingleLine : TextFormatFlags.WordBreak | TextFormatFlags.HorizontalCenter));
         if (Focused && ShowFocusCues)
             ControlPaint.DrawFocusRectangle(g, Rectangle.Inflate(ClientRectangle, -4, -4), text, fill);
     }
@@ -232,7 +234,7 @@ internal sealed class FieldBox : Panel
         inner.Resize += (_, _) => PerformLayout();
         if (inner is TextBox box && !string.IsNullOrEmpty(placeholder))
         {
-            this.placeholder = new Label { Text = placeholder, Font = box.Font, ForeColor = ModernTheme.TextMuted, BackColor = BackColor, UseMnemonic = false, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.IBeam };
+            this.placeholder = new Label { Text = placeholder, Font = box.Font, ForeColor = ModernTheme.TextMuted, BackColor = BackColor, UseMnemonic = false, TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.IBeam };
             this.placeholder.Click += (_, _) => box.Focus();
             box.TextChanged += (_, _) => UpdatePlaceholder();
             Controls.Add(this.placeholder);
@@ -253,7 +255,9 @@ internal sealed class FieldBox : Panel
             inner.SetBounds(10, 6, Width - 20, Height - 12);
         else
             inner.SetBounds(inner is ComboBox ? 4 : 10, (Height - inner.Height) / 2, Width - (inner is ComboBox ? 8 : 20), inner.Height);
-        placeholder?.SetBounds(inner.Left, inner.Top, inner.Width, inner.Height);
+        // The placeholder takes the full inner height: under Mono a label shorter than its text
+        // draws no text at all.
+        placeholder?.SetBounds(inner.Left, 2, inner.Width, Height - 4);
     }
 
     protected override void OnPaint(PaintEventArgs e)

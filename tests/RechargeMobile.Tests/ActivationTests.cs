@@ -19,7 +19,8 @@ public class ActivationTests
         {
             Assert.Contains("écoute", server.StandardOutput.ReadLine());
             string? shown = null;
-            // The message box is read and closed from a timer that its own modal loop runs.
+            // The message box is read (Mono keeps its text in msgbox_text) and closed from a timer
+            // that its own modal loop runs.
             using var timer = new System.Windows.Forms.Timer { Interval = 200 };
             timer.Tick += (_, _) =>
             {
@@ -37,7 +38,7 @@ public class ActivationTests
         }
         finally
         {
-            server.Kill();
+            if (!server.HasExited) server.Kill();
         }
 
         Assert.Contains("REFUSE " + Environment.MachineName, server.StandardOutput.ReadToEnd());

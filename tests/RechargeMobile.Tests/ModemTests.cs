@@ -22,14 +22,29 @@ public class ModemTests
     private static Task NotifyAsync(List<string> statuses)
         => PayerThanksSms.NotifyAsync(null, "KARIM", 1500, new[] { ("Recharge 0661234567", 1500m) }, DateTime.Now, statuses.Add);
 
+    /// <summary>
+    /// Runs the test on an STA thread of its own that pumps WinForms messages until the test ends.
+    /// Mono's WindowsFormsSynchronizationContext posts through one control bound to the first
+    /// thread that made one, so awaits resume here through a context over a control of this thread.
+    /// </summary>
     private static void OnUiThread(Func<Task> test)
     {
         Exception? failure = null;
         var thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            test().ContinueWith(done => { failure = done.Exception; Application.ExitThread(); }, TaskScheduler.FromCurrentSynchronizationContext());
-            Application.Run();
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            using var marshal = new Control();
+            marshal.CreateControl();
+            SynchronizationContext.SetSynchronizationContext(new ControlContext(marshal));
+            var task = test();
+            while (!task.IsCompleted)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+
+            failure = task.Exception;
+            WindowsFormsSynchronizationContext.AutoInstall = true;
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
@@ -38,6 +53,15 @@ public class ModemTests
         {
             throw failure;
         }
+    }
+
+    private sealed class ControlContext(Control control) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state) => control.BeginInvoke(callback, state);
+
+        public override void Send(SendOrPostCallback callback, object? state) => control.Invoke(callback, state);
+
+        public override SynchronizationContext CreateCopy() => this;
     }
 
     [Fact]
