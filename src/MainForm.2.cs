@@ -803,19 +803,20 @@ namespace FlexyUSSDWindows
             }
         }
 
-        private void operatorComboBox_SelectedIndexChanged(object? sender, EventArgs e)
+        private async void operatorComboBox_SelectedIndexChanged(object? sender, EventArgs e)
         {
             SetPortForSelectedOperator();
             SetPinForSelectedOperator();
             // During initialisation only the port and PIN presets are applied. The signal and
-            // balance refreshes are fire-and-forget and run only after startup.
+            // balance refreshes are fire-and-forget and run only after startup, one after the
+            // other so that they never hold the same port at once.
             if (isInitializing)
             {
                 return;
             }
 
-            _ = RefreshSignalAsync();
-            _ = RefreshSoldCreditsAsync();
+            await RefreshSignalAsync();
+            await RefreshSoldCreditsAsync();
         }
 
         private void phoneTextBox_TextChanged(object? sender, EventArgs e)

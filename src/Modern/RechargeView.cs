@@ -225,7 +225,7 @@ internal sealed class RechargeView : UserControl
         onScreen = true;
         ReloadData();
         OnPhoneChanged();
-        OnOperatorChanged();
+        ShowPort();
         foreach (var old in quickHost.Controls.Cast<Control>().ToList()) old.Dispose();
         foreach (var value in QuickAmountsStore.Load())
         {
@@ -277,8 +277,13 @@ internal sealed class RechargeView : UserControl
 
     private void OnOperatorChanged()
     {
+        pinBox.Text = UssdGateway.DefaultPin(SelectedOperator);
+        ShowPort();
+    }
+
+    private void ShowPort()
+    {
         var op = SelectedOperator;
-        pinBox.Text = UssdGateway.DefaultPin(op);
         var settings = UssdSettingsStore.Load();
         var port = UssdGateway.PreferredPort(settings, op);
         portLabel.Text = "Puce " + op + " · " + (UssdGateway.UsesAdb(settings, op) ? "téléphone Android (ADB)" : string.IsNullOrWhiteSpace(port) ? "port non configuré" : "port " + port);
@@ -436,7 +441,7 @@ internal sealed class RechargeView : UserControl
             changed = true;
         }
         if (changed) UssdSettingsStore.Save(settings);
-        OnOperatorChanged();
+        ShowPort();
         await RefreshSimsAsync(readBalances: false);
         Status(detected.Count == 0 ? "Aucun modem reconnu sur " + ports.Count + " port(s)" : "Détection : " + string.Join(" · ", detected.Select(pair => pair.Key + " → " + pair.Value)));
     });

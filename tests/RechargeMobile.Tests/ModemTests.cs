@@ -27,50 +27,13 @@ public class ModemTests
     /// Mono's WindowsFormsSynchronizationContext posts through one control bound to the first
     /// thread that made one, so awaits resume here through a context over a control of this thread.
     /// </summary>
-    private static void OnUiThread(Func<Task> test)
-    {
-        Exception? failure = null;
-        var thread = new Thread(() =>
-        {
-            WindowsFormsSynchronizationContext.AutoInstall = false;
-            using var marshal = new Control();
-            marshal.CreateControl();
-            SynchronizationContext.SetSynchronizationContext(new ControlContext(marshal));
-            var task = test();
-            while (!task.IsCompleted)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-
-            failure = task.Exception;
-            WindowsFormsSynchronizationContext.AutoInstall = true;
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromSeconds(90)), "the UI thread did not finish");
-        if (failure is not null)
-        {
-            throw failure;
-        }
-    }
-
-    private sealed class ControlContext(Control control) : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback callback, object? state) => control.BeginInvoke(callback, state);
-
-        public override void Send(SendOrPostCallback callback, object? state) => control.Invoke(callback, state);
-
-        public override SynchronizationContext CreateCopy() => this;
-    }
-
     [Fact]
     public void ThanksSmsReachesTheModemAndTheSentHistory()
     {
         using var modem = Start();
         var statuses = new List<string>();
         int toasts = 0;
-        OnUiThread(async () =>
+        UiThread.Run(async () =>
         {
             await NotifyAsync(statuses);
             var shown = Application.OpenForms.OfType<SmsSentToast>().ToList();
@@ -94,7 +57,7 @@ public class ModemTests
         modem.Change("OOREDOO", sim => sim["network"] = false);
         var statuses = new List<string>();
         string? dialogText = null;
-        OnUiThread(async () =>
+        UiThread.Run(async () =>
         {
             using var timer = new System.Windows.Forms.Timer { Interval = 200 };
             timer.Tick += delegate

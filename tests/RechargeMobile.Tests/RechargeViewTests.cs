@@ -161,7 +161,7 @@ public class RechargeViewTests
         });
 
         Assert.Empty(ClientOperationStore.Load());
-        Assert.Contains(dialogs, dialog => dialog.Contains("Réponse négative"));
+        Assert.Contains(dialogs, dialog => dialog.Contains("Solde insuffisant pour transferer 500 DA."));
     }
 
     [Fact]

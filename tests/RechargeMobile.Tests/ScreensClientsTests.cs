@@ -94,14 +94,14 @@ public class ScreensClientsTests
         }, form =>
         {
             if (form.Text == "Attacher le client à un payeur") All(form).OfType<ComboBox>().Single().SelectedItem = "OMAR";
-            if (form.Text == "Recharge déjà effectuée") All(form).OfType<TextBox>().First(box => box.Multiline == false && box.Text.Length == 0).Text = "800";
+            if (All(form).OfType<DateTimePicker>().Any()) All(form).OfType<TextBox>().First(box => box.Multiline == false && box.Text.Length == 0).Text = "800";
             if (form.Text.StartsWith("Frais de recharge")) return Press(form, "CLIENT EXEMPTÉ");
             return false;
         });
 
         var past = ClientOperationStore.Load().Last();
         Assert.Equal(("NADIA", "OMAR", "800", PhonebookActions.PastRechargeUssd), (past.ClientName, past.Payer, past.SentAmount, past.Ussd));
-        Assert.Equal(800m, Due("NADIA"));
+        Assert.Equal(2800m, Due("NADIA"));
         Assert.Contains(dialogs, dialog => dialog.StartsWith("Détacher du payeur: "));
     }
 

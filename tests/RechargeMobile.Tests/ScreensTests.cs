@@ -24,12 +24,14 @@ internal static class Screens
             var host = new Form { ClientSize = new Size(1400, 900) };
             T? view = null;
             var answered = new HashSet<Form>();
+            var ticks = 0;
             var timer = new System.Windows.Forms.Timer { Interval = 150 };
             timer.Tick += (_, _) =>
             {
+                if (++ticks == 60) Console.WriteLine("STACK " + Environment.StackTrace);
                 foreach (var form in Application.OpenForms.Cast<Form>().Where(form => form != host && form != view && form.Visible && answered.Add(form)).ToList())
                 {
-                    dialogs.Add(form.Text + ": " + Texts(form));
+                    dialogs.Add(form.Text + ": " + Texts(form)); Console.WriteLine("DIALOG " + dialogs.Last());
                     host.BeginInvoke(new Action(() =>
                     {
                         try
@@ -40,6 +42,7 @@ internal static class Screens
                         }
                         catch (Exception exception)
                         {
+                            Console.WriteLine("ANSWER FAILED " + exception);
                             failure ??= ExceptionDispatchInfo.Capture(exception);
                             form.Close();
                         }
@@ -101,6 +104,17 @@ internal static class Screens
 
     /// <summary>Picks the context menu item of table named text.</summary>
     public static void Menu(ListView table, string text) => table.ContextMenuStrip!.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == text).PerformClick();
+
+    /// <summary>Lets the screen run (sends, timers) until done, at most 60 s.</summary>
+    public static void WaitFor(Func<bool> done)
+    {
+        for (var waited = 0; !done(); waited += 50)
+        {
+            Assert.True(waited < 60000, "the screen did not finish its work");
+            Application.DoEvents();
+            Thread.Sleep(50);
+        }
+    }
 
     public static DateTime Ago(int days, int hour = 10) => DateTime.Today.AddDays(-days).AddHours(hour);
 

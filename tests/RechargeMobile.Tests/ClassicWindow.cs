@@ -1,0 +1,176 @@
+namespace FlexyUSSDWindows.Tests;
+
+using System.Reflection;
+
+/// <summary>
+/// The classic window (MainForm, created as Program.Main creates it once the licence check has
+/// passed) running on its own UI thread after its startup, against the modem stand-in (SIM PINs
+/// set to the PINs this build sends) or against no modem at all. Every dialog it opens is given to
+/// the first queued answer whose title it contains, or noted in Seen and closed.
+/// </summary>
+public sealed class ClassicWindow : IDisposable
+{
+    private const BindingFlags Members = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+    private readonly List<(string Title, Action<Form> Answer)> answers = new();
+    private readonly HashSet<Form> handled = new();
+    private readonly Thread thread;
+    private MainForm? form;
+
+    public ClassicWindow() : this(true)
+    {
+    }
+
+    internal ClassicWindow(bool withModem, Action? beforeStart = null)
+    {
+        DataFolder.Fresh();
+        if (withModem)
+        {
+            Modem = new ModemStandIn();
+            foreach (var name in new[] { "MOBILIS", "OOREDOO", "DJEZZY" })
+            {
+                Modem.Change(name, sim => sim["pin"] = $"<{name.ToLowerInvariant()}-pin>");
+            }
+        }
+
+        beforeStart?.Invoke();
+        thread = new Thread(() =>
+        {
+            var created = new MainForm();
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (_, _) => AnswerDialogs(created);
+            timer.Start();
+            form = created;
+            Application.Run(created);
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        WaitFor(() => form?.IsHandleCreated == true && Get<bool>("startupBalanceInitializationComplete"), 90, "startup");
+    }
+
+    public MainForm Form => form!;
+
+    internal ModemStandIn? Modem { get; }
+
+    /// <summary>"title: text" of every dialog shown, in order.</summary>
+    public List<string> Seen { get; } = new();
+
+    public void Answer(string title, Action<Form> answer)
+    {
+        lock (answers)
+        {
+            answers.Add((title, answer));
+        }
+    }
+
+    /// <summary>Waits until every queued answer has been given.</summary>
+    public void Answered(int seconds = 40)
+    {
+        WaitFor(() => { lock (answers) { return answers.Count == 0; } }, seconds, "the dialogs " + string.Join(", ", answers.Select(a => a.Title)));
+    }
+
+    public string Last(string title)
+    {
+        lock (Seen)
+        {
+            return Seen.LastOrDefault(line => line.StartsWith(title, StringComparison.Ordinal)) ?? string.Empty;
+        }
+    }
+
+    public void Ui(Action action) => Form.Invoke(action);
+
+    public T Ui<T>(Func<T> function) => (T)Form.Invoke(function);
+
+    public T Get<T>(string field) => Ui(() => (T)typeof(MainForm).GetField(field, Members)!.GetValue(form)!);
+
+    public void Set(string field, object value) => Ui(() => typeof(MainForm).GetField(field, Members)!.SetValue(form, value));
+
+    /// <summary>Calls a member of MainForm on the UI thread and waits for a returned task.</summary>
+    public object? Call(string method, params object?[] args)
+    {
+        var target = typeof(MainForm).GetMethods(Members).Single(m => m.Name == method && m.GetParameters().Length == args.Length);
+        object? result = Ui(() => target.Invoke(target.IsStatic ? null : form, args));
+        if (result is Task task)
+        {
+            Assert.True(task.Wait(TimeSpan.FromSeconds(60)), method + " did not end");
+            return task.GetType().GetProperty("Result")?.GetValue(task);
+        }
+
+        return result;
+    }
+
+    /// <summary>Polls the condition on the UI thread.</summary>
+    public void WaitFor(Func<bool> condition, int seconds = 40, string what = "the condition")
+    {
+        var end = DateTime.Now.AddSeconds(seconds);
+        while (!(form is { IsHandleCreated: true } && Ui(condition)))
+        {
+            if (DateTime.Now > end || !thread.IsAlive)
+            {
+                string state = Ui(() => $"{Get<ComboBox>("operatorComboBox").Text}, {Get<Label>("soldCreditsLabel").Text}, bars "
+                    + string.Join(" ", new[] { "mobilisSignalBars", "ooredooSignalBars", "operatorCSignalBars" }.Select(bars => Get<SignalBarsControl>(bars).ActiveSegments)));
+                throw new TimeoutException($"Waited in vain for {what} ({state}). Dialogs: {string.Join(" / ", Seen)}");
+            }
+
+            Thread.Sleep(100);
+        }
+    }
+
+    /// <summary>Waits until the refreshes an operator change starts are over.</summary>
+    public void Settle() => WaitFor(() => !Get<Label>("soldCreditsLabel").Text.Contains("checking")
+        && new[] { "mobilisSignalBars", "ooredooSignalBars", "operatorCSignalBars" }.All(bars => Get<SignalBarsControl>(bars).ActiveSegments > 0), 40, "the refreshes");
+
+    public static T Find<T>(Control root, Func<T, bool>? match = null) where T : Control
+        => All<T>(root).FirstOrDefault(control => match?.Invoke(control) ?? true) ?? throw new InvalidOperationException($"No {typeof(T).Name} in {root.Text}");
+
+    public static IEnumerable<T> All<T>(Control root) where T : Control
+        => root.Controls.Cast<Control>().SelectMany(child => (child is T found ? new[] { found } : Enumerable.Empty<T>()).Concat(All<T>(child)));
+
+    public static void Click(Control root, string text) => Find<Button>(root, button => button.Text == text).PerformClick();
+
+    /// <summary>The text of a message box (Mono keeps it in msgbox_text) or the form's title.</summary>
+    public static string TextOf(Form dialog)
+        => dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) as string ?? string.Empty;
+
+    /// <summary>Answers a file dialog (Mono shows it as a form) with a path.</summary>
+    public static void ChooseFile(Form dialog, string path)
+    {
+        Find<ComboBox>(dialog, box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+        Find<Button>(dialog, button => button.DialogResult == DialogResult.OK || button.Text is "Open" or "Save" or "&Open" or "&Save").PerformClick();
+    }
+
+    private void AnswerDialogs(MainForm owner)
+    {
+        foreach (var dialog in Application.OpenForms.Cast<Form>().Where(open => open != owner && !handled.Contains(open)).ToList())
+        {
+            handled.Add(dialog);
+            lock (Seen)
+            {
+                Seen.Add(dialog.Text + ": " + TextOf(dialog));
+            }
+
+            Action<Form>? answer = null;
+            lock (answers)
+            {
+                int index = answers.FindIndex(queued => dialog.Text.Contains(queued.Title));
+                if (index >= 0)
+                {
+                    answer = answers[index].Answer;
+                    answers.RemoveAt(index);
+                }
+            }
+
+            owner.BeginInvoke(new Action(() => (answer ?? (open => open.Close()))(dialog)));
+        }
+    }
+
+    public void Dispose()
+    {
+        if (thread.IsAlive)
+        {
+            Ui(() => Form.Close());
+            thread.Join(TimeSpan.FromSeconds(30));
+        }
+
+        Modem?.Dispose();
+    }
+}
