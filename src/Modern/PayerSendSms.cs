@@ -25,6 +25,10 @@ namespace FlexyUSSDWindows.Modern;
 // d'ignorer juste pour cette recharge.
 internal static class PayerThanksSms
 {
+    /// <summary>string.Replace with a comparison, which net48 lacks (used by the broadcast message).</summary>
+    internal static string Replace(this string text, string oldValue, string newValue, StringComparison comparison) =>
+        Regex.Replace(text, Regex.Escape(oldValue), _ => newValue, comparison == StringComparison.OrdinalIgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
+
     /// <summary>
     /// The file is resolved under the application data folder by GetPath. It is read or written
     /// whole on every call, with nothing cached in memory.
@@ -481,17 +485,13 @@ internal sealed class PayerSmsBroadcastDialog : Form
     /// </summary>
     private string MessageFor(Row row, DateTime now)
     {
-        var text = template.Text ?? string.Empty;
-        foreach (var (token, value) in new[]
-        {
-            ("{signature}", string.IsNullOrWhiteSpace(smsSettings.Signature) ? "TalvoRio" : smsSettings.Signature.Trim()),
-            ("{payeur}", row.Payer.Name),
-            ("{reste}", Money(row.Due)),
-            ("{date}", now.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)),
-            ("{heure}", now.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture)),
-        })
-            text = Regex.Replace(text, Regex.Escape(token), _ => value, RegexOptions.IgnoreCase);
-        text = text.Replace("\r", " ").Replace("\n", " ");
+        var text = (template.Text ?? string.Empty)
+            .Replace("{signature}", string.IsNullOrWhiteSpace(smsSettings.Signature) ? "TalvoRio" : smsSettings.Signature.Trim(), StringComparison.OrdinalIgnoreCase)
+            .Replace("{payeur}", row.Payer.Name, StringComparison.OrdinalIgnoreCase)
+            .Replace("{reste}", Money(row.Due), StringComparison.OrdinalIgnoreCase)
+            .Replace("{date}", now.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
+            .Replace("{heure}", now.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
+            .Replace("\r", " ").Replace("\n", " ");
         return PayerThanksSms.Ascii(text).Trim();
     }
 
