@@ -314,12 +314,25 @@ namespace FlexyUSSDWindows
                 editingClient.Payer = payerCombo.SelectedIndex <= 0 ? string.Empty : payerCombo.SelectedItem!.ToString()!;
                 SavePhonebook();
                 RefreshPhonebookList(phonebookEntries);
+                RefreshClientList();
                 return true;
             }
 
+            // Lists the clients whose name or one of whose numbers contains the search text.
+            void RefreshClientList()
+            {
+                string search = searchBox.Text.Trim();
+                list.Items.Clear();
+                foreach (PhonebookEntry entry in phonebookEntries
+                    .Where(entry => (entry.Name ?? string.Empty).Contains(search, StringComparison.CurrentCultureIgnoreCase) || entry.Numbers.Any(number => number.Contains(search, StringComparison.Ordinal)))
+                    .OrderBy(entry => entry.Name, StringComparer.CurrentCultureIgnoreCase))
+                {
+                    list.Items.Add(new ListViewItem(new[] { entry.Name, string.Join(" | ", entry.Numbers.Select(FormatPhoneNumberForDisplay)), entry.Payer }) { Tag = entry });
+                }
+            }
+
             list.SelectedIndexChanged += (_, _) => LoadSelectedClient();
-            // The refresh is tied to phonebookEntries; the search text does not go into this call.
-            searchBox.TextChanged += (_, _) => RefreshPhonebookList(phonebookEntries);
+            searchBox.TextChanged += (_, _) => RefreshClientList();
 
             Button newButton = new()
             {
@@ -375,6 +388,7 @@ namespace FlexyUSSDWindows
                     phonebookEntries.Remove(selected);
                     SavePhonebook();
                     RefreshPhonebookList(phonebookEntries);
+                    RefreshClientList();
                     ClearEditor();
                 }
             };
@@ -388,6 +402,7 @@ namespace FlexyUSSDWindows
             form.Controls.Add(closeButton);
 
             ClearEditor();
+            RefreshClientList();
             form.ShowDialog(this);
         }
 
@@ -712,8 +727,17 @@ namespace FlexyUSSDWindows
                 await AutoInitializeDeviceAsync();
                 // Both inboxes are archived before the timers start, so the periodic monitor does
                 // not run alongside this first pass.
-                await ArchiveSmsWhenInboxIsFullAsync("MOBILIS");
-                await ArchiveSmsWhenInboxIsFullAsync("OOREDOO");
+                try
+                {
+                    await ArchiveSmsWhenInboxIsFullAsync("MOBILIS");
+                    await ArchiveSmsWhenInboxIsFullAsync("OOREDOO");
+                }
+                catch
+                {
+                    // As in the periodic pass, a modem that does not answer must not keep the
+                    // timers from starting.
+                }
+
                 smsArchiveMonitorTimer.Start();
                 automaticBackupTimer.Start();
                 automaticCreditTimer.Start();
@@ -842,6 +866,17 @@ namespace FlexyUSSDWindows
             {
                 operatorComboBox.SelectedItem = "DJEZZY";
             }
+        }
+
+        /// <summary>
+        /// Selects the operator an action works with. Its port and PIN are preset as usual, but no
+        /// signal or balance refresh is started, so none talks to the modem while the action does.
+        /// </summary>
+        private void SelectOperatorForAction(string selectedOperator)
+        {
+            isInitializing = true;
+            operatorComboBox.SelectedItem = selectedOperator;
+            isInitializing = false;
         }
 
         private void SetPortForSelectedOperator()

@@ -25,7 +25,7 @@ public partial class MainForm : Form
         }
 
         // Setting the selection first makes operatorComboBox.Text read "OOREDOO" on the next line.
-        operatorComboBox.SelectedItem = "OOREDOO";
+        SelectOperatorForAction("OOREDOO");
 
         var selectedOperator = operatorComboBox.Text;
         // A selected phonebook contact replaces whatever is typed in the phone box.
@@ -205,7 +205,7 @@ public partial class MainForm : Form
     private static List<(string code, string label)> ParseOoredoo585Options(string response)
     {
         var options = new List<(string code, string label)>();
-        foreach (var line in (response ?? string.Empty).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+        foreach (var line in ExtractReadableUssdResponse(response).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
         {
             var trimmed = line.Trim();
             // This accepts lines such as "3 - 1Go" or "12: Offre". The code has one to three
@@ -280,7 +280,7 @@ public partial class MainForm : Form
             return;
         }
 
-        operatorComboBox.SelectedItem = selectedOperator;
+        SelectOperatorForAction(selectedOperator);
         var pin = EnsurePinForOperator(selectedOperator);
         if (string.IsNullOrWhiteSpace(pin))
         {
@@ -344,7 +344,7 @@ public partial class MainForm : Form
     /// </summary>
     private async System.Threading.Tasks.Task ActivateOoredooOfferAsync(string offerNumber, string offerLabel)
     {
-        operatorComboBox.SelectedItem = "OOREDOO";
+        SelectOperatorForAction("OOREDOO");
 
         var selectedOperator = operatorComboBox.Text;
         var portName = portComboBox.Text;
@@ -383,7 +383,7 @@ public partial class MainForm : Form
 
         try
         {
-            await ExecuteOperationWithSoldComparisonAsync(portName, selectedOperator, pin, () => SendUssdWithOptionalConfirmAsync(portName, ussd, false), $"Offer {offerLabel} activation sent", ussd, phoneNumber, offerLabel);
+            await ExecuteOperationWithSoldComparisonAsync(portName, selectedOperator, pin, () => SendUssdWithOptionalConfirmAsync(portName, ussd, true), $"Offer {offerLabel} activation sent", ussd, phoneNumber, offerLabel);
         }
         catch (Exception ex)
         {

@@ -811,6 +811,10 @@ namespace FlexyUSSDWindows
                 try
                 {
                     string restored = ApplicationBackupService.RestoreBackup(openDialog.FileName);
+                    // The window works on the restored files from now on, so a later save does not
+                    // write the old phonebook or settings back over them.
+                    LoadPhonebook();
+                    ussdSettings = UssdSettingsStore.Load();
                     statusLabel.Text = $"Backup importé: {restored}";
                     MessageBox.Show(dialog, $"Backup importé avec succès.\nApplication responsable: {restored}", "Importer backup", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }

@@ -354,6 +354,9 @@ public partial class MainForm : Form
                 if(TryParseDzd(supplierMatch.Groups["amount"].Value,out balance))return true;
             }
         }
+        // The OOREDOO balance text holds only its dinar amounts (ExtractOoredooDinarAmounts), e.g.
+        // "3500.00", so the first one is taken.
+        if(string.Equals(selectedOperator,"OOREDOO",StringComparison.OrdinalIgnoreCase)&&TryParseDzd(balanceText.Split('|')[0].Trim(),out balance))return true;
         // The first number followed by DZD, DA or dinar is taken, e.g. "Solde: 1250,50 DA" gives
         // 1250.50.
         var match=Regex.Match(balanceText,"(?<amount>\\d+(?:[\\.,]\\d+)?)\\s*(?:DZD|DA|dinar)",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant);

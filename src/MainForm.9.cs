@@ -95,8 +95,8 @@ public partial class MainForm : Form
     }
 
     /// <summary>
-    /// Builds the settings dialog and, on Save, returns a new UssdSettings built from every field;
-    /// the current object is only read.
+    /// Builds the settings dialog and, on Save, returns a new UssdSettings built from every field
+    /// and from the current settings it does not show; the current object is only read.
     /// </summary>
     private static UssdSettings? PromptForUssdSettings(UssdSettings current)
     {
@@ -199,13 +199,13 @@ public partial class MainForm : Form
         {
             var label = new Label { Left = 12, Top = top + 3, Width = 160, Text = portLabels[i] };
             // Upper casing makes typed port names come back upper case, so "com3" is saved as
-            // "COM3".
+            // "COM3"; a Linux port is a path such as /dev/ttyUSB0, whose case is kept.
             var input = new TextBox
             {
                 Left = 176,
                 Top = top,
                 Width = 180,
-                CharacterCasing = CharacterCasing.Upper,
+                CharacterCasing = Environment.OSVersion.Platform == PlatformID.Unix ? CharacterCasing.Normal : CharacterCasing.Upper,
                 Text = portValues[i] ?? string.Empty
             };
             box.Controls.Add(label);
@@ -304,7 +304,17 @@ public partial class MainForm : Form
             OoredooPort = portBoxes[1].Text.Trim(),
             DjezzyPort = portBoxes[2].Text.Trim(),
             DjezzyUseAdb = adbCheckBox.Checked,
-            DjezzyAdbDeviceSerial = adbSerialBox.Text.Trim()
+            DjezzyAdbDeviceSerial = adbSerialBox.Text.Trim(),
+            // Settings this dialog does not show are kept as they are.
+            OoredooTransactionsTemplate = current.OoredooTransactionsTemplate,
+            MobilisSupplierCredit = current.MobilisSupplierCredit,
+            OoredooSupplierCredit = current.OoredooSupplierCredit,
+            DjezzySupplierCredit = current.DjezzySupplierCredit,
+            ApiOrderPays = current.ApiOrderPays,
+            ApiOrderWilaya = current.ApiOrderWilaya,
+            ApiOrderPartnerCode = current.ApiOrderPartnerCode,
+            ApiOrderUsername = current.ApiOrderUsername,
+            ApiOrderPassword = current.ApiOrderPassword
         };
     }
 

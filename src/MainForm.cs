@@ -123,8 +123,9 @@ public partial class MainForm : Form
 
     public MainForm()
     {
-        // This flag stays true until setup ends, so handlers that check it can ignore the events
-        // raised while controls are being filled in, such as the operator selection below.
+        // This flag stays true until setup ends (and while an action selects its operator), so
+        // handlers that check it can ignore the events raised while controls are being filled in,
+        // such as the operator selection below.
         isInitializing = true;
         InitializeComponent();
         ConfigureSignalBars();

@@ -17,7 +17,7 @@ namespace FlexyUSSDWindows
                 return;
             }
 
-            operatorComboBox.SelectedItem = "DJEZZY";
+            SelectOperatorForAction("DJEZZY");
             var selectedClient = GetSelectedPhonebookEntry();
             if (selectedClient != null)
             {
@@ -137,7 +137,7 @@ namespace FlexyUSSDWindows
                 return;
             }
 
-            operatorComboBox.SelectedItem = "DJEZZY";
+            SelectOperatorForAction("DJEZZY");
             var selectedClient = GetSelectedPhonebookEntry();
             if (selectedClient != null)
             {
@@ -192,7 +192,7 @@ namespace FlexyUSSDWindows
                 return;
             }
 
-            operatorComboBox.SelectedItem = "DJEZZY";
+            SelectOperatorForAction("DJEZZY");
             // Initialized because the out variable is passed by a plain name here. The
             // null-forgiving operator silences the warning; only the success path uses the value.
             var portName = string.Empty;
@@ -282,11 +282,13 @@ namespace FlexyUSSDWindows
             // out-of-range index falls through and the entry is added as a new client.
             if (editingPhonebookIndex >= 0 && editingPhonebookIndex < phonebookEntries.Count)
             {
-                // Editing replaces the whole entry object, so the send history is copied over by
-                // hand; without this, saving an edit would reset the last and total amounts.
+                // Editing replaces the whole entry object, so the send history and the flags are
+                // copied over by hand; without this, saving an edit would reset them.
                 entry.LastSentAmount = phonebookEntries[editingPhonebookIndex].LastSentAmount;
                 entry.LastSentDateTime = phonebookEntries[editingPhonebookIndex].LastSentDateTime;
                 entry.TotalSentAmount = phonebookEntries[editingPhonebookIndex].TotalSentAmount;
+                entry.IsPayer = phonebookEntries[editingPhonebookIndex].IsPayer;
+                entry.RechargeFeeExempt = phonebookEntries[editingPhonebookIndex].RechargeFeeExempt;
                 // Keeps the edited client's other numbers, but drops any that compare equal to the
                 // new primary number. This stops the primary from appearing twice when its stored
                 // spelling differs, for example with or without the country code.
@@ -578,7 +580,7 @@ namespace FlexyUSSDWindows
                 return;
             }
 
-            operatorComboBox.SelectedItem = "OOREDOO";
+            SelectOperatorForAction("OOREDOO");
             (string Title, (string Text, int Offer)[] Offers)[] groups =
             {
                 (
@@ -768,7 +770,7 @@ namespace FlexyUSSDWindows
                 return;
             }
 
-            operatorComboBox.SelectedItem = "MOBILIS";
+            SelectOperatorForAction("MOBILIS");
             // The operator name is read back from the combo box after the assignment, so later
             // checks use whatever text the combo actually shows.
             var operatorName = operatorComboBox.Text;

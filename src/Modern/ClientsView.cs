@@ -30,6 +30,7 @@ internal class ClientsView : UserControl
     private Label paymentTotalLabel = null!;
     private Label outstandingLabel = null!;
     private Label selectionLabel = null!;
+    private readonly Label[] kpiValues = new Label[4];
     private FlatActionButton saveButton = null!;
     private FlatActionButton deleteButton = null!;
     private FlatActionButton rechargeButton = null!;
@@ -55,9 +56,8 @@ internal class ClientsView : UserControl
         BackColor = ModernTheme.PageBackground;
         Padding = new Padding(24);
         Font = ModernTheme.Body;
-        // Data must be loaded before the layout is built, because BuildClientKpis sums over the
-        // lists while it creates the cards. RefreshTable needs searchBox, table and payerCombo, so
-        // it has to come last.
+        // RefreshTable needs searchBox, table, payerCombo and the KPI cards, so it has to come
+        // last.
         LoadData();
         BuildLayout();
         RefreshTable();
@@ -112,19 +112,15 @@ internal class ClientsView : UserControl
         };
         for (var i = 0; i < 4; i++)
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));
-        // These figures are computed only once, when the layout is built. Later saves, payments
-        // and reloads do not update the four cards.
-        var totalRecharges = clients.Sum(client => ModernUi.Recharges(client, operations));
-        var totalPayments = clients.Sum(client => ModernUi.Payments(client, payments));
-        var totalOutstanding = clients.Sum(client => ModernUi.Outstanding(client, operations, payments));
-        grid.Controls.Add(ClientKpi("CLIENTS ACTIFS", clients.Count.ToString("N0", ModernUi.French), ModernTheme.TextPrimary), 0, 0);
-        grid.Controls.Add(ClientKpi("RECHARGES", ModernUi.MoneyDa(totalRecharges), ModernTheme.TextPrimary), 1, 0);
-        grid.Controls.Add(ClientKpi("RÈGLEMENTS", ModernUi.MoneyDa(totalPayments), ModernTheme.AccentDark), 2, 0);
-        grid.Controls.Add(ClientKpi("À RECOUVRER", ModernUi.MoneyDa(totalOutstanding), ModernTheme.Danger), 3, 0);
+        // The four figures are written by RefreshTable, after every save, payment and reload.
+        grid.Controls.Add(ClientKpi("CLIENTS ACTIFS", out kpiValues[0], ModernTheme.TextPrimary), 0, 0);
+        grid.Controls.Add(ClientKpi("RECHARGES", out kpiValues[1], ModernTheme.TextPrimary), 1, 0);
+        grid.Controls.Add(ClientKpi("RÈGLEMENTS", out kpiValues[2], ModernTheme.AccentDark), 2, 0);
+        grid.Controls.Add(ClientKpi("À RECOUVRER", out kpiValues[3], ModernTheme.Danger), 3, 0);
         return grid;
     }
 
-    private static Control ClientKpi(string caption, string value, Color color)
+    private static Control ClientKpi(string caption, out Label valueLabel, Color color)
     {
         var card = new CardPanel
         {
@@ -139,8 +135,8 @@ internal class ClientsView : UserControl
             0,
             ModernTheme.Tiny,
             ModernTheme.TextMuted));
-        var valueLabel = ModernUi.CreateText(
-            value,
+        valueLabel = ModernUi.CreateText(
+            string.Empty,
             18,
             50,
             136,
@@ -151,11 +147,12 @@ internal class ClientsView : UserControl
         valueLabel.Height = 38;
         valueLabel.AutoEllipsis = true;
         valueLabel.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+        var label = valueLabel;
         card.Resize += (_, _) =>
         {
             // The width tracks the card minus 18 px of padding on each side, never less than 40.
             // For example, a 200 px card gives a 164 px label.
-            valueLabel.Width = Math.Max(40, card.ClientSize.Width - 36);
+            label.Width = Math.Max(40, card.ClientSize.Width - 36);
         };
         card.Controls.Add(valueLabel);
         return card;
@@ -445,6 +442,10 @@ internal class ClientsView : UserControl
         // Counts only the filtered rows, while the "sur" total counts every client.
         var withBalance = filtered.Count(client => ModernUi.Outstanding(client, operations, payments) > 0);
         selectionLabel.Text = $"{filtered.Count} client(s) affiché(s) sur {clients.Count} · {withBalance} avec reste à payer";
+        kpiValues[0].Text = clients.Count.ToString("N0", ModernUi.French);
+        kpiValues[1].Text = ModernUi.MoneyDa(clients.Sum(client => ModernUi.Recharges(client, operations)));
+        kpiValues[2].Text = ModernUi.MoneyDa(clients.Sum(client => ModernUi.Payments(client, payments)));
+        kpiValues[3].Text = ModernUi.MoneyDa(clients.Sum(client => ModernUi.Outstanding(client, operations, payments)));
         RefreshPayerCombo();
         UpdateButtons();
     }

@@ -25,7 +25,7 @@ internal static class OperationHistoryDialog
             Font = ModernTheme.ScreenTitle,
             ForeColor = ModernTheme.TextPrimary,
             AutoSize = true,
-            Location = new Point(20, 16),
+            Location = new Point(20, 10),
             BackColor = Color.Transparent
         });
         var status = new Label

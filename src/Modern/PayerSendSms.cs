@@ -441,7 +441,7 @@ internal sealed class PayerSmsBroadcastDialog : Form
         settingsCard.Controls.Add(previewCard);
         Controls.Add(settingsCard);
 
-        status = ModernUi.CreateText(string.Empty, 16, 542, 420, ModernTheme.SmallStrong, ModernTheme.AccentDark);
+        status = ModernUi.CreateText(string.Empty, 16, 542, 340, ModernTheme.SmallStrong, ModernTheme.AccentDark);
         close = ModernUi.CreateButton("FERMER", 130, IconKind.None, false, default, 40);
         close.Location = new Point(574, 538);
         close.Click += (_, _) => { if (!sending) Close(); };

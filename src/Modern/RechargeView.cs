@@ -761,7 +761,7 @@ internal sealed class RechargeView : UserControl
         }
     }
 
-    private async Task OoredooActivationAsync()
+    internal async Task OoredooActivationAsync()
     {
         if (!Begin(Ooredoo)) return;
         try

@@ -474,7 +474,7 @@ internal class ReglementsView : UserControl
         clientCombo.Items.Clear();
         foreach (var client in FilteredClients().OrderBy(entry => entry.Name, StringComparer.CurrentCultureIgnoreCase))
         {
-            clientCombo.Items.Add(client.Name);
+            clientCombo.Items.Add(client.Name ?? string.Empty);
         }
         clientCombo.EndUpdate();
         if (previousClient is not null && clientCombo.Items.Contains(previousClient))
@@ -923,7 +923,7 @@ internal class ReglementsView : UserControl
         phoneInput.Location = new Point(302, 314);
         var history = ModernUi.CreateButton("HISTORIQUE", 200, IconKind.List);
         history.Location = new Point(500, 314);
-        history.Click += (_, _) => ReglementsView.ShowHistory(form, list);
+        history.Click += (_, _) => ShowHistory(form, list);
         // The issue count sets the button's label and warning colour when the dialog opens. It is
         // recomputed only after a successful check.
         int issueCount = PayerIdentity.IssueCount();
@@ -945,7 +945,7 @@ internal class ReglementsView : UserControl
             checkButton.Text = remaining > 0 ? $"VÉRIFIER ({remaining})" : "VÉRIFIER";
         };
         card.Controls.Add(checkButton);
-        list.DoubleClick += (_, _) => ReglementsView.ShowHistory(form, list);
+        list.DoubleClick += (_, _) => ShowHistory(form, list);
         card.Controls.Add(history);
         // Selecting a payer copies its name and phone into the inputs, which MODIFIER then reads
         // as the new values.
@@ -1273,15 +1273,19 @@ internal class ReglementsView : UserControl
     }
 
     // Historique complet d'un payeur (versements, règlements, renommages) en un seul lieu.
-    private static void ShowHistory(IWin32Window owner, ListView list)
+    private void ShowHistory(IWin32Window owner, ListView list)
     {
-        // Static and shared by the button and by double-click. It needs a selected payer row and
-        // opens PayerHistory for that one name.
+        // Shared by the button and by double-click. It needs a selected payer row and opens
+        // PayerHistory for that one name; a cancelled or edited settlement redraws the list.
         if (list.SelectedItems.Count == 0 || list.SelectedItems[0].Tag is not PayerEntry payer)
         {
             AppMessage.Show("Sélectionnez un payeur dans la liste.", "Historique", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
-        PayerHistory.ShowDialog(owner, payer.Name);
+        if (PayerHistory.ShowDialog(owner, payer.Name))
+        {
+            LoadData();
+            RefreshPayersDialog(list);
+        }
     }
 }

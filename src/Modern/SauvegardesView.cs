@@ -82,7 +82,7 @@ internal class SauvegardesView : UserControl
         // Ticking Dropbox disables the custom folder box and recomputes the folder shown, without
         // saving.
         dropboxCheck.CheckedChanged += (_, _) => UpdateFolderState();
-        autoCheck = ModernUi.CreateCheckBox("Sauvegarde automatique au démarrage", 16, 136);
+        autoCheck = ModernUi.CreateCheckBox("Sauvegarde automatique à la fermeture", 16, 136);
         card.Controls.Add(ModernUi.CreateCaption("Dossier personnalisé", 16, 168));
         var folderField = ModernUi.CreateField(out folderBox, 290, placeholder: "laisser vide pour le dossier par défaut");
         folderField.Location = new Point(16, 188);

@@ -422,6 +422,8 @@ internal class ShellForm : Form
         // Unknown keys are ignored. Clicking the screen that is already open does nothing, so the
         // view is not re-added and its data is not reloaded.
         if (entry == null || ReferenceEquals(current, entry)) return;
+        // The dashboard reads its figures when it is built, so it is built again on each visit.
+        if (key == "dashboard") { entry.View?.Dispose(); entry.View = null; }
         // A view is created the first time its screen opens and is kept in its entry afterwards,
         // so switching screens keeps the view's state.
         entry.View ??= entry.ViewFactory();

@@ -15,7 +15,11 @@ public class ClassicWindowCollection : ICollectionFixture<ClassicWindow>
 [Collection("classic window")]
 public abstract class ClassicJobs
 {
-    protected ClassicJobs(ClassicWindow window) => Window = window;
+    protected ClassicJobs(ClassicWindow window)
+    {
+        Window = window;
+        window.Reset();
+    }
 
     protected ClassicWindow Window { get; }
 
@@ -52,9 +56,13 @@ public abstract class ClassicJobs
         Window.Settle();
     }
 
-    protected void Press(string button) => Window.Ui(() => Control<Button>(button).PerformClick());
+    protected void Press(string button) => Window.Post(() => Control<Button>(button).PerformClick());
 
-    protected void Menu(string item) => Window.Ui(() => Control<ToolStripMenuItem>(item).PerformClick());
+    protected void Menu(string item) => Window.Post(() => Control<ToolStripMenuItem>(item).PerformClick());
+
+    /// <summary>Clicks an item of the Paramètres menu or of the phonebook's context menu, by its text.</summary>
+    protected void Item(string text) => Window.Post(() => Control<ToolStripMenuItem>("parametersToolStripMenuItem").DropDownItems.Cast<ToolStripItem>()
+        .Concat(Control<ListView>("phonebookListBox").ContextMenuStrip.Items.Cast<ToolStripItem>()).First(item => item.Text == text).PerformClick());
 
     protected void ConfirmUssd() => Window.Answer("Confirm USSD Send", dialog => ClassicWindow.Click(dialog, "1 = OK"));
 

@@ -119,18 +119,20 @@ public class ClassicJobsTests : ClassicJobs
     {
         Window.Modem!.Change("OOREDOO", sim => sim["offers"] = JsonNode.Parse("[[\"40\",\"Classic 1000\",1000],[\"41\",\"Classic 2000\",2000],[\"42\",\"Dima 1500\",1500],[\"50\",\"Hadra 500\",500]]"));
         Seed(Client("SAMIR", "0557654321"));
-        Type("0551234567");
+        Type("0661234567");
         Select("SAMIR");
         decimal before = Balance("OOREDOO");
+        var menus = new List<string>();
         Window.Answer("OOREDOO *585# - Offres", offers =>
         {
-            Assert.Equal(new[] { "Menu 1 (0 = Plus)", "Menu 2", "Menu 3" }, ClassicWindow.All<GroupBox>(offers).Select(menu => menu.Text));
+            menus.AddRange(ClassicWindow.All<GroupBox>(offers).Select(menu => menu.Text));
             Window.Answer("Ooredoo offer - Menu 2 / 1", reply => { reply.Close(); offers.Close(); });
             ClassicWindow.Click(offers, "1 - Hadra 500 500DA");
         });
         Press("ooredooOffersButton");
         Window.Answered();
 
+        Assert.Equal(new[] { "Menu 1 (0 = Plus)", "Menu 2", "Menu 3" }, menus);
         Assert.Equal(before - 500, Balance("OOREDOO"));
         Assert.Contains("Offre Hadra 500 activee avec succes pour 0557654321", Window.Last("Ooredoo offer"));
         Assert.Contains("\"Montant\":\"offer:1\"", File.ReadAllText(ApplicationDataPaths.GetFilePath("ussd-api-orders.log")));
@@ -146,7 +148,6 @@ public class ClassicJobsTests : ClassicJobs
         {
             ConfirmUssd();
             Window.Answer("Transfert réussi", reply => { reply.Close(); activ.Close(); });
-            Window.Answer("État du paiement", dialog => dialog.Close());
             ClassicWindow.Click(activ, "Classic 1000");
         });
         Press("ooredooActivButton");
@@ -159,7 +160,9 @@ public class ClassicJobsTests : ClassicJobs
     [Fact]
     public void MobilisFactureAndActivSendTheirTemplates()
     {
-        Type("0661234567", "300");
+        Seed(Client("MOHAMED", "0661234567"));
+        Type("0551234567", "300");
+        Select("MOHAMED");
         decimal before = Balance("MOBILIS");
         foreach (var button in new[] { "mobilisFactureButton", "mobilisActivButton" })
         {
@@ -183,7 +186,7 @@ public class ClassicJobsTests : ClassicJobs
         ConfirmUssd();
         Window.Answer("Transfert réussi", dialog => dialog.Close());
         Window.Answer("État du paiement", dialog => dialog.Close());
-        Window.Ui(() => row["DJEZZY RECHARGE"].PerformClick());
+        Window.Post(() => row["DJEZZY RECHARGE"].PerformClick());
         Window.Answered();
         Assert.Equal(before - 400, Balance("DJEZZY"));
         Assert.Equal($"DJEZZY: {Money(before - 400)} DA", Window.Ui(() => row["DJEZZY"].Text));
@@ -192,7 +195,7 @@ public class ClassicJobsTests : ClassicJobs
         {
             ConfirmUssd();
             Window.Answer("DJEZZY", dialog => dialog.Close());
-            Window.Ui(() => row[button].PerformClick());
+            Window.Post(() => row[button].PerformClick());
             Window.Answered();
             Assert.Contains(reply, Window.Last("DJEZZY"));
         }
@@ -203,7 +206,7 @@ public class ClassicJobsTests : ClassicJobs
             Assert.Equal(3, ClassicWindow.Find<ListBox>(dialog).Items.Count);
             dialog.Close();
         });
-        Window.Ui(() => row["DJEZZY ACTIV"].PerformClick());
+        Window.Post(() => row["DJEZZY ACTIV"].PerformClick());
         Window.Answered();
     }
 

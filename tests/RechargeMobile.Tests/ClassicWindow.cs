@@ -15,6 +15,7 @@ public sealed class ClassicWindow : IDisposable
     private readonly HashSet<Form> handled = new();
     private readonly Thread thread;
     private MainForm? form;
+    private int running;
 
     public ClassicWindow() : this(true)
     {
@@ -45,9 +46,23 @@ public sealed class ClassicWindow : IDisposable
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         WaitFor(() => form?.IsHandleCreated == true && Get<bool>("startupBalanceInitializationComplete"), 90, "startup");
+        // The startup has started the three timers; they are stopped so that no tick talks to a
+        // modem during a test (the tests raise their ticks).
+        TimersStarted = Ui(() => Timers.All(timer => Get<System.Windows.Forms.Timer>(timer).Enabled));
+        Ui(() => Timers.ToList().ForEach(timer => Get<System.Windows.Forms.Timer>(timer).Stop()));
     }
 
+    public static string[] Timers { get; } = { "smsArchiveMonitorTimer", "automaticBackupTimer", "automaticCreditTimer" };
+
+    public bool TimersStarted { get; }
+
+    /// <summary>Raises a timer's Tick as the timer itself does.</summary>
+    public void Tick(string timer) => Ui(() => typeof(System.Windows.Forms.Timer).GetMethod("OnTick", Members)!.Invoke(Get<System.Windows.Forms.Timer>(timer), new object[] { EventArgs.Empty }));
+
     public MainForm Form => form!;
+
+    /// <summary>True once the window has closed and its UI thread has ended.</summary>
+    public bool Closed => !thread.IsAlive;
 
     internal ModemStandIn? Modem { get; }
 
@@ -62,11 +77,24 @@ public sealed class ClassicWindow : IDisposable
         }
     }
 
+    /// <summary>Drops the answers a failed test left.</summary>
+    public void Reset()
+    {
+        lock (answers)
+        {
+            answers.Clear();
+        }
+    }
+
     /// <summary>Waits until every queued answer has been given.</summary>
     public void Answered(int seconds = 40)
     {
-        WaitFor(() => { lock (answers) { return answers.Count == 0; } }, seconds, "the dialogs " + string.Join(", ", answers.Select(a => a.Title)));
+        WaitFor(() => { lock (answers) { return answers.Count == 0 && running == 0; } }, seconds, "the dialogs " + string.Join(", ", answers.Select(a => a.Title)));
+        Sync();
     }
+
+    /// <summary>Returns once the UI thread has handled every message posted before.</summary>
+    public void Sync() => Ui(() => { });
 
     public string Last(string title)
     {
@@ -77,6 +105,9 @@ public sealed class ClassicWindow : IDisposable
     }
 
     public void Ui(Action action) => Form.Invoke(action);
+
+    /// <summary>Runs an action on the UI thread without waiting, for controls that open dialogs.</summary>
+    public void Post(Action action) => Form.BeginInvoke(action);
 
     public T Ui<T>(Func<T> function) => (T)Form.Invoke(function);
 
@@ -116,7 +147,8 @@ public sealed class ClassicWindow : IDisposable
     }
 
     /// <summary>Waits until the refreshes an operator change starts are over.</summary>
-    public void Settle() => WaitFor(() => !Get<Label>("soldCreditsLabel").Text.Contains("checking")
+    public void Settle() => WaitFor(() => Get<SemaphoreSlim>("mobilisSoldCheckGate").CurrentCount == 1
+        && new[] { "soldCreditsLabel", "ooredooSoldButton", "djezzySoldButton" }.All(control => !Get<Control>(control).Text.Contains("checking"))
         && new[] { "mobilisSignalBars", "ooredooSignalBars", "operatorCSignalBars" }.All(bars => Get<SignalBarsControl>(bars).ActiveSegments > 0), 40, "the refreshes");
 
     public static T Find<T>(Control root, Func<T, bool>? match = null) where T : Control
@@ -125,7 +157,22 @@ public sealed class ClassicWindow : IDisposable
     public static IEnumerable<T> All<T>(Control root) where T : Control
         => root.Controls.Cast<Control>().SelectMany(child => (child is T found ? new[] { found } : Enumerable.Empty<T>()).Concat(All<T>(child)));
 
-    public static void Click(Control root, string text) => Find<Button>(root, button => button.Text == text).PerformClick();
+    public static void Click(Control root, string text)
+        => (All<Button>(root).FirstOrDefault(button => button.Text == text) ?? throw new InvalidOperationException($"No button {text} in {root.Text}: {string.Join(", ", All<Button>(root).Select(button => button.Text))}")).PerformClick();
+
+    /// <summary>Types text into a box key by key, as the keyboard does (WM_CHAR).</summary>
+    public static void TypeInto(TextBox box, string text)
+    {
+        box.Text = string.Empty;
+        var wndProc = box.GetType().GetMethod("WndProc", Members)!;
+        foreach (char key in text)
+        {
+            wndProc.Invoke(box, new object[] { Message.Create(box.Handle, 0x0102, (IntPtr)key, IntPtr.Zero) });
+        }
+    }
+
+    /// <summary>Answers Yes to a message box.</summary>
+    public static void Yes(Form box) => box.DialogResult = DialogResult.Yes;
 
     /// <summary>The text of a message box (Mono keeps it in msgbox_text) or the form's title.</summary>
     public static string TextOf(Form dialog)
@@ -156,10 +203,31 @@ public sealed class ClassicWindow : IDisposable
                 {
                     answer = answers[index].Answer;
                     answers.RemoveAt(index);
+                    running++;
                 }
             }
 
-            owner.BeginInvoke(new Action(() => (answer ?? (open => open.Close()))(dialog)));
+            owner.BeginInvoke(new Action(() =>
+            {
+                try
+                {
+                    (answer ?? (open => open.Close()))(dialog);
+                }
+                catch (Exception exception)
+                {
+                    lock (Seen)
+                    {
+                        Seen.Add("answer failed: " + exception.Message);
+                    }
+                }
+                finally
+                {
+                    lock (answers)
+                    {
+                        running -= answer is null ? 0 : 1;
+                    }
+                }
+            }));
         }
     }
 

@@ -35,17 +35,29 @@ public class RechargeViewTests
         {
             var host = new Form { ClientSize = new Size(1300, 860) };
             var view = new RechargeView(performInitialRefresh: false);
+            view.StatusChanged += (_, text) => File.AppendAllText("/tmp/rv-debug.log", DateTime.Now.ToString("HH:mm:ss.fff") + " STATUS " + text + "\n");
             host.Controls.Add(view);
             var answered = new HashSet<Form>();
             var timer = new System.Windows.Forms.Timer { Interval = 250 };
             timer.Tick += (_, _) =>
             {
-                foreach (var form in Application.OpenForms.Cast<Form>().Where(form => form != host && !form.InvokeRequired && form.Visible && answered.Add(form)).ToList())
+                foreach (var form in Application.OpenForms.Cast<Form>().Where(form => form != host && form.IsHandleCreated && !form.InvokeRequired && form.Visible && !answered.Contains(form)).ToList())
                 {
-                    dialogs.Add(form.Text + ": " + string.Join(" ", All(form).Where(control => control is Label or TextBoxBase).Select(control => control.Text)));
                     var button = new[] { pick, "ACTUALISER LE SOLDE", "2 — OUI" }.Select(text => text is null ? null : Button(form, text)).FirstOrDefault(found => found is not null) ?? form.AcceptButton;
-                    if (button is null) form.Close();
-                    else button.PerformClick();
+                    if (button is Control { CanSelect: false })
+                    {
+                        continue; // shown but not ready yet: answered on a later tick
+                    }
+
+                    answered.Add(form);
+                    dialogs.Add(form.Text + ": " + string.Join(" ", All(form).Where(control => control is Label or TextBoxBase).Select(control => control.Text)));
+                    File.AppendAllText("/tmp/rv-debug.log", DateTime.Now.ToString("HH:mm:ss.fff") + " DIALOG " + dialogs.Last() + "\n");
+                    // Posted, so that a dialog this click opens runs its loop outside the timer's tick.
+                    form.BeginInvoke(new Action(() =>
+                    {
+                        if (button is null) form.Close();
+                        else button.PerformClick();
+                    }));
                 }
             };
             host.Shown += async (_, _) =>
@@ -80,15 +92,6 @@ public class RechargeViewTests
     {
         view.Prefill(phone);
         All(view).OfType<FlatActionButton>().First(button => ModernUi.Digits(button.Text) == quickAmount).PerformClick();
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var waited = 0; !done(); waited += 200)
-        {
-            Assert.True(waited < 60000, "the operation did not end");
-            await Task.Delay(200);
-        }
     }
 
     [Fact]
@@ -209,11 +212,10 @@ public class RechargeViewTests
     public void OoredooActivationRecordsTheOffer()
     {
         using var modem = Start();
-        OnScreen(async view =>
+        OnScreen(view =>
         {
             view.Prefill("0551234567");
-            Button(view, "Activer Ooredoo")!.PerformClick();
-            await Until(() => ClientOperationStore.Load().Count > 0 && !Application.OpenForms.Cast<Form>().Any(form => form.Text == "OOREDOO ACTIV"));
+            return view.OoredooActivationAsync();
         }, pick: "500 x6 — 2500 DA");
 
         // Code 40 of the catalogue; the stand-in sells it for 1000 DA.

@@ -3,6 +3,7 @@ namespace FlexyUSSDWindows.Tests;
 using FlexyUSSDWindows.Modern;
 using static Screens;
 
+/// <summary>The Tableau de bord and Clients screens, on the small shop of Screens.Shop.</summary>
 public class ScreensClientsTests
 {
     [Fact]
@@ -21,6 +22,9 @@ public class ScreensClientsTests
             Press(shell, "GÉRER LES CLIENTS");
             Assert.Single(All(shell).OfType<ClientsView>());
             Assert.Empty(All(shell).OfType<DashboardView>());
+            Recharge("SAMI", "0770000001", "KARIM", 500, DateTime.Now);
+            shell.ActivateScreen("dashboard");
+            Assert.Contains("2 500,00 DA | 2 opération(s)", Texts(shell));
         });
     }
 
@@ -31,6 +35,7 @@ public class ScreensClientsTests
         var dialogs = OnScreen(() => new ClientsView(), view =>
         {
             Press(view, "NOUVEAU CLIENT");
+            // The name typed first stays while the numbers are added.
             Field<TextBox>(view, "nameBox").Text = "MOURAD";
             foreach (var number in new[] { "0550 11 22 33", "0661999888", "0661 99 98 88" })
             {
@@ -65,6 +70,7 @@ public class ScreensClientsTests
             Press(view, "RÈGLEMENT TOTAL");
             Select(table, "ALI");
             Press(view, "VERSEMENT LIBRE");
+            Assert.Equal(new[] { "3", "3 520,00 DA", "820,00 DA", "2 700,00 DA" }, Field<Label[]>(view, "kpiValues").Select(label => Plain(label.Text)));
         }, form =>
         {
             All(form).OfType<TextBox>().Single().Text = "300";
@@ -94,7 +100,7 @@ public class ScreensClientsTests
         }, form =>
         {
             if (form.Text == "Attacher le client à un payeur") All(form).OfType<ComboBox>().Single().SelectedItem = "OMAR";
-            if (All(form).OfType<DateTimePicker>().Any()) All(form).OfType<TextBox>().First(box => box.Multiline == false && box.Text.Length == 0).Text = "800";
+            if (All(form).OfType<DateTimePicker>().Any()) All(form).OfType<TextBox>().First(box => !box.Multiline && box.Text.Length == 0).Text = "800";
             if (form.Text.StartsWith("Frais de recharge")) return Press(form, "CLIENT EXEMPTÉ");
             return false;
         });
@@ -109,6 +115,9 @@ public class ScreensClientsTests
     public void RechargeThisClientOpensTheRechargeScreenOnItsNumber()
     {
         Shop();
+        var clients = PhonebookStore.Load();
+        clients.Single(client => client.Name == "ALI").PhoneNumbers!.Add("0550112233");
+        PhonebookStore.Save(clients);
         OnScreen(() => new ShellForm(), shell =>
         {
             shell.ActivateScreen("clients");
@@ -117,6 +126,10 @@ public class ScreensClientsTests
             Press(view, "RECHARGER CE CLIENT");
             var recharge = All(shell).OfType<RechargeView>().Single();
             Assert.Equal("0770000001", Field<TextBox>(recharge, "phoneBox").Text);
-        });
+            shell.ActivateScreen("clients");
+            Select(Field<ListView>(view, "table"), "ALI");
+            Menu(Field<ListView>(view, "table"), "Choisir un numéro...");
+            Assert.Equal("0550112233", Field<TextBox>(recharge, "phoneBox").Text);
+        }, form => Press(form, "0550112233      OOREDOO"));
     }
 }

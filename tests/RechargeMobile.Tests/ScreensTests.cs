@@ -5,33 +5,35 @@ using System.Runtime.ExceptionServices;
 using FlexyUSSDWindows.Modern;
 
 /// <summary>
-/// Runs the Modern screens as a clerk would: the screen lives in a shown form on an STA thread, its
+/// Runs the Modern screens as a clerk would: the screen lives in a shown form on a UI thread, its
 /// buttons are clicked, and every dialog it opens is answered from a timer.
 /// </summary>
 internal static class Screens
 {
     /// <summary>
-    /// Runs test with the screen made by create (a Form is shown itself, any other control is put in
-    /// a form); each dialog that opens is recorded as "title: texts" and handed to answer, which
-    /// returns false to leave it to the default: its accept button, else closing it.
+    /// Runs test on a UI thread of its own (UiThread) with the screen made by create (a Form is
+    /// shown itself, any other control is put in a form); each dialog that opens is recorded as
+    /// "title: texts" and handed to answer, which returns false to leave it to the default: its
+    /// accept button, else closing it.
     /// </summary>
     public static List<string> OnScreen<T>(Func<T> create, Action<T> test, Func<Form, bool>? answer = null) where T : Control
     {
         var dialogs = new List<string>();
-        ExceptionDispatchInfo? failure = null;
-        var thread = new Thread(() =>
+        UiThread.Run(() =>
         {
-            var host = new Form { ClientSize = new Size(1400, 900) };
-            T? view = null;
-            var answered = new HashSet<Form>();
-            var ticks = 0;
-            var timer = new System.Windows.Forms.Timer { Interval = 150 };
+            using var host = new Form { ClientSize = new Size(1400, 900) };
+            host.Show();
+            var view = create();
+            if (view is Form window) window.Show();
+            else host.Controls.Add(view);
+            Exception? failure = null;
+            var answered = new HashSet<Form> { host, view as Form ?? host };
+            using var timer = new System.Windows.Forms.Timer { Interval = 150 };
             timer.Tick += (_, _) =>
             {
-                if (++ticks == 60) Console.WriteLine("STACK " + Environment.StackTrace);
-                foreach (var form in Application.OpenForms.Cast<Form>().Where(form => form != host && form != view && form.Visible && answered.Add(form)).ToList())
+                foreach (var form in Application.OpenForms.Cast<Form>().Where(form => form.Visible && answered.Add(form)).ToList())
                 {
-                    dialogs.Add(form.Text + ": " + Texts(form)); Console.WriteLine("DIALOG " + dialogs.Last());
+                    dialogs.Add(form.Text + ": " + Texts(form));
                     host.BeginInvoke(new Action(() =>
                     {
                         try
@@ -42,38 +44,17 @@ internal static class Screens
                         }
                         catch (Exception exception)
                         {
-                            Console.WriteLine("ANSWER FAILED " + exception);
-                            failure ??= ExceptionDispatchInfo.Capture(exception);
+                            failure ??= exception;
                             form.Close();
                         }
                     }));
                 }
             };
-            host.Shown += (_, _) =>
-            {
-                timer.Start();
-                try
-                {
-                    view = create();
-                    if (view is Form form) form.Show();
-                    else host.Controls.Add(view);
-                    Application.DoEvents();
-                    test(view);
-                }
-                catch (Exception exception)
-                {
-                    failure ??= ExceptionDispatchInfo.Capture(exception);
-                }
-                timer.Stop();
-                (view as Form)?.Close();
-                host.Close();
-            };
-            Application.Run(host);
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromSeconds(120)), "the screen did not finish");
-        failure?.Throw();
+            timer.Start();
+            Application.DoEvents();
+            test(view);
+            if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
+        });
         return dialogs;
     }
 
@@ -85,10 +66,13 @@ internal static class Screens
 
     public static string Plain(string text) => text.Replace('\u00A0', ' ').Replace('\u202F', ' ');
 
-    /// <summary>Clicks the first button (kit or standard) whose text is one of texts.</summary>
-    public static bool Press(Control root, params string[] texts)
+    /// <summary>The screen's own window named title, not a message with that caption.</summary>
+    public static bool Window(Form form, string title) => form.Text == title && All(form).OfType<ListView>().Any();
+
+    /// <summary>Clicks the button (kit or standard) named text; false when there is none.</summary>
+    public static bool Press(Control root, string text)
     {
-        var button = All(root).OfType<IButtonControl>().FirstOrDefault(button => texts.Contains(((Control)button).Text));
+        var button = All(root).OfType<IButtonControl>().FirstOrDefault(button => ((Control)button).Text == text);
         button?.PerformClick();
         return button is not null;
     }
