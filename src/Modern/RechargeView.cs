@@ -306,6 +306,7 @@ internal sealed class RechargeView : UserControl
 
     private void SetBalance(string op, decimal? balance, string info)
     {
+        if (IsDisposed) return;
         balances[op] = balance;
         sims[op].Balance.Text = balance.HasValue ? ModernUi.MoneyDa(balance.Value) : "—";
         sims[op].Info.Text = info;
@@ -330,7 +331,7 @@ internal sealed class RechargeView : UserControl
         {
             if (!IsDisposed) await work();
         }
-        catch (Exception exception) when (!IsDisposed)
+        catch (Exception exception)
         {
             Warn("Modem", "Échec : " + exception.Message);
         }
@@ -403,7 +404,7 @@ internal sealed class RechargeView : UserControl
                 info = exception.Message;
             }
         }
-        if (!IsDisposed) SetBalance(op, balance, info);
+        SetBalance(op, balance, info);
         return (balance, info);
     }
 
@@ -466,19 +467,26 @@ internal sealed class RechargeView : UserControl
     // ------------------------------------------------------------------ opérations
 
     /// <summary>
-    /// Flags the screen busy and selects the operator of the command. False (with a message) when
-    /// another operation of this screen is still running.
+    /// Runs one send or command of the screen, its operator selected; refused (with a message)
+    /// while another one of this screen is still running.
     /// </summary>
-    private bool Begin(string op)
+    private async Task ActAsync(string op, Func<Task> action)
     {
         if (actionRunning)
         {
             Warn("Recharge", "Une opération est déjà en cours sur cet écran.");
-            return false;
+            return;
         }
         actionRunning = true;
         SelectOperator(op);
-        return true;
+        try
+        {
+            await action();
+        }
+        finally
+        {
+            actionRunning = false;
+        }
     }
 
     /// <summary>
@@ -527,35 +535,27 @@ internal sealed class RechargeView : UserControl
     }
 
     /// <summary>One credit transfer (Envoyer, factures, MOBILIS ACTIV), flow of the classic ExecuteOperationWithSoldComparisonAsync.</summary>
-    private async Task TransferAsync(string op, string title, Func<Target, string?> build)
+    private Task TransferAsync(string op, string title, Func<Target, string?> build) => ActAsync(op, async () =>
     {
-        if (!Begin(op)) return;
-        try
+        var target = await PrepareAsync(op, title, needPhone: true, needAmount: true);
+        if (target is null) return;
+        var ussd = build(target);
+        if (string.IsNullOrWhiteSpace(ussd))
         {
-            var target = await PrepareAsync(op, title, needPhone: true, needAmount: true);
-            if (target is null) return;
-            var ussd = build(target);
-            if (string.IsNullOrWhiteSpace(ussd))
-            {
-                Warn(title, "La commande " + title + " n'est pas configurée (Paramètres USSD).");
-                return;
-            }
-            var amount = ModernUi.ParseAmount(target.Amount);
-            var fee = RechargePricing.Fee(amount, client?.RechargeFeeExempt == true);
-            if (!OperatorDialogs.Confirm(this, title,
-                    $"Envoyer {ModernUi.MoneyDa(amount)} au {ModernUi.Phone(target.Phone)} ({op}) ?\r\nClient : {client?.Name ?? "client comptoir"}\r\nFrais : {ModernUi.MoneyDa(fee)}   ·   Total à payer : {ModernUi.MoneyDa(amount + fee)}\r\n\r\nCode USSD : {ussd}"
-                    + PhonebookActions.UsualOfferNotice(usual, op, target.Amount)))
-            {
-                Status("Envoi annulé");
-                return;
-            }
-            await UseModemAsync(true, () => TransferOnModemAsync(target, op, title, ussd!, amount));
+            Warn(title, "La commande " + title + " n'est pas configurée (Paramètres USSD).");
+            return;
         }
-        finally
+        var amount = ModernUi.ParseAmount(target.Amount);
+        var fee = RechargePricing.Fee(amount, client?.RechargeFeeExempt == true);
+        if (!OperatorDialogs.Confirm(this, title,
+                $"Envoyer {ModernUi.MoneyDa(amount)} au {ModernUi.Phone(target.Phone)} ({op}) ?\r\nClient : {client?.Name ?? "client comptoir"}\r\nFrais : {ModernUi.MoneyDa(fee)}   ·   Total à payer : {ModernUi.MoneyDa(amount + fee)}\r\n\r\nCode USSD : {ussd}"
+                + PhonebookActions.UsualOfferNotice(usual, op, target.Amount)))
         {
-            actionRunning = false;
+            Status("Envoi annulé");
+            return;
         }
-    }
+        await UseModemAsync(true, () => TransferOnModemAsync(target, op, title, ussd!, amount));
+    });
 
     private async Task TransferOnModemAsync(Target target, string op, string title, string ussd, decimal amount)
     {
@@ -612,7 +612,7 @@ internal sealed class RechargeView : UserControl
             }
             await FinishAsync(target, op, title, target.Amount, ussd, reply, null, extra);
         }
-        catch (Exception exception) when (!IsDisposed)
+        catch (Exception exception)
         {
             Warn(title, "Échec : " + exception.Message + (!sent ? string.Empty
                 : PhonebookActions.IsTransferRecorded(target.Phone, op, target.Amount, ussd) ? "\r\n\r\nLe transfert a bien été enregistré."
@@ -700,85 +700,61 @@ internal sealed class RechargeView : UserControl
     }
 
     /// <summary>Commands that are not sales (10 transactions, Flexy Bonus, Vérification, DJEZZY ACTIV): sent, then the reply shown.</summary>
-    private async Task CommandAsync(string op, string title, bool needPhone, Func<Target, string?> build, bool menu = false)
+    private Task CommandAsync(string op, string title, bool needPhone, Func<Target, string?> build, bool menu = false) => ActAsync(op, async () =>
     {
-        if (!Begin(op)) return;
-        try
+        var target = await PrepareAsync(op, title, needPhone, needAmount: false);
+        if (target is null) return;
+        var ussd = build(target);
+        if (string.IsNullOrWhiteSpace(ussd))
         {
-            var target = await PrepareAsync(op, title, needPhone, needAmount: false);
-            if (target is null) return;
-            var ussd = build(target);
-            if (string.IsNullOrWhiteSpace(ussd))
-            {
-                Warn(title, "La commande " + title + " n'est pas configurée (Paramètres USSD).");
-                return;
-            }
-            if (!OperatorDialogs.Confirm(this, title, "Envoyer la commande " + ussd + " ?")) return;
-            await UseModemAsync(true, async () =>
-            {
-                Status("Envoi de " + ussd + "…");
-                var reply = menu ? await UssdGateway.SendMenuCommandAsync(target.Port, ussd) : await UssdGateway.SendUssdAsync(target.Settings, target.Port, ussd!, op);
-                if (IsDisposed) return;
-                Status(title + " : réponse reçue");
-                PhonebookActions.ShowOperatorResponse(this, title, ussd!, reply, autoCloseOnSuccess: !menu);
-            });
+            Warn(title, "La commande " + title + " n'est pas configurée (Paramètres USSD).");
+            return;
         }
-        finally
+        if (!OperatorDialogs.Confirm(this, title, "Envoyer la commande " + ussd + " ?")) return;
+        await UseModemAsync(true, async () =>
         {
-            actionRunning = false;
-        }
-    }
+            Status("Envoi de " + ussd + "…");
+            var reply = menu ? await UssdGateway.SendMenuCommandAsync(target.Port, ussd) : await UssdGateway.SendUssdAsync(target.Settings, target.Port, ussd!, op);
+            if (IsDisposed) return;
+            Status(title + " : réponse reçue");
+            PhonebookActions.ShowOperatorResponse(this, title, ussd!, reply, autoCloseOnSuccess: !menu);
+        });
+    });
 
-    private async Task OoredooOffersAsync()
+    internal Task OoredooOffersAsync() => ActAsync(Ooredoo, async () =>
     {
         const string title = "OOREDOO Offres *585#";
-        if (!Begin(Ooredoo)) return;
-        try
+        var target = await PrepareAsync(Ooredoo, title, needPhone: true, needAmount: false);
+        if (target is null) return;
+        var root = OoredooOffers.BuildRootUssd(target.Phone, target.Pin);
+        await UseModemAsync(true, async () =>
         {
-            var target = await PrepareAsync(Ooredoo, title, needPhone: true, needAmount: false);
-            if (target is null) return;
-            var root = OoredooOffers.BuildRootUssd(target.Phone, target.Pin);
-            await UseModemAsync(true, async () =>
-            {
-                Status("Lecture des offres " + root + "…");
-                var menus = await OoredooOffers.FetchMenusAsync(target.Port, root);
-                if (IsDisposed) return;
-                Status(menus.Count + " page(s) d'offres lues");
-                OoredooOffers.ShowMenusDialog(this, target.Port, root, menus,
-                    async offer =>
-                    {
-                        if (UssdGateway.LooksLikeFailure(UssdGateway.CleanResponse(offer.Response)))
-                            PhonebookActions.ShowOperatorResponse(this, title, offer.Ussd, offer.Response);
-                        else
-                            await FinishAsync(target, Ooredoo, "Offre OOREDOO " + offer.Label, OoredooOffers.ExtractTransactionAmount(offer.Label), offer.Ussd, offer.Response, offer.Label, null);
-                    },
-                    label => Task.FromResult(OperatorDialogs.Confirm(this, title, $"Activer « {label} » pour le {ModernUi.Phone(target.Phone)} ?" + PhonebookActions.UsualOfferNotice(usual, Ooredoo, label))));
-            });
-        }
-        finally
-        {
-            actionRunning = false;
-        }
-    }
+            Status("Lecture des offres " + root + "…");
+            var menus = await OoredooOffers.FetchMenusAsync(target.Port, root);
+            if (IsDisposed) return;
+            Status(menus.Count + " page(s) d'offres lues");
+            OoredooOffers.ShowMenusDialog(this, target.Port, root, menus,
+                async offer =>
+                {
+                    if (UssdGateway.LooksLikeFailure(UssdGateway.CleanResponse(offer.Response)))
+                        PhonebookActions.ShowOperatorResponse(this, title, offer.Ussd, offer.Response);
+                    else
+                        await FinishAsync(target, Ooredoo, "Offre OOREDOO " + offer.Label, OoredooOffers.ExtractTransactionAmount(offer.Label), offer.Ussd, offer.Response, offer.Label, null);
+                },
+                label => Task.FromResult(OperatorDialogs.Confirm(this, title, $"Activer « {label} » pour le {ModernUi.Phone(target.Phone)} ?" + PhonebookActions.UsualOfferNotice(usual, Ooredoo, label))));
+        });
+    });
 
-    internal async Task OoredooActivationAsync()
+    internal Task OoredooActivationAsync() => ActAsync(Ooredoo, async () =>
     {
-        if (!Begin(Ooredoo)) return;
-        try
+        var target = await PrepareAsync(Ooredoo, "OOREDOO ACTIV", needPhone: true, needAmount: false);
+        if (target is null) return;
+        await UseModemAsync(true, () =>
         {
-            var target = await PrepareAsync(Ooredoo, "OOREDOO ACTIV", needPhone: true, needAmount: false);
-            if (target is null) return;
-            await UseModemAsync(true, () =>
-            {
-                OoredooOffers.ShowActivDialog(this, (code, label) => ActivateOfferAsync(target, code, label));
-                return Task.CompletedTask;
-            });
-        }
-        finally
-        {
-            actionRunning = false;
-        }
-    }
+            OoredooOffers.ShowActivDialog(this, (code, label) => ActivateOfferAsync(target, code, label));
+            return Task.CompletedTask;
+        });
+    });
 
     /// <summary>One ACTIV catalogue offer; true closes the catalogue.</summary>
     private async Task<bool> ActivateOfferAsync(Target target, string code, string label)
@@ -813,7 +789,7 @@ internal sealed class RechargeView : UserControl
             await FinishAsync(target, Ooredoo, title + " " + label, amountText, ussd, reply, label, null);
             return true;
         }
-        catch (Exception exception) when (!IsDisposed)
+        catch (Exception exception)
         {
             Warn(title, "Échec de l'offre " + label + " : " + exception.Message);
             return false;

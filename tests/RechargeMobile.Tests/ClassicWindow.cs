@@ -36,12 +36,20 @@ public sealed class ClassicWindow : IDisposable
         beforeStart?.Invoke();
         thread = new Thread(() =>
         {
+            // Mono's WindowsFormsSynchronizationContext posts through one control of the first
+            // thread that made it: the window's awaits resume through a control of this thread.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            using var marshal = new Control();
+            marshal.CreateControl();
+            SynchronizationContext.SetSynchronizationContext(new ControlContext(marshal));
             var created = new MainForm();
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) => AnswerDialogs(created);
             timer.Start();
             form = created;
             Application.Run(created);
+            timer.Dispose();
+            WindowsFormsSynchronizationContext.AutoInstall = true;
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
@@ -187,7 +195,8 @@ public sealed class ClassicWindow : IDisposable
 
     private void AnswerDialogs(MainForm owner)
     {
-        foreach (var dialog in Application.OpenForms.Cast<Form>().Where(open => open != owner && !handled.Contains(open)).ToList())
+        // Mono lists the forms of every UI thread here: only this window's own are answered.
+        foreach (var dialog in Application.OpenForms.Cast<Form>().Where(open => open != owner && !handled.Contains(open) && open.IsHandleCreated && !open.InvokeRequired).ToList())
         {
             handled.Add(dialog);
             lock (Seen)
@@ -229,6 +238,15 @@ public sealed class ClassicWindow : IDisposable
                 }
             }));
         }
+    }
+
+    private sealed class ControlContext(Control control) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state) => control.BeginInvoke(callback, state);
+
+        public override void Send(SendOrPostCallback callback, object? state) => control.Invoke(callback, state);
+
+        public override SynchronizationContext CreateCopy() => this;
     }
 
     public void Dispose()

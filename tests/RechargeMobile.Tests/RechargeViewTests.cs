@@ -1,6 +1,5 @@
 namespace FlexyUSSDWindows.Tests;
 
-using System.Runtime.ExceptionServices;
 using FlexyUSSDWindows.Modern;
 
 /// <summary>
@@ -30,18 +29,16 @@ public class RechargeViewTests
     private static List<string> OnScreen(Func<RechargeView, Task> test, string? pick = null)
     {
         var dialogs = new List<string>();
-        ExceptionDispatchInfo? failure = null;
-        var thread = new Thread(() =>
+        UiThread.Run(async () =>
         {
-            var host = new Form { ClientSize = new Size(1300, 860) };
+            using var host = new Form { ClientSize = new Size(1300, 860) };
             var view = new RechargeView(performInitialRefresh: false);
-            view.StatusChanged += (_, text) => File.AppendAllText("/tmp/rv-debug.log", DateTime.Now.ToString("HH:mm:ss.fff") + " STATUS " + text + "\n");
             host.Controls.Add(view);
             var answered = new HashSet<Form>();
-            var timer = new System.Windows.Forms.Timer { Interval = 250 };
+            using var timer = new System.Windows.Forms.Timer { Interval = 250 };
             timer.Tick += (_, _) =>
             {
-                foreach (var form in Application.OpenForms.Cast<Form>().Where(form => form != host && form.IsHandleCreated && !form.InvokeRequired && form.Visible && !answered.Contains(form)).ToList())
+                foreach (var form in Application.OpenForms.Cast<Form>().Where(form => form != host && form.Visible && !answered.Contains(form)).ToList())
                 {
                     var button = new[] { pick, "ACTUALISER LE SOLDE", "2 — OUI" }.Select(text => text is null ? null : Button(form, text)).FirstOrDefault(found => found is not null) ?? form.AcceptButton;
                     if (button is Control { CanSelect: false })
@@ -51,7 +48,6 @@ public class RechargeViewTests
 
                     answered.Add(form);
                     dialogs.Add(form.Text + ": " + string.Join(" ", All(form).Where(control => control is Label or TextBoxBase).Select(control => control.Text)));
-                    File.AppendAllText("/tmp/rv-debug.log", DateTime.Now.ToString("HH:mm:ss.fff") + " DIALOG " + dialogs.Last() + "\n");
                     // Posted, so that a dialog this click opens runs its loop outside the timer's tick.
                     form.BeginInvoke(new Action(() =>
                     {
@@ -60,26 +56,10 @@ public class RechargeViewTests
                     }));
                 }
             };
-            host.Shown += async (_, _) =>
-            {
-                timer.Start();
-                try
-                {
-                    await test(view);
-                }
-                catch (Exception exception)
-                {
-                    failure = ExceptionDispatchInfo.Capture(exception);
-                }
-                timer.Stop();
-                host.Close();
-            };
-            Application.Run(host);
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromSeconds(150)), "the recharge screen did not finish");
-        failure?.Throw();
+            host.Show();
+            timer.Start();
+            await test(view);
+        }, 150);
         return dialogs;
     }
 
@@ -220,6 +200,30 @@ public class RechargeViewTests
 
         // Code 40 of the catalogue; the stand-in sells it for 1000 DA.
         Assert.Equal("500 x6 — 2500 DA", ClientOperationStore.Load().Single().OfferLabel);
+        Assert.Equal(2500m, (decimal)modem.Sim("OOREDOO")["balance"]!);
+    }
+
+    [Fact]
+    public void OfferChosenInTheOoredooMenuIsRecorded()
+    {
+        using var modem = Start();
+        OnScreen(async view =>
+        {
+            var balanceRead = false;
+            view.SummaryChanged += (_, _) => balanceRead = true;
+            view.Prefill("0551234567");
+            var offers = view.OoredooOffersAsync();
+            // The menu window stays open for another offer: the clerk closes it once the balance is reread.
+            while (!balanceRead)
+            {
+                await Task.Delay(200);
+            }
+
+            Application.OpenForms.Cast<Form>().Single(form => form.Text.StartsWith("OOREDOO *585#")).Close();
+            await offers;
+        }, pick: "1 · Classic 1000 1000DA");
+
+        Assert.Equal(("Classic 1000 1000DA", "1000"), ClientOperationStore.Load().Select(entry => (entry.OfferLabel, entry.SentAmount)).Single());
         Assert.Equal(2500m, (decimal)modem.Sim("OOREDOO")["balance"]!);
     }
 }
