@@ -53,7 +53,16 @@ public sealed class ClassicWindow : IDisposable
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        WaitFor(() => form?.IsHandleCreated == true && Get<bool>("startupBalanceInitializationComplete"), 90, "startup");
+        try
+        {
+            WaitFor(() => form?.IsHandleCreated == true && Get<bool>("startupBalanceInitializationComplete"), 90, "startup");
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
+
         // The startup has started the three timers; they are stopped so that no tick talks to a
         // modem during a test (the tests raise their ticks).
         TimersStarted = Ui(() => Timers.All(timer => Get<System.Windows.Forms.Timer>(timer).Enabled));
@@ -121,21 +130,8 @@ public sealed class ClassicWindow : IDisposable
 
     public T Get<T>(string field) => Ui(() => (T)typeof(MainForm).GetField(field, Members)!.GetValue(form)!);
 
-    public void Set(string field, object value) => Ui(() => typeof(MainForm).GetField(field, Members)!.SetValue(form, value));
-
-    /// <summary>Calls a member of MainForm on the UI thread and waits for a returned task.</summary>
-    public object? Call(string method, params object?[] args)
-    {
-        var target = typeof(MainForm).GetMethods(Members).Single(m => m.Name == method && m.GetParameters().Length == args.Length);
-        object? result = Ui(() => target.Invoke(target.IsStatic ? null : form, args));
-        if (result is Task task)
-        {
-            Assert.True(task.Wait(TimeSpan.FromSeconds(60)), method + " did not end");
-            return task.GetType().GetProperty("Result")?.GetValue(task);
-        }
-
-        return result;
-    }
+    /// <summary>Calls a method of MainForm that takes no argument, on the UI thread.</summary>
+    public void Call(string method) => Ui(() => typeof(MainForm).GetMethod(method, Members, null, Type.EmptyTypes, null)!.Invoke(form, null));
 
     /// <summary>Polls the condition on the UI thread.</summary>
     public void WaitFor(Func<bool> condition, int seconds = 40, string what = "the condition")
@@ -145,7 +141,7 @@ public sealed class ClassicWindow : IDisposable
         {
             if (DateTime.Now > end || !thread.IsAlive)
             {
-                string state = Ui(() => $"{Get<ComboBox>("operatorComboBox").Text}, {Get<Label>("soldCreditsLabel").Text}, bars "
+                string state = form is not { IsHandleCreated: true } || !thread.IsAlive ? "no window" : Ui(() => $"{Get<ComboBox>("operatorComboBox").Text}, {Get<Label>("soldCreditsLabel").Text}, bars "
                     + string.Join(" ", new[] { "mobilisSignalBars", "ooredooSignalBars", "operatorCSignalBars" }.Select(bars => Get<SignalBarsControl>(bars).ActiveSegments)));
                 throw new TimeoutException($"Waited in vain for {what} ({state}). Dialogs: {string.Join(" / ", Seen)}");
             }
@@ -182,7 +178,7 @@ public sealed class ClassicWindow : IDisposable
     /// <summary>Answers Yes to a message box.</summary>
     public static void Yes(Form box) => box.DialogResult = DialogResult.Yes;
 
-    /// <summary>The text of a message box (Mono keeps it in msgbox_text) or the form's title.</summary>
+    /// <summary>The text of a message box (Mono keeps it in msgbox_text); empty for other forms.</summary>
     public static string TextOf(Form dialog)
         => dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) as string ?? string.Empty;
 
@@ -251,7 +247,7 @@ public sealed class ClassicWindow : IDisposable
 
     public void Dispose()
     {
-        if (thread.IsAlive)
+        if (thread.IsAlive && form is { IsHandleCreated: true })
         {
             Ui(() => Form.Close());
             thread.Join(TimeSpan.FromSeconds(30));
