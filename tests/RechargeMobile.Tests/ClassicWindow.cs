@@ -41,7 +41,7 @@ public sealed class ClassicWindow : IDisposable
             WindowsFormsSynchronizationContext.AutoInstall = false;
             using var marshal = new Control();
             marshal.CreateControl();
-            SynchronizationContext.SetSynchronizationContext(new ControlContext(marshal));
+            SynchronizationContext.SetSynchronizationContext(new UiThread.ControlContext(marshal));
             var created = new MainForm();
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) => AnswerDialogs(created);
@@ -234,15 +234,6 @@ public sealed class ClassicWindow : IDisposable
                 }
             }));
         }
-    }
-
-    private sealed class ControlContext(Control control) : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback callback, object? state) => control.BeginInvoke(callback, state);
-
-        public override void Send(SendOrPostCallback callback, object? state) => control.Invoke(callback, state);
-
-        public override SynchronizationContext CreateCopy() => this;
     }
 
     public void Dispose()

@@ -54,7 +54,7 @@ internal static class UiThread
     /// <summary>Runs synchronous UI code the same way.</summary>
     public static void Run(Action test, int seconds = 90) => Run(() => { test(); return Task.CompletedTask; }, seconds);
 
-    private sealed class ControlContext(Control control) : SynchronizationContext
+    internal sealed class ControlContext(Control control) : SynchronizationContext
     {
         public override void Post(SendOrPostCallback callback, object? state) => control.BeginInvoke(callback, state);
 
