@@ -5,4 +5,5 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 bash stubs/modem/start.sh build
-LD_PRELOAD="$PWD/stubs/modem/ptyserial.so" dotnet test RechargeMobile.slnx "$@"
+dotnet build RechargeMobile.slnx -nologo
+LD_PRELOAD="$PWD/stubs/modem/ptyserial.so" dotnet test RechargeMobile.slnx --no-build "$@"
