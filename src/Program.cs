@@ -66,7 +66,7 @@ namespace FlexyUSSDWindows
         private void ShowOperatorResponseDialog(string title, string ussd, string response)
         {
             var readableResponse = ExtractReadableUssdResponse(response);
-            var offers = ExtractDjezzyOfferLines(response);
+            var offers = ExtractDjezzyOfferLines(readableResponse);
             var hasOffers = offers.Count > 0;
 
             // The dialog grows when an offer list is present. The close button moves from 330 to

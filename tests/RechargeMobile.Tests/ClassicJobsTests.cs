@@ -203,7 +203,7 @@ public class ClassicJobsTests : ClassicJobs
         ConfirmUssd();
         Window.Answer("DJEZZY ACTIV - Réponse opérateur", dialog =>
         {
-            Assert.Equal(3, ClassicWindow.Find<ListBox>(dialog).Items.Count);
+            Assert.Equal(new[] { "1-Hadra 100DA", "2-Hadra Max 500DA", "3-Mix 1000DA" }, ClassicWindow.Find<ListBox>(dialog).Items.Cast<string>());
             dialog.Close();
         });
         Window.Post(() => row["DJEZZY ACTIV"].PerformClick());

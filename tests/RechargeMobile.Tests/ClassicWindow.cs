@@ -15,6 +15,7 @@ public sealed class ClassicWindow : IDisposable
     private readonly HashSet<Form> handled = new();
     private readonly Thread thread;
     private MainForm? form;
+    private Exception? failure;
     private int running;
 
     public ClassicWindow() : this(true)
@@ -101,13 +102,19 @@ public sealed class ClassicWindow : IDisposable
         {
             answers.Clear();
         }
+
+        failure = null;
     }
 
-    /// <summary>Waits until every queued answer has been given.</summary>
+    /// <summary>Waits until every queued answer has been given, then throws what an answer threw.</summary>
     public void Answered(int seconds = 40)
     {
         WaitFor(() => { lock (answers) { return answers.Count == 0 && running == 0; } }, seconds, "the dialogs " + string.Join(", ", answers.Select(a => a.Title)));
         Sync();
+        if (Interlocked.Exchange(ref failure, null) is { } failed)
+        {
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failed).Throw();
+        }
     }
 
     /// <summary>Returns once the UI thread has handled every message posted before.</summary>
@@ -224,6 +231,9 @@ public sealed class ClassicWindow : IDisposable
                     {
                         Seen.Add("answer failed: " + exception.Message);
                     }
+
+                    failure ??= exception;
+                    dialog.Close();
                 }
                 finally
                 {
