@@ -410,7 +410,9 @@ internal static class PhonebookActions
                 Ussd = ussd, Response = response
             });
         }
-        catch { }
+        // Without this log line neither the debt nor the fee is counted, so the caller must show
+        // the failure instead of a success.
+        catch (Exception error) { throw new IOException("L'envoi n'a pas pu être inscrit au journal des opérations : " + error.Message, error); }
         return matched;
     }
 

@@ -774,18 +774,27 @@ internal static class PhonebookActions
 
             // The top-up is logged through the same path as modem confirmations, with the marker
             // constant as USSD and the chosen send time; SaveSuccessfulTransfer looks up its own
-            // phonebook entry by number and may show the fee dialog owned by this form.
-            PhonebookActions.SaveSuccessfulTransfer(
-                clients,
-                phoneNumber,
-                operatorName,
-                amount.ToString("0.##", CultureInfo.InvariantCulture),
-                PastRechargeUssd,
-                $"Recharge ajoutée à la main le {DateTime.Now:dd/MM/yyyy HH:mm}" +
-                    (note.Length > 0 ? " — " + note : string.Empty),
-                form,
-                offerLabel: null,
-                timestamp: timestamp);
+            // phonebook entry by number and may show the fee dialog owned by this form. A log that
+            // cannot be written is shown and keeps the dialog open.
+            try
+            {
+                PhonebookActions.SaveSuccessfulTransfer(
+                    clients,
+                    phoneNumber,
+                    operatorName,
+                    amount.ToString("0.##", CultureInfo.InvariantCulture),
+                    PastRechargeUssd,
+                    $"Recharge ajoutée à la main le {DateTime.Now:dd/MM/yyyy HH:mm}" +
+                        (note.Length > 0 ? " — " + note : string.Empty),
+                    form,
+                    offerLabel: null,
+                    timestamp: timestamp);
+            }
+            catch (IOException error)
+            {
+                OperatorDialogs.ShowWarning(form, "Recharge déjà effectuée", error.Message);
+                return;
+            }
 
             // saved becomes true only after confirmation; every other way of closing returns
             // false.
@@ -1055,8 +1064,11 @@ internal static class PhonebookActions
                 Response = response,
             });
         }
-        catch
+        catch (Exception error)
         {
+            // Without this log line neither the debt nor the fee is counted, so the caller must
+            // show the failure instead of a success.
+            throw new IOException("L'envoi n'a pas pu être inscrit au journal des opérations : " + error.Message, error);
         }
 
         // The matched entry is returned so callers can go on with the same client, for example

@@ -112,6 +112,33 @@ public class ScreensClientsTests
     }
 
     [Fact]
+    public void APastRechargeThatTheLogCannotTakeIsReportedAndNotSaved()
+    {
+        Shop();
+        // The operation log cannot be written: a folder stands where its file goes.
+        var log = ApplicationDataPaths.GetFilePath("client-operations.json");
+        File.Delete(log);
+        Directory.CreateDirectory(log);
+        var status = new List<string>();
+        var dialogs = OnScreen(() => new ClientsView(), view =>
+        {
+            view.StatusChanged += (_, text) => status.Add(text);
+            Select(Field<ListView>(view, "table"), "NADIA");
+            Menu(Field<ListView>(view, "table"), "Recharge déjà effectuée...");
+        }, form =>
+        {
+            if (form.Text.StartsWith("Frais de recharge")) return Press(form, "CLIENT EXEMPTÉ");
+            if (!All(form).OfType<DateTimePicker>().Any()) return false;
+            All(form).OfType<TextBox>().First(box => !box.Multiline && box.Text.Length == 0).Text = "800";
+            Press(form, "ENREGISTRER LA RECHARGE");
+            return Press(form, "ANNULER");
+        });
+
+        Assert.Contains(dialogs, dialog => dialog.StartsWith("Recharge déjà effectuée: ") && dialog.Contains("journal des opérations"));
+        Assert.DoesNotContain("NADIA — mis à jour", status);
+    }
+
+    [Fact]
     public void RechargeThisClientOpensTheRechargeScreenOnItsNumber()
     {
         Shop();
