@@ -325,9 +325,11 @@ internal class ShellForm : Form
             var previousControls = Controls.Cast<Control>().ToList();
             Controls.Clear();
             // The old controls are removed before they are disposed, so the form never holds a
-            // disposed child. The fields that point to views are cleared next, so the top-bar
-            // handlers cannot reach views that have been disposed.
+            // disposed child. The cached views of the screens not shown are disposed with them.
+            // The fields that point to views are cleared next, so the top-bar handlers cannot
+            // reach views that have been disposed.
             foreach (Control control in previousControls) control.Dispose();
+            foreach (NavEntry entry in entries) entry.View?.Dispose();
             entries.Clear();
             current = null;
             rechargeView = null;

@@ -134,11 +134,14 @@ public class ScreensSystemTests
         var journal = 0;
         OnScreen(() => new ShellForm(), shell =>
         {
+            var recharge = All(shell).OfType<RechargeView>().Single();
             shell.ActivateScreen("clients");
             Press(shell, "Journal complet");
             Press(shell, "Mode sombre");
             Assert.True(ThemeStore.LoadDark());
             Assert.Single(All(shell).OfType<ClientsView>());
+            // The recharge screen, opened but not shown, is released with the old interface.
+            Assert.True(recharge.IsDisposed);
             Press(shell, "Mode clair");
             Assert.False(ModernTheme.IsDark);
         }, form =>
