@@ -215,13 +215,14 @@ internal sealed class BalanceCheckDialog : Form
             var percent = amount <= 0 ? 100 : (int)Math.Floor(Math.Min(1m, balance!.Value / amount) * 100m);
             barText.Text = $"Le solde couvre {percent} % du montant demandé.";
             title.Text = "Solde insuffisant";
+            subtitle.Text = subtitle.Text.Replace("vérifiez avant d'envoyer", "l'opération n'est pas envoyée");
             hint.Text = "Rechargez la SIM " + operatorName + ", puis actualisez le solde : l'opération reprend automatiquement dès que le solde suffit.";
         }
         else
         {
             title.Text = "Solde inconnu";
             // The subtitle wording is swapped by text replacement, so running this branch again
-            // leaves the text unchanged.
+            // leaves the text unchanged; a known balance swaps it back.
             subtitle.Text = subtitle.Text.Replace("l'opération n'est pas envoyée", "vérifiez avant d'envoyer");
             barText.Text = "Le solde de la SIM n'a pas pu être lu.";
             hint.Text = refresh != null

@@ -55,9 +55,9 @@ internal sealed class DashboardView : UserControl
         var todaySales = today.Sum(item => ModernUi.ParseAmount(item.SentAmount));
         var total = clients.Sum(item => ModernUi.Recharges(item, operations));
         // Outstanding runs twice for every client, once for the total and once for the debtor
-        // count. Only clients with a positive balance count as debtors, while the total still adds
-        // in zero and negative balances.
-        var debt = clients.Sum(item => ModernUi.Outstanding(item, operations, payments));
+        // count. Only clients with a positive balance count as debtors, and only their balances
+        // make the total: a client's credit does not lower what the others owe.
+        var debt = clients.Sum(item => Math.Max(0m, ModernUi.Outstanding(item, operations, payments)));
         var debtors = clients.Count(item => ModernUi.Outstanding(item, operations, payments) > 0);
         var kpis = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1 };
         // Four equal columns, one for each KPI added below at columns 0 to 3.

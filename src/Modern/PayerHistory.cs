@@ -292,8 +292,8 @@ internal static class PayerHistory
         var transfers = SharedPayers.LoadTransfers();
         var entries = Build(payer, clients, payments, transfers);
         var advance = PayerSettlement.AvailableAdvance(payer, payments);
-        // If RemainingDue throws, due stays 0 and the card reads "Compte soldé".
-        var due = 0m;
+        // If RemainingDue throws, due stays null and the card reads "Indisponible".
+        decimal? due = null;
         try { due = PayerThanksSms.RemainingDue(payer); }
         catch { }
         // Received advances and non-cash lines are excluded. For example, a 500 received advance
@@ -324,8 +324,10 @@ internal static class PayerHistory
         summary.Controls.Add(Stat("Avance disponible", ModernUi.MoneyDa(advance),
             ModernTheme.Mobilis, advance > 0 ? ModernTheme.AccentSoft : null), 1, 0);
         summary.Controls.Add(due > 0
-            ? Stat("Reste dû (toutes applications)", ModernUi.MoneyDa(due), ModernTheme.Danger, ModernTheme.DangerSurface)
-            : Stat("Reste dû (toutes applications)", "Compte soldé", ModernTheme.Mobilis), 2, 0);
+            ? Stat("Reste dû (toutes applications)", ModernUi.MoneyDa(due.Value), ModernTheme.Danger, ModernTheme.DangerSurface)
+            : due is null
+                ? Stat("Reste dû (toutes applications)", "Indisponible", ModernTheme.TextMuted)
+                : Stat("Reste dû (toutes applications)", "Compte soldé", ModernTheme.Mobilis), 2, 0);
 
         var card = new CardPanel { Dock = DockStyle.Fill,
                 Title = "Règlements", Hint = "le plus récent en premier · survol : détail complet",

@@ -573,12 +573,15 @@ internal class ReglementsView : UserControl
     void RefreshPayments()
     {
         var start = PeriodStart();
+        var filter = payerFilter.SelectedItem as string ?? "Tous les payeurs";
         // Despite the name, this set holds client names. A payment with a blank ClientName was
-        // made by a payer as a whole, so it is shown under every payer filter.
+        // made by a payer as a whole, so it is shown under that payer and "Tous les payeurs".
         var payerNames = FilteredClients().Select(c => c.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var rows = payments
             .Where(p => p.Timestamp >= start
-                     && (string.IsNullOrWhiteSpace(p.ClientName) || payerNames.Contains(p.ClientName)))
+                     && (string.IsNullOrWhiteSpace(p.ClientName)
+                         ? filter == "Tous les payeurs" || string.Equals(p.Payer, filter, StringComparison.OrdinalIgnoreCase)
+                         : payerNames.Contains(p.ClientName)))
             .OrderByDescending(p => p.Timestamp)
             .Take(300)
             .ToList();
@@ -603,6 +606,7 @@ internal class ReglementsView : UserControl
     void RefreshKpis()
     {
         var start = PeriodStart();
+        var filter = payerFilter.SelectedItem as string ?? "Tous les payeurs";
         var scope = FilteredClients().ToList();
         // Recharges and due cover all time, while paid below is limited to the period. The three
         // cards therefore do not add up to one another.
@@ -615,7 +619,9 @@ internal class ReglementsView : UserControl
         var paid = payments
             .Where(PayerSettlement.IsCashIn)
             .Where(p => p.Timestamp >= start
-                     && (string.IsNullOrWhiteSpace(p.ClientName) || payerNames.Contains(p.ClientName)))
+                     && (string.IsNullOrWhiteSpace(p.ClientName)
+                         ? filter == "Tous les payeurs" || string.Equals(p.Payer, filter, StringComparison.OrdinalIgnoreCase)
+                         : payerNames.Contains(p.ClientName)))
             .Sum(p => p.Amount);
 
         rechargeKpi.Text = ModernUi.Money(recharges) + " DA";

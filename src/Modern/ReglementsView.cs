@@ -633,16 +633,19 @@ internal class ReglementsView : UserControl
 
     private void RefreshPayments()
     {
-        // Lists payments from the period start that belong to in-scope clients or have no client
-        // at all. Payer-level payments without a client therefore appear under every payer filter.
+        // Lists payments from the period start that belong to in-scope clients, or that have no
+        // client and were made by the payer filtered on (any payer under "Tous les payeurs").
         DateTime start = PeriodStart();
+        string filter = payerFilter.SelectedItem as string ?? "Tous les payeurs";
         HashSet<string> payerNames = FilteredClients()
             .Select(client => client.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Newest first and capped at 300 rows, so older payments in a long period are not listed
         // even though RefreshKpis still sums them.
         var rows = payments
             .Where(payment => payment.Timestamp >= start)
-            .Where(payment => string.IsNullOrWhiteSpace(payment.ClientName) || payerNames.Contains(payment.ClientName))
+            .Where(payment => string.IsNullOrWhiteSpace(payment.ClientName)
+                ? filter == "Tous les payeurs" || string.Equals(payment.Payer, filter, StringComparison.OrdinalIgnoreCase)
+                : payerNames.Contains(payment.ClientName))
             .OrderByDescending(payment => payment.Timestamp)
             .Take(300)
             .ToList();
@@ -671,10 +674,12 @@ internal class ReglementsView : UserControl
         // Recharges and due cover all time for in-scope clients, while the collected figure is
         // limited to the period. Only the middle card changes when the period changes.
         DateTime start = PeriodStart();
+        string filter = payerFilter.SelectedItem as string ?? "Tous les payeurs";
         var clientsInScope = FilteredClients().ToList();
         decimal recharges = clientsInScope.Sum(client => ModernUi.Recharges(client, operations));
         decimal due = clientsInScope.Sum(client => ModernUi.Outstanding(client, operations, payments));
-        // Les règlements sans client (saisis au niveau du payeur) font aussi partie de l'« encaissé ».
+        // Les règlements sans client (saisis au niveau du payeur) font aussi partie de l'« encaissé »
+        // de leur payeur, comme dans RefreshPayments.
         HashSet<string> names = clientsInScope.Select(client => client.Name)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Only entries that PayerSettlement.IsCashIn accepts count as money received in this
@@ -682,7 +687,9 @@ internal class ReglementsView : UserControl
         decimal paid = payments
             .Where(PayerSettlement.IsCashIn)
             .Where(payment => payment.Timestamp >= start)
-            .Where(payment => string.IsNullOrWhiteSpace(payment.ClientName) || names.Contains(payment.ClientName))
+            .Where(payment => string.IsNullOrWhiteSpace(payment.ClientName)
+                ? filter == "Tous les payeurs" || string.Equals(payment.Payer, filter, StringComparison.OrdinalIgnoreCase)
+                : names.Contains(payment.ClientName))
             .Sum(payment => payment.Amount);
 
         rechargeKpi.Text = ModernUi.Money(recharges) + " DA";

@@ -255,7 +255,7 @@ internal class ShellForm : Form
                 if (shortVersion.StartsWith("V", StringComparison.OrdinalIgnoreCase)) return shortVersion.ToUpperInvariant();
             }
             var version = Assembly.GetEntryAssembly()?.GetName().Version;
-            return version == null ? "V2" : $"V{version.Major}.{version.Build}";
+            return version == null ? "V2" : $"V{version.Major}.{version.Minor}";
         }
         catch { return "V2"; }
     }
@@ -296,6 +296,7 @@ internal class ShellForm : Form
             // long, so the two never overlap.
             statusDetail.Location = new Point(Math.Max(statusLabel.Right + 20, 220), 8);
         };
+        statusLabel.SizeChanged += (_, _) => statusDetail.Left = Math.Max(statusLabel.Right + 20, 220);
         return bar;
     }
 

@@ -153,6 +153,7 @@ internal static class ShellProgram
         {
             ShowInTaskbar = false,
             Opacity = .01,
+            StartPosition = FormStartPosition.Manual,
             Location = new System.Drawing.Point(-4000, -4000)
         };
         form.Show();
