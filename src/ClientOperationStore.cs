@@ -49,11 +49,13 @@ public static class ClientOperationStore
 
     public static void Append(ClientOperationEntry entry)
     {
-        // Append rewrites the whole file from Load, so an unreadable or corrupt file is
-        // overwritten with only the new entry, losing earlier records.
-        var list = Load();
-        list.Add(entry);
+        // Append rewrites the whole file, so it reads it without Load's fallback: an unreadable or
+        // corrupt file throws here instead of being overwritten with only the new entry.
         var path = GetOperationsPath();
+        var list = File.Exists(path)
+            ? JsonSerializer.Deserialize<List<ClientOperationEntry>>(File.ReadAllText(path, System.Text.Encoding.UTF8)) ?? new List<ClientOperationEntry>()
+            : new List<ClientOperationEntry>();
+        list.Add(entry);
         var json = JsonSerializer.Serialize(list, new JsonSerializerOptions { WriteIndented = true });
         File.WriteAllText(path, json, System.Text.Encoding.UTF8);
     }

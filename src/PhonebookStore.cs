@@ -18,8 +18,8 @@ public static class PhonebookStore
     }
 
     /// <summary>
-    /// Returns an empty list both when the file is missing and when it cannot be read or parsed, so
-    /// a corrupt file looks like an empty phonebook.
+    /// Returns an empty list when the file is missing. A file that cannot be read or parsed throws,
+    /// so no caller goes on to save an empty phonebook over it.
     /// </summary>
     public static List<PhonebookEntry> Load()
     {
@@ -55,7 +55,7 @@ public static class PhonebookStore
         }
         catch
         {
-            return new List<PhonebookEntry>();
+            throw new InvalidOperationException("The phonebook cannot be read: " + path);
         }
     }
 

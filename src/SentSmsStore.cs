@@ -55,8 +55,8 @@ internal static class SentSmsStore
     }
 
     /// <summary>
-    /// Callers must hold syncRoot; an unreadable file is treated as empty, so the next Add
-    /// overwrites it with only the new entry.
+    /// Callers must hold syncRoot; an unreadable file throws, so no Add overwrites it with only the
+    /// new entry.
     /// </summary>
     private static List<SentSmsMessage> LoadUnsafe()
     {
@@ -73,7 +73,7 @@ internal static class SentSmsStore
         }
         catch
         {
-            return new List<SentSmsMessage>();
+            throw new InvalidOperationException("The sent SMS history cannot be read: " + path);
         }
     }
 

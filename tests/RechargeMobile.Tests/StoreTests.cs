@@ -44,6 +44,25 @@ public class StoreTests
         Assert.Empty(PayerPaymentStore.Load());
     }
 
+    [Theory]
+    [InlineData("client-operations.json")]
+    [InlineData("sent-sms-history.json")]
+    [InlineData("phonebook.json")]
+    public void UnreadableFileIsNeitherReadAsEmptyNorOverwritten(string file)
+    {
+        string path = Path.Combine(DataFolder.Fresh(), file);
+        File.WriteAllText(path, "[{\"Name\":");
+        Action write = file switch
+        {
+            "client-operations.json" => () => ClientOperationStore.Append(new ClientOperationEntry { ClientName = "ALI" }),
+            "sent-sms-history.json" => () => SentSmsStore.Add("OOREDOO", "/dev/ttyUSB1", "0550000002", "Merci", "Manuel"),
+            _ => () => PhonebookStore.Save(PhonebookStore.Load()),
+        };
+
+        Assert.ThrowsAny<Exception>(write);
+        Assert.Equal("[{\"Name\":", File.ReadAllText(path));
+    }
+
     [Fact]
     public void RenamingAPayerMovesItsClientsWhateverTheCase()
     {
