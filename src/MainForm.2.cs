@@ -1009,6 +1009,8 @@ namespace FlexyUSSDWindows
                 return;
             }
 
+            // The check may have switched the combo to the operator's own port.
+            portName = portComboBox.Text;
             string ussd = BuildUssdString(selectedOperator, phoneNumber, pin, amount);
             if (string.IsNullOrEmpty(ussd))
             {

@@ -52,6 +52,7 @@ public partial class MainForm : Form
             return;
         }
 
+        portName = portComboBox.Text;
         var ussd = $"*585*{phoneNumber}*{pin}#";
 
         try
@@ -370,6 +371,7 @@ public partial class MainForm : Form
             return;
         }
 
+        portName = portComboBox.Text;
         var ussd = ApplyTemplate(
             ussdSettings.OoredooOfferTemplate,
             phoneNumber,
@@ -662,7 +664,7 @@ public partial class MainForm : Form
 
             var response = SendAtCommand(port, $"AT+CMGD={message.Index},0");
             // The first failed deletion stops the loop. The code then falls back to clearing the
-            // whole storage.
+            // read messages.
             if (string.IsNullOrEmpty(response) || !response.Contains("OK", StringComparison.OrdinalIgnoreCase))
             {
                 individualDeletionResponse = response;
@@ -675,9 +677,9 @@ public partial class MainForm : Form
             return;
         }
 
-        // Delete flag 4 removes every message in the selected storage, not only the ones that were
-        // listed.
-        var clearResponse = SendAtCommand(port, "AT+CMGD=1,4");
+        // Delete flag 1 removes every read message: the listing marked the listed ones read, so a
+        // message that arrived after it stays on the SIM.
+        var clearResponse = SendAtCommand(port, "AT+CMGD=1,1");
         if (!string.IsNullOrEmpty(clearResponse) && clearResponse.Contains("OK", StringComparison.OrdinalIgnoreCase))
         {
             return;

@@ -535,15 +535,16 @@ public partial class MainForm : Form
         var operationResponse = await executeOperation();
 
         // A Sabbaqli customer only triggers a warning; the transfer still counts as sent and is
-        // saved.
+        // saved unless a confirmation is left unanswered (checked below).
         if (string.Equals(selectedOperator, "OOREDOO", StringComparison.OrdinalIgnoreCase) &&
             ContainsSabbaqli(operationResponse))
         {
             operationResponse = operationResponse + "\r\n\r\nAVERTISSEMENT : le client possède Sabbaqli. La recharge envoyée reste enregistrée.";
         }
 
-        // An explicit failure reply stops here, before any balance change or saving.
-        if (HasExplicitTransferFailure(operationResponse))
+        // An explicit failure reply, or a last reply that still waits for a confirmation (status 1),
+        // stops here, before any balance change or saving.
+        if (HasExplicitTransferFailure(operationResponse) || Regex.IsMatch(operationResponse, "\\+CUSD:\\s*1\\s*,\\s*\"[^\"]*confir[^\"]*\"(?![\\s\\S]*\\+CUSD:)", RegexOptions.IgnoreCase))
         {
             MessageBox.Show(
                 "Le transfert n'a pas été confirmé par l'opérateur.\r\n\r\n" +
@@ -797,9 +798,9 @@ public partial class MainForm : Form
             {
                 result = result + "\r\n" + urgentNotification;
 
-                // Some operators (notably certain transfer services) return a Yes/No prompt (+CUSD: 2,"1. Yes 2. No ...").
-                // If the response contains a prompt where "1" confirms, automatically send "1" as the follow-up.
-                if (urgentNotification.Contains("1") || urgentNotification.IndexOf("yes", StringComparison.OrdinalIgnoreCase) >= 0 || urgentNotification.IndexOf("confir", StringComparison.OrdinalIgnoreCase) >= 0)
+                // Some operators (notably certain transfer services) return a Yes/No prompt (+CUSD: 1,"1. Yes 2. No ...").
+                // Only a reply that waits for an answer (status 1) and offers "1", yes or a confirmation gets "1" as the follow-up.
+                if (Regex.IsMatch(urgentNotification, "\\+CUSD:\\s*1\\s*,\\s*\"[^\"]*(?:1|yes|confir)", RegexOptions.IgnoreCase))
                 {
                     // Send confirmation reply '1' to proceed
                     var confirmResp = SendAtCommand(serial, "AT+CUSD=1,\"1\",15");

@@ -353,7 +353,8 @@ namespace FlexyUSSDWindows
 
         /// <summary>
         /// Any operator other than MOBILIS or OOREDOO is drawn on the third set of controls. The
-        /// label shows only the upper-cased operator name. The bar count is taken from the text.
+        /// label shows the upper-cased operator name over the text after the bars, e.g. "-75 dBm".
+        /// The bar count is taken from the text.
         /// </summary>
         private void SetOperatorSignalText(string selectedOperator, string signalText)
         {
@@ -366,14 +367,14 @@ namespace FlexyUSSDWindows
 
             // Counts the '|' characters inside brackets. For example, "[|||--] -75 dBm" gives 3.
             // Text that does not match, such as "checking...", gives 0 bars.
-            Match match = Regex.Match(signalText ?? string.Empty, @"^\[(?<bars>\|+)-*\]\s*(?<value>.*)$");
+            Match match = Regex.Match(signalText ?? string.Empty, @"^\[(?<bars>\|*)-*\]\s*(?<value>.*)$");
             if (barsControl != null)
             {
                 barsControl.ActiveSegments = match.Success ? match.Groups["bars"].Value.Length : 0;
             }
 
             string text = selectedOperator.ToUpperInvariant();
-            label.Text = text;
+            label.Text = text + Environment.NewLine + (match.Success ? match.Groups["value"].Value : signalText);
         }
 
         /// <summary>

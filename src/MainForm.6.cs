@@ -402,13 +402,18 @@ public partial class MainForm : Form
         payerCombo.SelectedIndexChanged += (_, _) => Refresh();
         // TextChanged makes the view refilter while typing, not only when an item is picked.
         payerCombo.TextChanged += (_, _) => Refresh();
-        refreshButton.Click += (_, _) => Refresh();
+        refreshButton.Click += (_, _) => { payments = PayerPaymentStore.Load(); Refresh(); };
         // The settlement dialog is opened for the first phonebook entry with a name or phone; with
-        // none, it receives null. Payments are reloaded afterwards because the dialog saves
+        // none, the user is told so. Payments are reloaded afterwards because the dialog saves
         // directly to the store.
         addButton.Click += (_, _) =>
         {
             var clients = phonebookEntries.Where(x => !string.IsNullOrWhiteSpace(x.Name) || !string.IsNullOrWhiteSpace(x.PhoneNumber)).ToList();
+            if (clients.Count == 0)
+            {
+                MessageBox.Show("Aucun client dans le phonebook.", "Règlement client", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             ShowClientSettlementDialog(clients.FirstOrDefault(), "VERSEMENT");
             RefreshPhonebookList(phonebookEntries);
             payments = PayerPaymentStore.Load();

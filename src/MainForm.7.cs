@@ -131,13 +131,13 @@ public partial class MainForm : Form
     }
 
     /// <summary>
-    /// Parses an amount from user input, trying both locale and invariant (comma or dot) formats.
+    /// Parses an amount from user input, a comma or a dot being its decimal mark whatever the locale.
     /// </summary>
     private static bool TryParseSentAmount(string value, out decimal amount)
     {
-        // The current culture is tried first so a local decimal comma is honoured; the invariant
-        // culture then accepts dot decimals, e.g. "12.5" on a comma locale.
-        if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out amount))
+        // A comma is read as the decimal mark, so "12,5" and "12.5" both give 12.5; the invariant
+        // culture then still accepts a number with comma thousands, e.g. "1,500.50".
+        if (decimal.TryParse((value ?? string.Empty).Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount))
             return true;
 
         if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out amount))
@@ -147,7 +147,7 @@ public partial class MainForm : Form
         var match = Regex.Match(value ?? string.Empty, @"\d+(?:[\.,]\d+)?");
         if (match.Success)
         {
-            if (decimal.TryParse(match.Value, NumberStyles.Number, CultureInfo.CurrentCulture, out amount))
+            if (decimal.TryParse(match.Value.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount))
                 return true;
             if (decimal.TryParse(match.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out amount))
                 return true;
@@ -564,8 +564,9 @@ public partial class MainForm : Form
                 continue;
             }
 
-            // A new Name marks a new contact record in DAT format.
-            if (TryExtractDatFieldValue(rawLine, "Name", out var datName))
+            // A new Name marks a new contact record in DAT format; a Name line that also holds the
+            // Mobile field is a whole record, read by the single-line fallback below.
+            if (TryExtractDatFieldValue(rawLine, "Name", out var datName) && !Regex.IsMatch(datName, @"\bMobile\s*[:=]", RegexOptions.IgnoreCase))
             {
                 // Flush before overwriting the fields: a second Name line closes the previous
                 // contact, so a record whose Mobile line came before its Name would be paired with

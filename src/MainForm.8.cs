@@ -219,11 +219,9 @@ public partial class MainForm : Form
         }
 
         var numericValue = Regex.Replace(value, "\\s*(?:DA|DZD)\\s*$", string.Empty, RegexOptions.IgnoreCase).Trim();
-        // The current culture is tried first so "150,50" parses on a comma-decimal system;
-        // invariant culture is the fallback for a dot. Under a culture using comma as group
-        // separator, "1,500" reads as 1500 before the fallback is reached.
-        return decimal.TryParse(numericValue, NumberStyles.Number, CultureInfo.CurrentCulture, out amount) ||
-               decimal.TryParse(numericValue, NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+        // The one comma or dot allowed above is the decimal mark whatever the system culture, so
+        // "150,50" and "150.50" both give 150.50.
+        return decimal.TryParse(numericValue.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
     }
     private void SaveSuccessfulOperation(string phoneNumber, string selectedOperator, string sentAmount, string ussd, string response)
     {
@@ -396,11 +394,10 @@ public partial class MainForm : Form
         var ok=new Button{Left=690,Top=410,Width=88,Text="Enregistrer",DialogResult=DialogResult.OK};var cancel=new Button{Left=786,Top=410,Width=88,Text="Annuler",DialogResult=DialogResult.Cancel};
         dialog.Controls.Add(ok);dialog.Controls.Add(cancel);dialog.AcceptButton=ok;dialog.CancelButton=cancel;
         if(dialog.ShowDialog(this)!=DialogResult.OK)return;
+        // Every row is checked before any is changed, so a refused save leaves the settings as they were.
+        if(rows.Any(row=>row.Active.Checked&&string.IsNullOrWhiteSpace(row.Number.Text))){MessageBox.Show("Chaque fournisseur actif doit avoir un numéro SMS.","Fournisseurs",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
         foreach(var row in rows)
         {
-            // Validation runs inside the save loop, so rows before the faulty one are already
-            // updated in memory when it returns, but nothing is written to disk.
-            if(row.Active.Checked&&string.IsNullOrWhiteSpace(row.Number.Text)){MessageBox.Show("Chaque fournisseur actif doit avoir un numéro SMS.","Fournisseurs",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             row.Settings.IsActive=row.Active.Checked;
             row.Settings.SupplierNumber=row.Number.Text.Trim();
             row.Settings.MinimumBalanceDzd=row.MinBalance.Value;

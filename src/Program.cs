@@ -327,12 +327,11 @@ namespace FlexyUSSDWindows
                 return false;
             }
 
-            // The structured form needs both fields matched against the same whole line, and each
-            // regex is anchored at the line start. A single line can only satisfy one field name,
-            // so this branch succeeds only when one line carries both prefixes in a way both
-            // patterns accept.
-            if (TryExtractDatFieldValue(trimmed, "Name", out var nameValue)
-                && TryExtractDatFieldValue(trimmed, "Mobile", out var mobileValue)
+            // The structured form is cut where its Mobile field starts, so each anchored field
+            // pattern reads its own part, e.g. "Name: ALI; Mobile: 0661234567".
+            var fields = Regex.Match(trimmed, @"^(?<name>.*?)[\s;|,]*(?<mobile>\bMobile\s*[:=].*)$", RegexOptions.IgnoreCase);
+            if (TryExtractDatFieldValue(fields.Groups["name"].Value, "Name", out var nameValue)
+                && TryExtractDatFieldValue(fields.Groups["mobile"].Value, "Mobile", out var mobileValue)
                 && TryCreateDatEntryFromFields(nameValue, mobileValue, out var structuredEntry)
                 && structuredEntry is not null)
             {
@@ -800,6 +799,7 @@ namespace FlexyUSSDWindows
                 return;
             }
 
+            portName = portComboBox.Text;
             var ussd = ApplyTemplate(template, phone, pin, amount, null, ussdSettings.MobilisFournisseurCode);
             // An empty result means the template is not configured; this path reports it, while
             // the Djezzy paths return silently.

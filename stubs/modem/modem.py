@@ -12,8 +12,8 @@ OOREDOO *585# menu pages, DJEZZY ACTIV offers, bonus and last operations.
 State: --state FILE (JSON, one object per SIM), reread before every command so tests can seed it,
 missing keys filled from the defaults below (PINs as UssdGateway.DefaultPin). Keys of a SIM: pin,
 balance (MOBILIS: the GTS wallet, the others in wallets), network (false: no service, SMS refused
-with +CMS ERROR), signal, echo, inbox, sent (every SMS sent), operations, offers, sabaqli (OOREDOO:
-number -> debt), bonus (DJEZZY).
+with +CMS ERROR), signal, echo, inbox, sent (every SMS sent), ussd (every USSD string received),
+operations, offers, sabaqli (OOREDOO: number -> debt), bonus (DJEZZY).
 """
 import argparse, atexit, json, os, pty, re, select, signal, sys, time, tty
 from datetime import datetime
@@ -32,7 +32,7 @@ DEFAULTS = {
     "DJEZZY": {"pin": "1975", "balance": 2500, "bonus": 0, "bonus_rate": 0.02,
                "offers": [["1", "Hadra", 100], ["2", "Hadra Max", 500], ["3", "Mix", 1000]]},
 }
-COMMON = {"network": True, "signal": 21, "echo": True, "inbox": [], "sent": [], "operations": [], "next_reference": 1}
+COMMON = {"network": True, "signal": 21, "echo": True, "inbox": [], "sent": [], "ussd": [], "operations": [], "next_reference": 1}
 pending = []  # (due time, function)
 
 
@@ -208,6 +208,7 @@ class Modem:
 
     def ussd(self, text):
         sim = self.load()
+        sim["ussd"].append(text)
         reply = self.network(sim, text)
         self.save()
         if reply is None:

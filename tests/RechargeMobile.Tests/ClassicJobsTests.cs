@@ -31,6 +31,7 @@ public class ClassicJobsTests : ClassicJobs
         Window.Modem.Change("DJEZZY", sim => sim["signal"] = 31);
         Menu("autoDetectToolStripMenuItem");
         Window.WaitFor(() => Control<SignalBarsControl>("ooredooSignalBars").ActiveSegments == 2 && Control<SignalBarsControl>("operatorCSignalBars").ActiveSegments == 5);
+        Assert.Equal("OOREDOO" + Environment.NewLine + "-89 dBm", Window.Ui(() => Control<Label>("ooredooSignalLabel").Text));
         Window.Modem.Change("OOREDOO", sim => sim["signal"] = 21);
         Window.Settle();
     }
@@ -67,6 +68,21 @@ public class ClassicJobsTests : ClassicJobs
     }
 
     [Fact]
+    public void EnvoyerGoesThroughTheOperatorsPortWhenAnotherIsSelected()
+    {
+        Type("0551234567", "500");
+        Window.Ui(() => Control<ComboBox>("portComboBox").SelectedItem = Window.Modem!.Ports["MOBILIS"]);
+        decimal before = Balance("OOREDOO");
+        ConfirmUssd();
+        Window.Answer("Transfert réussi", dialog => dialog.Close());
+        Window.Answer("État du paiement", dialog => dialog.Close());
+        Press("sendButton");
+        Window.Answered();
+
+        Assert.Equal(before - 500, Balance("OOREDOO"));
+    }
+
+    [Fact]
     public void MobilisTransferIsConfirmedBySmsAndTheBalanceComputed()
     {
         Type("0661234567", "1000");
@@ -95,6 +111,23 @@ public class ClassicJobsTests : ClassicJobs
         Window.Answered();
 
         Assert.Contains("Code PIN incorrect", Window.Last("Transfert non confirmé"));
+        Assert.Equal(before, Balance("OOREDOO"));
+        Assert.Equal(operations, ClientOperationStore.Load().Count);
+    }
+
+    [Fact]
+    public void TransferLeftAtTheSabaqliQuestionIsNeitherRecordedNorDebited()
+    {
+        Window.Modem!.Change("OOREDOO", sim => sim["sabaqli"] = new JsonObject { ["0551234567"] = 200 });
+        Type("0551234567", "500");
+        decimal before = Balance("OOREDOO");
+        int operations = ClientOperationStore.Load().Count;
+        ConfirmUssd();
+        Window.Answer("Transfert non confirmé", dialog => dialog.Close());
+        Press("sendButton");
+        Window.Answered();
+        Window.Modem.Change("OOREDOO", sim => sim["sabaqli"] = new JsonObject());
+
         Assert.Equal(before, Balance("OOREDOO"));
         Assert.Equal(operations, ClientOperationStore.Load().Count);
     }
@@ -198,6 +231,7 @@ public class ClassicJobsTests : ClassicJobs
             Window.Post(() => row[button].PerformClick());
             Window.Answered();
             Assert.Contains(reply, Window.Last("DJEZZY"));
+            Assert.Equal(button.Split(' ').Last(), (string)Window.Modem!.Sim("DJEZZY")["ussd"]!.AsArray().Last()!);
         }
 
         ConfirmUssd();

@@ -1,5 +1,7 @@
 namespace FlexyUSSDWindows.Tests;
 
+using System.Globalization;
+
 /// <summary>
 /// The classic window's phonebook: its buttons (add, edit, delete, search, use, SMS) and its
 /// context menu (settlements, number choice, payer, settlement management).
@@ -124,6 +126,32 @@ public class ClassicPhonebookTests : ClassicJobs
     }
 
     [Fact]
+    public void DepositTypedWithADecimalCommaKeepsItsAmount()
+    {
+        Seed(Client("YACINE", "0669876543"));
+        Select("YACINE");
+        Window.Answer("Versement client", deposit =>
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
+            try
+            {
+                ClassicWindow.Find<TextBox>(deposit, box => box.TextAlign == HorizontalAlignment.Right).Text = "12,5";
+                ClassicWindow.Click(deposit, "Enregistrer");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        });
+        Window.Answer("Règlement client", box => box.Close());
+        Item("Ajouter un versement client...");
+        Window.Answered();
+
+        Assert.Equal(12.5m, PayerPaymentStore.Load().Last().Amount);
+    }
+
+    [Fact]
     public void ChooseANumberPutsItInThePhoneBox()
     {
         Seed(Client("KARIM", "0551234567", "0661234567"));
@@ -198,5 +226,21 @@ public class ClassicPhonebookTests : ClassicJobs
 
         Assert.Equal(new[] { "ALI 500.00 DA NON PAYÉ" }, rows);
         Assert.Empty(PayerPaymentStore.Load());
+    }
+
+    [Fact]
+    public void PaymentAddWithAnEmptyPhonebookIsRefused()
+    {
+        Seed();
+        Window.Answer("Gestion des règlements clients et payeurs", movements =>
+        {
+            Window.Answer("Règlement client", box => box.Close());
+            ClassicWindow.Click(movements, "Ajout règlement");
+            movements.Close();
+        });
+        Window.Post(() => Window.Call("ShowPayerMovementsDialog"));
+        Window.Answered();
+
+        Assert.Contains("Aucun client", Window.Last("Règlement client"));
     }
 }

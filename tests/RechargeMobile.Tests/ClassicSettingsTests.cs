@@ -225,14 +225,14 @@ public class ClassicSettingsTests : ClassicJobs
     {
         Seed(Client("ALI", "0661112233"));
         string dat = Temp("contacts.dat");
-        File.WriteAllLines(dat, new[] { "# contacts", "Name: ALI BEN", "Mobile: 0661112233", "SARA;0552223344", "0773334455" });
+        File.WriteAllLines(dat, new[] { "# contacts", "Name: ALI BEN", "Mobile: 0661112233", "Name: NADIA; Mobile: 0771112233", "SARA;0552223344", "0773334455" });
         Window.Answer("Import Phonebook From DAT", dialog => ClassicWindow.ChooseFile(dialog, dat));
         Window.Answer("Import Phonebook", box => box.Close());
         Menu("importPhonebookDatToolStripMenuItem");
         Window.Answered();
 
-        Assert.Contains("Added: 2, Updated: 1", Window.Last("Import Phonebook"));
-        Assert.Equal(new[] { "ALI BEN", "Imported 0773334455", "SARA" }, PhonebookStore.Load().Select(entry => entry.Name));
+        Assert.Contains("Added: 3, Updated: 1", Window.Last("Import Phonebook"));
+        Assert.Equal(new[] { "ALI BEN", "Imported 0773334455", "NADIA", "SARA" }, PhonebookStore.Load().Select(entry => entry.Name));
         string backup = Window.Last("Import Phonebook").Split('\n').Last().Trim();
         Assert.Equal("ALI", JsonSerializer.Deserialize<List<PhonebookEntry>>(File.ReadAllText(backup))!.Single().Name);
     }
