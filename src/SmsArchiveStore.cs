@@ -184,14 +184,14 @@ public static class SmsArchiveStore
                 settings.DjezzySupplierCredit?.SupplierNumber
             }
             .Where(number => !string.IsNullOrWhiteSpace(number))
-            .Select(NormalizeNumber)
+            .Select(number => NormalizeNumber(number).TrimStart('0'))
             .Where(number => number.Length >= 4)
             .ToList();
 
         var sender = NormalizeNumber(header);
         var normalizedBody = (body ?? string.Empty).ToLowerInvariant();
-        // Both sides are reduced to digits, so "+213 661..." and "0661..." style formats can still
-        // contain the same supplier digits.
+        // Both sides are reduced to digits and the supplier's leading zeros dropped, so a sender
+        // "+213 661..." still contains the digits of a supplier saved as "0661...".
         var hasSupplierNumber = supplierNumbers.Any(number => sender.Contains(number, StringComparison.Ordinal));
         var hasIncomingCreditWording = normalizedBody.Contains("crédit")
             || normalizedBody.Contains("credit")
