@@ -194,11 +194,11 @@ internal static class MobilisSms
         Require(Send(port, "AT+CSCS=\"GSM\""), "Impossible de fixer le jeu de caractères GSM.");
         Require(Send(port, "AT+CMGF=1"), "Impossible de passer le modem en mode texte.");
         Require(Send(port, "AT+CPMS=\"SM\",\"SM\",\"SM\""), "Impossible de sélectionner la mémoire SIM.");
-        // A long listing may outlast Send's 6 s window, so the rest is read until OK appears.
+        // A long listing may outlast Send's 6 s window, so the rest is read until its result line.
         var raw = Send(port, "AT+CMGL=\"ALL\"");
-        if (!raw.Contains("OK", StringComparison.OrdinalIgnoreCase))
+        if (!Regex.IsMatch(raw, UssdGateway.ResultLine))
         {
-            var remainder = Wait(port, 6000, "OK");
+            var remainder = Wait(port, 6000, UssdGateway.ResultLine);
             if (!string.IsNullOrEmpty(remainder))
                 raw += Environment.NewLine + remainder;
         }
@@ -228,9 +228,9 @@ internal static class MobilisSms
         if (failure is null)
             return;
 
-        // After the first failed delete, falls back to deleting every read message in SIM storage;
-        // its reply is not checked.
-        Send(port, "AT+CMGD=1,4");
+        // After the first failed delete, falls back to deleting every read message in SIM storage,
+        // which the listing marked read; unread ones that came since stay. Its reply is not checked.
+        Send(port, "AT+CMGD=1,1");
     }
 
     public static List<InboxMessage> ParseMessages(string cmglResponse)
@@ -412,18 +412,16 @@ internal static class MobilisSms
 
         var watch = Stopwatch.StartNew();
         var sb = new StringBuilder();
-        // Stops at the first OK or ERROR or after 6 s; on timeout it returns whatever partial text
-        // arrived.
+        // Stops at the first OK or ERROR result line or after 6 s; on timeout it returns whatever
+        // partial text arrived.
         while (watch.ElapsedMilliseconds < 6000)
         {
             var chunk = port.ReadExisting();
             if (!string.IsNullOrEmpty(chunk))
             {
                 sb.Append(chunk);
-                var snapshot = sb.ToString();
-                // Substring test, so "OK" inside earlier echoed text also ends the read.
-                if (snapshot.Contains("OK", StringComparison.OrdinalIgnoreCase)
-                    || snapshot.Contains("ERROR", StringComparison.OrdinalIgnoreCase))
+                // Only a whole result line ends the read, not "ok" inside an SMS body.
+                if (Regex.IsMatch(sb.ToString(), UssdGateway.ResultLine))
                 {
                     break;
                 }
@@ -434,7 +432,7 @@ internal static class MobilisSms
         return sb.ToString();
     }
 
-    private static string Wait(SerialPort port, int timeoutMs, string token)
+    private static string Wait(SerialPort port, int timeoutMs, string pattern)
     {
         var watch = Stopwatch.StartNew();
         var sb = new StringBuilder();
@@ -446,7 +444,7 @@ internal static class MobilisSms
                 if (!string.IsNullOrEmpty(chunk))
                 {
                     sb.Append(chunk);
-                    if (sb.ToString().Contains(token, StringComparison.OrdinalIgnoreCase))
+                    if (Regex.IsMatch(sb.ToString(), pattern))
                         break;
                 }
             }

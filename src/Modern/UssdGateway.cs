@@ -1068,6 +1068,12 @@ internal static class UssdGateway
         WriteTimeout = timeoutMs
     };
 
+    /// <summary>
+    /// A final result line (OK, ERROR, +CME ERROR or +CMS ERROR) alone on its line, so that "ok" or
+    /// "error" inside an SMS or a network text does not end a read.
+    /// </summary>
+    internal const string ResultLine = @"(?m)^(?:OK|ERROR|\+CM[ES] ERROR:.*)\r?\n";
+
     private static void Require(string? response, string errorMessage)
     {
         // "OK" is searched anywhere in the text, ignoring case, not only as a final result line.
@@ -1099,8 +1105,9 @@ internal static class UssdGateway
 
         var stopwatch = Stopwatch.StartNew();
         var buffer = new StringBuilder();
-        // Each command waits at most 5 s. It stops early on OK, ERROR or a ">" prompt. On timeout,
-        // whatever has been received so far is returned, possibly an empty string.
+        // Each command waits at most 5 s. It stops early on an OK or ERROR result line or a ">"
+        // prompt. On timeout, whatever has been received so far is returned, possibly an empty
+        // string.
         while (stopwatch.ElapsedMilliseconds < 5000)
         {
             var chunk = port.ReadExisting();
@@ -1108,8 +1115,7 @@ internal static class UssdGateway
             {
                 buffer.Append(chunk);
                 var text = buffer.ToString();
-                if (text.Contains("OK", StringComparison.OrdinalIgnoreCase)
-                    || text.Contains("ERROR", StringComparison.OrdinalIgnoreCase)
+                if (Regex.IsMatch(text, ResultLine)
                     || text.Contains(">", StringComparison.Ordinal))
                 {
                     break;

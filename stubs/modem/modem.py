@@ -13,7 +13,8 @@ State: --state FILE (JSON, one object per SIM), reread before every command so t
 missing keys filled from the defaults below (PINs as UssdGateway.DefaultPin). Keys of a SIM: pin,
 balance (MOBILIS: the GTS wallet, the others in wallets), network (false: no service, SMS refused
 with +CMS ERROR), signal, echo, inbox, sent (every SMS sent), operations, offers, sabaqli (OOREDOO:
-number -> debt), bonus (DJEZZY).
+number -> debt), bonus (DJEZZY), line_delay (seconds between the lines of an AT+CMGL listing, as a
+slow SIM gives them).
 """
 import argparse, atexit, json, os, pty, re, select, signal, sys, time, tty
 from datetime import datetime
@@ -158,7 +159,10 @@ class Modem:
             for sms in listed:
                 sms["status"] = "REC READ"
             self.save()
-            return text + ("\r\n" if text else "") + ok
+            reply, delay = text + ("\r\n" if text else "") + ok, sim.get("line_delay", 0)
+            for number, line in enumerate(reply.splitlines(True) if delay else []):
+                pending.append((time.time() + delay * number, lambda line=line: self.write(line)))
+            return None if delay else reply
         if cmd.startswith("+CMGR="):
             sms = next((s for s in sim["inbox"] if str(s["index"]) == cmd[6:].strip()), None)
             if sms is None:

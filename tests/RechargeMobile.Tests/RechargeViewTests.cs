@@ -1,5 +1,6 @@
 namespace FlexyUSSDWindows.Tests;
 
+using System.Text.Json.Nodes;
 using FlexyUSSDWindows.Modern;
 
 /// <summary>
@@ -90,6 +91,47 @@ public class RechargeViewTests
         // Solde inconnu : la fenêtre de contrôle l'a relu par SMS avant l'envoi, puis le paiement a été noté.
         Assert.Contains(dialogs, dialog => dialog.StartsWith("Vérification du solde"));
         Assert.Equal(510m, PayerPaymentStore.Load().Single().Amount);
+    }
+
+    [Fact]
+    public void InboxSmsWithOkInsideAWordIsArchivedWhole()
+    {
+        using var modem = Start();
+        const string body = "Suivez-nous sur Facebook.\nBonus de 100 DA offert ce week-end.";
+        modem.Change("MOBILIS", sim =>
+        {
+            sim["line_delay"] = 0.3;
+            sim["inbox"] = new JsonArray(new JsonObject { ["body"] = body });
+        });
+        OnScreen(view => view.RefreshAsync());
+
+        Assert.Contains(SmsArchiveStore.LoadRetained(), sms => sms.Body == body.Replace("\n", Environment.NewLine));
+    }
+
+    [Fact]
+    public async Task SmsArrivingWhileTheInboxIsClearedIsKept()
+    {
+        using var modem = Start();
+        modem.Change("MOBILIS", sim =>
+        {
+            sim["line_delay"] = 0.5;
+            sim["inbox"] = new JsonArray(new JsonObject { ["body"] = "Premier" }, new JsonObject { ["body"] = "Second" });
+        });
+        // While the inbox is listed, another program deletes the second SMS and a new one arrives.
+        var meanwhile = Task.Run(() =>
+        {
+            while ((string?)modem.Sim("MOBILIS")["inbox"]![1]!["status"] != "REC READ") Thread.Sleep(50);
+            modem.Change("MOBILIS", sim =>
+            {
+                var inbox = sim["inbox"]!.AsArray();
+                inbox.RemoveAt(1);
+                inbox.Add(new JsonObject { ["index"] = 3, ["body"] = "Nouveau" });
+            });
+        });
+        OnScreen(view => view.RefreshAsync());
+        await meanwhile;
+
+        Assert.Contains(SmsArchiveStore.LoadRetained(), sms => sms.Body == "Nouveau");
     }
 
     [Fact]
