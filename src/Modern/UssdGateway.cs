@@ -247,8 +247,9 @@ internal static class UssdGateway
                 output.Add(initial);
             }
 
-            var response = WaitForResponse(port, 20000, "+CUSD:");
-            if (!string.IsNullOrWhiteSpace(response))
+            // The network answer may already have come with the OK of the command.
+            var response = HasCompleteCusd(initial) ? initial : WaitForResponse(port, 20000, "+CUSD:");
+            if (response != initial && !string.IsNullOrWhiteSpace(response))
             {
                 output.Add(response);
             }
@@ -263,8 +264,8 @@ internal static class UssdGateway
                     output.Add(pinReply);
                 }
 
-                response = WaitForResponse(port, 20000, "+CUSD:");
-                if (!string.IsNullOrWhiteSpace(response))
+                response = HasCompleteCusd(pinReply) ? pinReply : WaitForResponse(port, 20000, "+CUSD:");
+                if (response != pinReply && !string.IsNullOrWhiteSpace(response))
                 {
                     output.Add(response);
                 }
@@ -280,7 +281,7 @@ internal static class UssdGateway
                     output.Add(confirmReply);
                 }
 
-                var finalResponse = WaitForResponse(port, 20000, "+CUSD:");
+                var finalResponse = HasCompleteCusd(confirmReply) ? string.Empty : WaitForResponse(port, 20000, "+CUSD:");
                 if (!string.IsNullOrWhiteSpace(finalResponse))
                 {
                     output.Add(finalResponse);
@@ -319,8 +320,9 @@ internal static class UssdGateway
                 output.Add(initial);
             }
 
-            var response = WaitForResponse(port, 20000, "+CUSD:");
-            if (!string.IsNullOrWhiteSpace(response))
+            // The menu may already have come with the OK of the command.
+            var response = HasCompleteCusd(initial) ? initial : WaitForResponse(port, 20000, "+CUSD:");
+            if (response != initial && !string.IsNullOrWhiteSpace(response))
             {
                 output.Add(response);
             }
@@ -345,10 +347,14 @@ internal static class UssdGateway
                     output.Add(choiceReply);
                 }
 
-                var sabaqliResponse = WaitForResponse(port, 20000, "+CUSD:");
+                var sabaqliResponse = HasCompleteCusd(choiceReply) ? choiceReply : WaitForResponse(port, 20000, "+CUSD:");
                 if (!string.IsNullOrWhiteSpace(sabaqliResponse))
                 {
-                    output.Add(sabaqliResponse);
+                    if (sabaqliResponse != choiceReply)
+                    {
+                        output.Add(sabaqliResponse);
+                    }
+
                     response = sabaqliResponse;
                 }
                 else
@@ -367,7 +373,7 @@ internal static class UssdGateway
                     output.Add(confirmReply);
                 }
 
-                var finalResponse = WaitForResponse(port, 20000, "+CUSD:");
+                var finalResponse = HasCompleteCusd(confirmReply) ? string.Empty : WaitForResponse(port, 20000, "+CUSD:");
                 if (!string.IsNullOrWhiteSpace(finalResponse))
                 {
                     output.Add(finalResponse);

@@ -5,7 +5,8 @@ Each modem is a pseudo-terminal reached through a symlink that Mono's SerialPort
 (--base /dev/ttyUSB --first 0 gives /dev/ttyUSB0, 1, 2 in that order). It answers the AT commands
 both programs send: AT, ATE0/ATE1, AT+CMEE, AT+CSCS, AT+CMGF, AT+CSQ, AT+COPS?, AT+CPMS, AT+CMGL,
 AT+CMGR, AT+CMGD, AT+CMGS (> prompt, body up to Ctrl-Z) and AT+CUSD (OK at once, the +CUSD line
-half a second later; an open USSD session lives in the modem, so it survives closing the port).
+half a second later, or before the OK with cusd_with_ok; an open USSD session lives in the modem, so
+it survives closing the port).
 The network side computes every reply from the dialled code and the SIM's state: balances that
 transfers and offers reduce, the PIN check, MOBILIS balance and transfer confirmations sent by SMS,
 OOREDOO *585# menu pages, DJEZZY ACTIV offers, bonus and last operations.
@@ -13,8 +14,8 @@ State: --state FILE (JSON, one object per SIM), reread before every command so t
 missing keys filled from the defaults below (PINs as UssdGateway.DefaultPin). Keys of a SIM: pin,
 balance (MOBILIS: the GTS wallet, the others in wallets), network (false: no service, SMS refused
 with +CMS ERROR), signal, echo, inbox, sent (every SMS sent), operations, offers, sabaqli (OOREDOO:
-number -> debt), bonus (DJEZZY), line_delay (seconds between the lines of an AT+CMGL listing, as a
-slow SIM gives them).
+number -> debt), bonus (DJEZZY), cusd_with_ok, line_delay (seconds between the lines of an AT+CMGL
+listing, as a slow SIM gives them).
 """
 import argparse, atexit, json, os, pty, re, select, signal, sys, time, tty
 from datetime import datetime
@@ -197,7 +198,10 @@ class Modem:
             if not sim["network"]:
                 return self.error(30, "no network service")
             text = m.group(2).strip()
-            pending.append((time.time() + 0.5, lambda: self.ussd(text)))
+            if sim.get("cusd_with_ok"):
+                self.ussd(text)
+            else:
+                pending.append((time.time() + 0.5, lambda: self.ussd(text)))
             return ok
         return "\r\nERROR\r\n"
 

@@ -213,14 +213,18 @@ public class RechargeViewTests
         Assert.Equal(modem.Settings().MobilisPort + modem.Settings().OoredooPort + modem.Settings().DjezzyPort, saved.MobilisPort + saved.OoredooPort + saved.DjezzyPort);
     }
 
-    [Fact]
-    public void SabaqliDebtIsPaidWithTheAdjustedCredit()
+    /// <summary>cusdWithOk: the modem gives each +CUSD answer before the OK of its command.</summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void SabaqliDebtIsPaidWithTheAdjustedCredit(bool cusdWithOk)
     {
         using var modem = Start();
-        modem.Change("OOREDOO", sim => sim["sabaqli"] = new System.Text.Json.Nodes.JsonObject { ["0551234567"] = 100 });
+        modem.Change("OOREDOO", sim => sim["sabaqli"] = new JsonObject { ["0551234567"] = 100 });
         OnScreen(async view =>
         {
             await view.RefreshAsync();
+            modem.Change("OOREDOO", sim => sim["cusd_with_ok"] = cusdWithOk);
             Fill(view, "0551234567", "500");
             await view.SendAsync();
         });
@@ -230,10 +234,13 @@ public class RechargeViewTests
         Assert.Equal(2900m, (decimal)modem.Sim("OOREDOO")["balance"]!);
     }
 
-    [Fact]
-    public void OoredooActivationRecordsTheOffer()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void OoredooActivationRecordsTheOffer(bool cusdWithOk)
     {
         using var modem = Start();
+        modem.Change("OOREDOO", sim => sim["cusd_with_ok"] = cusdWithOk);
         OnScreen(view =>
         {
             view.Prefill("0551234567");
