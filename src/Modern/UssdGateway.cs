@@ -442,10 +442,10 @@ internal static class UssdGateway
                     SendAtCommand(port, "AT");
                     SendAtCommand(port, "AT+CMGF=1");
                     SendAtCommand(port, "AT+CSCS=\"GSM\"");
-                    var inbox = SendAtCommand(port, "AT+CMGL=\"ALL\"");
+                    // Only unread SMS are listed: a balance SMS of an earlier query was read when
+                    // it was listed, and the listing marks the new ones read. The newest match wins.
+                    var inbox = SendAtCommand(port, "AT+CMGL=\"REC UNREAD\"");
                     var bodies = ParseInboxBodies(inbox);
-                    // The newest matching SMS is taken, since AT+CMGL lists the whole inbox,
-                    // including older balance messages.
                     var balanceBody = bodies.LastOrDefault(IsMobilisBalanceSms);
                     if (balanceBody is null)
                     {
@@ -492,7 +492,9 @@ internal static class UssdGateway
                     SendAtCommand(port, "AT");
                     SendAtCommand(port, "AT+CMGF=1");
                     SendAtCommand(port, "AT+CSCS=\"GSM\"");
-                    var inbox = SendAtCommand(port, "AT+CMGL=\"ALL\"");
+                    // Only unread SMS are listed, so the confirmation of an earlier transfer of the
+                    // same amount, read when it was listed, is not taken for this one.
+                    var inbox = SendAtCommand(port, "AT+CMGL=\"REC UNREAD\"");
                     var bodies = ParseInboxBodies(inbox);
                     // A message matches only if it mentions a top-up, carries the exact amount
                     // sent and contains the number. The last matching SMS is returned.

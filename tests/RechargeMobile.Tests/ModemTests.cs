@@ -5,7 +5,8 @@ using FlexyUSSDWindows.Modern;
 /// <summary>
 /// The payer thank-you SMS through the GSM modem stand-in: PayerThanksSms.NotifyAsync →
 /// UssdGateway.SendSmsAsync → the OOREDOO modem → SentSmsStore, run on a WinForms thread so that
-/// the toast and the failure dialog have a message loop.
+/// the toast and the failure dialog have a message loop; and the MOBILIS replies UssdGateway reads
+/// by SMS.
 /// </summary>
 public class ModemTests
 {
@@ -81,5 +82,34 @@ public class ModemTests
         Assert.Equal("SMS de remerciement envoyé à KARIM (0555123456)", statuses.Last());
         Assert.Equal("0555123456", SentSmsStore.Load().Single().Recipient);
         Assert.Single(modem.Sim("OOREDOO")["sent"]!.AsArray());
+    }
+
+    [Fact]
+    public async Task BalanceSmsOfAnEarlierQueryIsNotTakenForTheNewOne()
+    {
+        using var modem = Start();
+        var port = modem.Ports["MOBILIS"];
+        var ussd = UssdGateway.BuildBalanceUssd(modem.Settings(), "MOBILIS", "19751")!;
+        await UssdGateway.SendMenuCommandAsync(port, ussd);
+        Assert.Equal("15000.00", (await UssdGateway.TryReadMobilisBalanceSmsAsync(port, 20, 100)).Amount);
+        modem.Change("MOBILIS", sim => sim["balance"] = 9000);
+        await UssdGateway.SendMenuCommandAsync(port, ussd);
+
+        Assert.Equal("9000.00", (await UssdGateway.TryReadMobilisBalanceSmsAsync(port, 20, 100)).Amount);
+    }
+
+    [Fact]
+    public async Task ConfirmationSmsOfAnEarlierTransferIsNotTakenForTheNewOne()
+    {
+        using var modem = Start();
+        var settings = modem.Settings();
+        var ussd = UssdGateway.BuildTransferUssd(settings, "MOBILIS", "0661234567", "19751", "500")!;
+        await UssdGateway.SendUssdAsync(settings, settings.MobilisPort, ussd, "MOBILIS");
+        Assert.NotNull(await UssdGateway.TryWaitMobilisTransferConfirmationAsync(settings.MobilisPort, "0661234567", "500", 20, 100));
+        // The same transfer again, refused for want of balance: no SMS confirms it.
+        modem.Change("MOBILIS", sim => sim["balance"] = 100);
+        await UssdGateway.SendUssdAsync(settings, settings.MobilisPort, ussd, "MOBILIS");
+
+        Assert.Null(await UssdGateway.TryWaitMobilisTransferConfirmationAsync(settings.MobilisPort, "0661234567", "500", 3, 500));
     }
 }
