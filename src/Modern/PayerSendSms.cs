@@ -327,8 +327,8 @@ internal sealed class PayerSmsBroadcastDialog : Form
     private readonly List<Row> rows;
     private readonly PayerSmsSettings smsSettings;
     /// <summary>
-    /// Null when no operator is chosen or PortFor finds no port for it. Sending stays disabled
-    /// while it is null.
+    /// Null when no operator is chosen, its SIM goes through the Android phone, or PortFor finds no
+    /// port for it. Sending stays disabled while it is null.
     /// </summary>
     private readonly string? port;
     private readonly CheckedListBox list = new() { Location = new Point(16, 70), Size = new Size(656, 168), CheckOnClick = true, IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle, BackColor = ModernTheme.Surface, ForeColor = ModernTheme.TextPrimary, Font = ModernTheme.Body };
@@ -356,7 +356,9 @@ internal sealed class PayerSmsBroadcastDialog : Form
         // Settings and port are read once here. Changes made in the settings screen apply only to
         // a dialog opened afterwards.
         smsSettings = PayerThanksSms.LoadSettings();
-        port = string.IsNullOrWhiteSpace(smsSettings.Operator) ? null : PayerThanksSms.PortFor(UssdSettingsStore.Load(), smsSettings.Operator);
+        // As in NotifyAsync, a SIM routed through the Android phone cannot send from a modem port.
+        var ussd = UssdSettingsStore.Load();
+        port = string.IsNullOrWhiteSpace(smsSettings.Operator) || UssdGateway.UsesAdb(ussd, smsSettings.Operator) ? null : PayerThanksSms.PortFor(ussd, smsSettings.Operator);
         var payers = PayerStore.Load();
         rows = new List<Row>();
         int withoutPhone = 0;

@@ -255,6 +255,28 @@ public class ScreensReglementsTests
     }
 
     [Fact]
+    public void SmsToPayersIsNotOfferedThroughTheSimOfTheAndroidPhone()
+    {
+        Shop();
+        UssdSettingsStore.Save(new UssdSettings { DjezzyPort = "/dev/ttyUSB2", DjezzyUseAdb = true });
+        PayerThanksSms.SaveSettings(new PayerSmsSettings { Operator = "DJEZZY" });
+        bool? sendable = null;
+        OnScreen(() => new ReglementsView(), view => Press(view, "GÉRER LES PAYEURS"), form =>
+        {
+            if (Window(form, "Payeurs"))
+            {
+                Select(All(form).OfType<ListView>().Single(), "KARIM");
+                return Press(form, "ENVOYER UN SMS") && Press(form, "FERMER");
+            }
+            if (form is not PayerSmsBroadcastDialog broadcast) return false;
+            sendable = Field<FlatActionButton>(broadcast, "send").Enabled;
+            return Press(broadcast, "FERMER");
+        });
+
+        Assert.False(sendable);
+    }
+
+    [Fact]
     public void PayerIsThankedBySmsForAPaymentOfHisClient()
     {
         Shop();
