@@ -247,8 +247,9 @@ internal static class UssdGateway
                 output.Add(initial);
             }
 
-            var response = WaitForResponse(port, 20000, "+CUSD:");
-            if (!string.IsNullOrWhiteSpace(response))
+            // The network answer may already have come with the OK of the command.
+            var response = HasCompleteCusd(initial) ? initial : WaitForResponse(port, 20000, "+CUSD:");
+            if (response != initial && !string.IsNullOrWhiteSpace(response))
             {
                 output.Add(response);
             }
@@ -263,8 +264,8 @@ internal static class UssdGateway
                     output.Add(pinReply);
                 }
 
-                response = WaitForResponse(port, 20000, "+CUSD:");
-                if (!string.IsNullOrWhiteSpace(response))
+                response = HasCompleteCusd(pinReply) ? pinReply : WaitForResponse(port, 20000, "+CUSD:");
+                if (response != pinReply && !string.IsNullOrWhiteSpace(response))
                 {
                     output.Add(response);
                 }
@@ -280,7 +281,7 @@ internal static class UssdGateway
                     output.Add(confirmReply);
                 }
 
-                var finalResponse = WaitForResponse(port, 20000, "+CUSD:");
+                var finalResponse = HasCompleteCusd(confirmReply) ? string.Empty : WaitForResponse(port, 20000, "+CUSD:");
                 if (!string.IsNullOrWhiteSpace(finalResponse))
                 {
                     output.Add(finalResponse);
@@ -319,8 +320,9 @@ internal static class UssdGateway
                 output.Add(initial);
             }
 
-            var response = WaitForResponse(port, 20000, "+CUSD:");
-            if (!string.IsNullOrWhiteSpace(response))
+            // The menu may already have come with the OK of the command.
+            var response = HasCompleteCusd(initial) ? initial : WaitForResponse(port, 20000, "+CUSD:");
+            if (response != initial && !string.IsNullOrWhiteSpace(response))
             {
                 output.Add(response);
             }
@@ -345,10 +347,14 @@ internal static class UssdGateway
                     output.Add(choiceReply);
                 }
 
-                var sabaqliResponse = WaitForResponse(port, 20000, "+CUSD:");
+                var sabaqliResponse = HasCompleteCusd(choiceReply) ? choiceReply : WaitForResponse(port, 20000, "+CUSD:");
                 if (!string.IsNullOrWhiteSpace(sabaqliResponse))
                 {
-                    output.Add(sabaqliResponse);
+                    if (sabaqliResponse != choiceReply)
+                    {
+                        output.Add(sabaqliResponse);
+                    }
+
                     response = sabaqliResponse;
                 }
                 else
@@ -367,7 +373,7 @@ internal static class UssdGateway
                     output.Add(confirmReply);
                 }
 
-                var finalResponse = WaitForResponse(port, 20000, "+CUSD:");
+                var finalResponse = HasCompleteCusd(confirmReply) ? string.Empty : WaitForResponse(port, 20000, "+CUSD:");
                 if (!string.IsNullOrWhiteSpace(finalResponse))
                 {
                     output.Add(finalResponse);
@@ -436,10 +442,10 @@ internal static class UssdGateway
                     SendAtCommand(port, "AT");
                     SendAtCommand(port, "AT+CMGF=1");
                     SendAtCommand(port, "AT+CSCS=\"GSM\"");
-                    var inbox = SendAtCommand(port, "AT+CMGL=\"ALL\"");
+                    // Only unread SMS are listed: a balance SMS of an earlier query was read when
+                    // it was listed, and the listing marks the new ones read. The newest match wins.
+                    var inbox = SendAtCommand(port, "AT+CMGL=\"REC UNREAD\"");
                     var bodies = ParseInboxBodies(inbox);
-                    // The newest matching SMS is taken, since AT+CMGL lists the whole inbox,
-                    // including older balance messages.
                     var balanceBody = bodies.LastOrDefault(IsMobilisBalanceSms);
                     if (balanceBody is null)
                     {
@@ -486,7 +492,9 @@ internal static class UssdGateway
                     SendAtCommand(port, "AT");
                     SendAtCommand(port, "AT+CMGF=1");
                     SendAtCommand(port, "AT+CSCS=\"GSM\"");
-                    var inbox = SendAtCommand(port, "AT+CMGL=\"ALL\"");
+                    // Only unread SMS are listed, so the confirmation of an earlier transfer of the
+                    // same amount, read when it was listed, is not taken for this one.
+                    var inbox = SendAtCommand(port, "AT+CMGL=\"REC UNREAD\"");
                     var bodies = ParseInboxBodies(inbox);
                     // A message matches only if it mentions a top-up, carries the exact amount
                     // sent and contains the number. The last matching SMS is returned.
@@ -1068,6 +1076,12 @@ internal static class UssdGateway
         WriteTimeout = timeoutMs
     };
 
+    /// <summary>
+    /// A final result line (OK, ERROR, +CME ERROR or +CMS ERROR) alone on its line, so that "ok" or
+    /// "error" inside an SMS or a network text does not end a read.
+    /// </summary>
+    internal const string ResultLine = @"(?m)^(?:OK|ERROR|\+CM[ES] ERROR:.*)\r?\n";
+
     private static void Require(string? response, string errorMessage)
     {
         // "OK" is searched anywhere in the text, ignoring case, not only as a final result line.
@@ -1099,8 +1113,9 @@ internal static class UssdGateway
 
         var stopwatch = Stopwatch.StartNew();
         var buffer = new StringBuilder();
-        // Each command waits at most 5 s. It stops early on OK, ERROR or a ">" prompt. On timeout,
-        // whatever has been received so far is returned, possibly an empty string.
+        // Each command waits at most 5 s. It stops early on an OK or ERROR result line or a ">"
+        // prompt. On timeout, whatever has been received so far is returned, possibly an empty
+        // string.
         while (stopwatch.ElapsedMilliseconds < 5000)
         {
             var chunk = port.ReadExisting();
@@ -1108,8 +1123,7 @@ internal static class UssdGateway
             {
                 buffer.Append(chunk);
                 var text = buffer.ToString();
-                if (text.Contains("OK", StringComparison.OrdinalIgnoreCase)
-                    || text.Contains("ERROR", StringComparison.OrdinalIgnoreCase)
+                if (Regex.IsMatch(text, ResultLine)
                     || text.Contains(">", StringComparison.Ordinal))
                 {
                     break;

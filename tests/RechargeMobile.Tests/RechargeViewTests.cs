@@ -1,5 +1,6 @@
 namespace FlexyUSSDWindows.Tests;
 
+using System.Text.Json.Nodes;
 using FlexyUSSDWindows.Modern;
 
 /// <summary>
@@ -93,6 +94,47 @@ public class RechargeViewTests
     }
 
     [Fact]
+    public void InboxSmsWithOkInsideAWordIsArchivedWhole()
+    {
+        using var modem = Start();
+        const string body = "Suivez-nous sur Facebook.\nBonus de 100 DA offert ce week-end.";
+        modem.Change("MOBILIS", sim =>
+        {
+            sim["line_delay"] = 0.3;
+            sim["inbox"] = new JsonArray(new JsonObject { ["body"] = body });
+        });
+        OnScreen(view => view.RefreshAsync());
+
+        Assert.Contains(SmsArchiveStore.LoadRetained(), sms => sms.Body == body.Replace("\n", Environment.NewLine));
+    }
+
+    [Fact]
+    public async Task SmsArrivingWhileTheInboxIsClearedIsKept()
+    {
+        using var modem = Start();
+        modem.Change("MOBILIS", sim =>
+        {
+            sim["line_delay"] = 0.5;
+            sim["inbox"] = new JsonArray(new JsonObject { ["body"] = "Premier" }, new JsonObject { ["body"] = "Second" });
+        });
+        // While the inbox is listed, another program deletes the second SMS and a new one arrives.
+        var meanwhile = Task.Run(() =>
+        {
+            while ((string?)modem.Sim("MOBILIS")["inbox"]![1]!["status"] != "REC READ") Thread.Sleep(50);
+            modem.Change("MOBILIS", sim =>
+            {
+                var inbox = sim["inbox"]!.AsArray();
+                inbox.RemoveAt(1);
+                inbox.Add(new JsonObject { ["index"] = 3, ["body"] = "Nouveau" });
+            });
+        });
+        OnScreen(view => view.RefreshAsync());
+        await meanwhile;
+
+        Assert.Contains(SmsArchiveStore.LoadRetained(), sms => sms.Body == "Nouveau");
+    }
+
+    [Fact]
     public void OoredooRechargeIsRecordedAndTheBalanceReread()
     {
         using var modem = Start();
@@ -171,14 +213,18 @@ public class RechargeViewTests
         Assert.Equal(modem.Settings().MobilisPort + modem.Settings().OoredooPort + modem.Settings().DjezzyPort, saved.MobilisPort + saved.OoredooPort + saved.DjezzyPort);
     }
 
-    [Fact]
-    public void SabaqliDebtIsPaidWithTheAdjustedCredit()
+    /// <summary>cusdWithOk: the modem gives each +CUSD answer before the OK of its command.</summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void SabaqliDebtIsPaidWithTheAdjustedCredit(bool cusdWithOk)
     {
         using var modem = Start();
-        modem.Change("OOREDOO", sim => sim["sabaqli"] = new System.Text.Json.Nodes.JsonObject { ["0551234567"] = 100 });
+        modem.Change("OOREDOO", sim => sim["sabaqli"] = new JsonObject { ["0551234567"] = 100 });
         OnScreen(async view =>
         {
             await view.RefreshAsync();
+            modem.Change("OOREDOO", sim => sim["cusd_with_ok"] = cusdWithOk);
             Fill(view, "0551234567", "500");
             await view.SendAsync();
         });
@@ -188,10 +234,13 @@ public class RechargeViewTests
         Assert.Equal(2900m, (decimal)modem.Sim("OOREDOO")["balance"]!);
     }
 
-    [Fact]
-    public void OoredooActivationRecordsTheOffer()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void OoredooActivationRecordsTheOffer(bool cusdWithOk)
     {
         using var modem = Start();
+        modem.Change("OOREDOO", sim => sim["cusd_with_ok"] = cusdWithOk);
         OnScreen(view =>
         {
             view.Prefill("0551234567");
