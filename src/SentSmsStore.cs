@@ -29,7 +29,11 @@ internal static class SentSmsStore
     {
         lock (syncRoot)
         {
-            var messages = LoadUnsafe();
+            // The SMS has already gone: an unreadable history is kept as it is, without this line,
+            // rather than reported as a failed send or replaced by this one entry.
+            List<SentSmsMessage> messages;
+            try { messages = LoadUnsafe(); }
+            catch { return; }
             messages.Add(new SentSmsMessage
             {
                 SentAt = DateTime.Now,

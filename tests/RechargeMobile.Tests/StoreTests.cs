@@ -59,7 +59,8 @@ public class StoreTests
             _ => () => PhonebookStore.Save(PhonebookStore.Load()),
         };
 
-        Assert.ThrowsAny<Exception>(write);
+        // A sent SMS whose history line cannot be added is not reported as a failed send.
+        if (file == "sent-sms-history.json") write(); else Assert.ThrowsAny<Exception>(write);
         Assert.Equal("[{\"Name\":", File.ReadAllText(path));
     }
 
