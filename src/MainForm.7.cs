@@ -149,8 +149,6 @@ public partial class MainForm : Form
         {
             if (decimal.TryParse(match.Value.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount))
                 return true;
-            if (decimal.TryParse(match.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out amount))
-                return true;
         }
 
         // On failure amount holds the last TryParse result, which is zero.
