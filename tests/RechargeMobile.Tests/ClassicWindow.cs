@@ -109,7 +109,9 @@ public sealed class ClassicWindow : IDisposable
     /// <summary>Waits until every queued answer has been given, then throws what an answer threw.</summary>
     public void Answered(int seconds = 40)
     {
-        WaitFor(() => { lock (answers) { return answers.Count == 0 && running == 0; } }, seconds, "the dialogs " + string.Join(", ", answers.Select(a => a.Title)));
+        // A dialog's modal loop can still run messages after its answer has closed it: Modal turns
+        // false only once that loop is over and the code that opened the dialog goes on.
+        WaitFor(() => { lock (answers) { return answers.Count == 0 && running == 0 && handled.All(dialog => !dialog.Modal || (dialog.Visible && dialog.DialogResult == DialogResult.None)); } }, seconds, "the dialogs " + string.Join(", ", answers.Select(a => a.Title)));
         Sync();
         if (Interlocked.Exchange(ref failure, null) is { } failed)
         {
