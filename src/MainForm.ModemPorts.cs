@@ -346,9 +346,8 @@ namespace FlexyUSSDWindows
                 return;
             }
 
-            string text = selectedOperator;
             string signal = await GetSignalStrengthTextAsync(portName);
-            SetOperatorSignalText(text, signal);
+            SetOperatorSignalText(selectedOperator, signal);
         }
 
         /// <summary>
@@ -373,8 +372,7 @@ namespace FlexyUSSDWindows
                 barsControl.ActiveSegments = match.Success ? match.Groups["bars"].Value.Length : 0;
             }
 
-            string text = selectedOperator.ToUpperInvariant();
-            label.Text = text + Environment.NewLine + (match.Success ? match.Groups["value"].Value : signalText);
+            label.Text = selectedOperator.ToUpperInvariant() + Environment.NewLine + (match.Success ? match.Groups["value"].Value : signalText);
         }
 
         /// <summary>
@@ -1009,7 +1007,7 @@ namespace FlexyUSSDWindows
                 {
                     // Records whether the settings port was listed before the combo box selection
                     // is changed for the read.
-                    bool originalPort = portComboBox.Items.Contains(SettingsPort);
+                    bool settingsPortListed = portComboBox.Items.Contains(SettingsPort);
                     string sourcePort = GetPreferredPortForOperator(targetOperator);
                     if (string.IsNullOrWhiteSpace(sourcePort))
                     {
@@ -1027,7 +1025,7 @@ namespace FlexyUSSDWindows
                     int added = await ReadArchivedSmsFromSimAsync(targetOperator);
                     // Restores the selection only when the read left the combo box with nothing
                     // selected.
-                    if (originalPort && portComboBox.SelectedItem == null && portComboBox.Items.Contains(sourcePort))
+                    if (settingsPortListed && portComboBox.SelectedItem == null && portComboBox.Items.Contains(sourcePort))
                     {
                         portComboBox.SelectedItem = sourcePort;
                     }
