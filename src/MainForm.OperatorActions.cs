@@ -193,10 +193,7 @@ namespace FlexyUSSDWindows
             }
 
             SelectOperatorForAction("DJEZZY");
-            // Initialized because the out variable is passed by a plain name here. The
-            // null-forgiving operator silences the warning; only the success path uses the value.
-            var portName = string.Empty;
-            if (!TryResolvePortForOperator("DJEZZY", out portName!, out var portError))
+            if (!TryResolvePortForOperator("DJEZZY", out var portName, out var portError))
             {
                 MessageBox.Show(portError, title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
@@ -663,23 +660,22 @@ namespace FlexyUSSDWindows
                     Text = group.Title,
                     Font = new System.Drawing.Font("Segoe UI", 10F, System.Drawing.FontStyle.Bold)
                 };
-                // Despite the variable name, this flag is set only for the "OOREDOO 500" group;
-                // that group alone gets the three bundle buttons, the free-offer button and a
-                // three-column grid.
-                var isDimaGroup = string.Equals(group.Title, "OOREDOO 500", StringComparison.Ordinal);
+                // Only the "OOREDOO 500" group gets the three bundle buttons, the free-offer button
+                // and a three-column grid.
+                var isOoredoo500Group = string.Equals(group.Title, "OOREDOO 500", StringComparison.Ordinal);
                 var buttonItems = group.Offers
                     .Select(offer => (Text: offer.Text, Offer: (int?)offer.Offer))
                     .ToList();
-                if (isDimaGroup)
+                if (isOoredoo500Group)
                 {
-                    buttonItems.Add(("500 x6 - 2500 DA", (int?)40));
-                    buttonItems.Add(("500 x9 - 3500 DA", (int?)41));
-                    buttonItems.Add(("500 x12 - 4500 DA", (int?)42));
+                    buttonItems.Add(("500 x6 - 2500 DA", 40));
+                    buttonItems.Add(("500 x9 - 3500 DA", 41));
+                    buttonItems.Add(("500 x12 - 4500 DA", 42));
                     // A null offer number marks the free-offer button; the click handler routes it
                     // to the free-offer flow instead of a numbered activation.
                     buttonItems.Add(("Offre libre", null));
                 }
-                var columns = isDimaGroup ? 3 : 2;
+                var columns = isOoredoo500Group ? 3 : 2;
                 // Ceiling division, so a partial last row still gets a row. Example: 5 base offers
                 // plus 4 extra buttons is 9 items in 3 columns, giving 3 rows; the 4 Dima offers
                 // in 2 columns give 2 rows.
@@ -708,7 +704,7 @@ namespace FlexyUSSDWindows
                         Dock = DockStyle.Fill,
                         Margin = new Padding(6),
                         Text = offer.Text,
-                        Font = new System.Drawing.Font("Segoe UI", isDimaGroup ? 9F : 10F),
+                        Font = new System.Drawing.Font("Segoe UI", isOoredoo500Group ? 9F : 10F),
                         UseVisualStyleBackColor = true
                     };
                     offerButton.Click += async (_, _) =>
