@@ -408,10 +408,9 @@ public partial class MainForm : Form
         }
 
         var readable = ExtractReadableUssdResponse(rawResponse);
-        var normalized = readable;
 
         var matches = Regex.Matches(
-            normalized,
+            readable,
             @"(?<!\d)(\d{1,3}(?:[ .]\d{3})*|\d+(?:[.,]\d+)?)\s*(?:DA|DZD|DINARS?|DINAR|دج)",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
@@ -683,9 +682,9 @@ public partial class MainForm : Form
         return Regex.Replace(
             oldSold,
             gtsPattern,
-            matchEvaluator => matchEvaluator.Groups["prefix"].Value +
+            gtsMatch => gtsMatch.Groups["prefix"].Value +
                               calculatedBalance.ToString("0.00", CultureInfo.InvariantCulture) +
-                              matchEvaluator.Groups["suffix"].Value,
+                              gtsMatch.Groups["suffix"].Value,
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
 
@@ -886,8 +885,7 @@ public partial class MainForm : Form
                 throw new InvalidOperationException("No response received after sending USSD command.");
             }
 
-            result = cusdResponse;
-            return result;
+            return cusdResponse;
         });
     }
 }
