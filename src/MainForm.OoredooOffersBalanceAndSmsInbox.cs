@@ -93,7 +93,7 @@ public partial class MainForm : Form
         };
         for (var column = 0; column < 3; column++)
         {
-            offersLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.333332f));
+            offersLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f / 3));
         }
         if (offersLayout.RowCount == 1)
         {
