@@ -14,9 +14,9 @@ namespace FlexyUSSDWindows;
 
 public partial class MainForm : Form
 {
-    private sealed partial class aq
+    private sealed partial class SettlementManagementContext
     {
-        public MainForm xe;
+        public MainForm owner;
 
         public ListView accountsList;
 
@@ -52,7 +52,7 @@ public partial class MainForm : Form
             // false sorts before true, so clients whose outstanding balance from
             // CalculateClientOutstandingBalance is above zero come first, then the rest, each
             // group by name.
-            var clients = xe.phonebookEntries
+            var clients = owner.phonebookEntries
                 .Where(MatchesPayerFilter)
                 .OrderBy(client => CalculateClientOutstandingBalance(client, operations, payments) <= 0)
                 .ThenBy(client => client.Name, StringComparer.CurrentCultureIgnoreCase)
@@ -109,7 +109,7 @@ public partial class MainForm : Form
                     };
 
                     item.SubItems.Add(string.Join(" | ", GetClientPhoneNumbers(client).Select(FormatPhoneNumberForDisplay)));
-                    item.SubItems.Add(DisplayPayer(xe.ResolveDeclaredPayerForClient(client)));
+                    item.SubItems.Add(DisplayPayer(owner.ResolveDeclaredPayerForClient(client)));
                     item.SubItems.Add($"{recordedSales:N2} DA");
                     item.SubItems.Add($"{payerPayments:N2} DA");
                     item.SubItems.Add($"{outstanding:N2} DA");
@@ -169,7 +169,7 @@ public partial class MainForm : Form
 
         internal bool MatchesPayerFilter(PhonebookEntry client)
         {
-            return xg(xe.ResolveDeclaredPayerForClient(client));
+            return xg(owner.ResolveDeclaredPayerForClient(client));
         }
 
         internal bool PaymentMatchesPayerFilter(PayerPaymentEntry payment)
@@ -197,7 +197,7 @@ public partial class MainForm : Form
                 return;
             }
 
-            xe.ShowClientSettlementDialog(client, type);
+            owner.ShowClientSettlementDialog(client, type);
             // The list is refreshed whatever the dialog returned.
             RefreshAccounts();
         }
@@ -444,13 +444,13 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed partial class bp
+    private sealed partial class DjezzyButtonHandlers
     {
         public float dpiScale;
 
         public MainForm form;
 
-        public bp()
+        public DjezzyButtonHandlers()
         {
         }
 

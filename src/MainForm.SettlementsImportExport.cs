@@ -100,7 +100,7 @@ public partial class MainForm : Form
         payerFilter.Items.Add("Sans payeur");
         payerFilter.Items.AddRange(payersForFilter.Cast<object>().ToArray());
         payerFilter.SelectedIndex = 0;
-        var context = new aq { xe = this, accountsList = accountsList, paymentsList = paymentsList, summaryLabel = summaryLabel, split = split, payerFilter = payerFilter };
+        var context = new SettlementManagementContext { owner = this, accountsList = accountsList, paymentsList = paymentsList, summaryLabel = summaryLabel, split = split, payerFilter = payerFilter };
         payerFilter.SelectedIndexChanged += context.Refresh_Requested;
 
         totalButton.Click += context.SettlementButton_Click;

@@ -248,7 +248,7 @@ public partial class MainForm : Form
         djezzyBonusButton.Height = djezzyRechargeButton.Height = djezzyFactureButton.Height = djezzySoldButton.Height = operatorRowHeight;
         connectionGroupBox.Height = row2Top + operatorRowHeight + Scale(12);
 
-        var handlers = new bp { dpiScale = dpiScale, form = this };
+        var handlers = new DjezzyButtonHandlers { dpiScale = dpiScale, form = this };
         djezzyFactureButton.Click += handlers.DjezzyFactureButton_Click;
         djezzyRechargeButton.Click += handlers.DjezzyRechargeButton_Click;
         djezzyBonusButton.Click += handlers.FlexyBonusButton_Click;
