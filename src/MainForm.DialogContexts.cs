@@ -32,7 +32,7 @@ public partial class MainForm : Form
         /// The payer filter of the dialog: index 0 "Tous les payeurs" keeps every payer, index 1
         /// "Sans payeur" keeps a blank payer, any other entry keeps that name ignoring case.
         /// </summary>
-        internal bool xg(string payer)
+        internal bool PayerMatchesFilter(string payer)
         {
             return payerFilter.SelectedIndex switch
             {
@@ -133,11 +133,11 @@ public partial class MainForm : Form
                     accountsList.Items.Add(item);
                 }
 
-                var payerOnlyPayments = payments
-                    .Where(payment => xg(payment.Payer))
+                var filteredPayments = payments
+                    .Where(payment => PayerMatchesFilter(payment.Payer))
                     .ToList();
 
-                foreach (var payment in payerOnlyPayments.OrderByDescending(payment => payment.Timestamp))
+                foreach (var payment in filteredPayments.OrderByDescending(payment => payment.Timestamp))
                 {
                     var item = new ListViewItem(payment.Timestamp.ToString("dd/MM/yyyy HH:mm"))
                     {
@@ -155,7 +155,7 @@ public partial class MainForm : Form
 
                 // Reste is total sales of the listed clients minus every payment in the history
                 // list, summed here directly rather than from the per-client matches above.
-                var totalPayments = payerOnlyPayments.Sum(payment => payment.Amount);
+                var totalPayments = filteredPayments.Sum(payment => payment.Amount);
                 summaryLabel.Text = $"Recharges : {totalSales:N2} DA   |   Règlements : {totalPayments:N2} DA   |   Reste : {totalSales - totalPayments:N2} DA";
             }
             finally
@@ -169,12 +169,12 @@ public partial class MainForm : Form
 
         internal bool MatchesPayerFilter(PhonebookEntry client)
         {
-            return xg(owner.ResolveDeclaredPayerForClient(client));
+            return PayerMatchesFilter(owner.ResolveDeclaredPayerForClient(client));
         }
 
         internal bool PaymentMatchesPayerFilter(PayerPaymentEntry payment)
         {
-            return xg(payment.Payer);
+            return PayerMatchesFilter(payment.Payer);
         }
 
         internal PhonebookEntry GetSelectedClient()
@@ -202,32 +202,32 @@ public partial class MainForm : Form
             RefreshAccounts();
         }
 
-        internal void RefreshButton_Click(object a, EventArgs b)
+        internal void RefreshButton_Click(object sender, EventArgs e)
         {
             RefreshAccounts();
         }
 
-        internal void SettlementButton_Click(object a, EventArgs b)
+        internal void SettlementButton_Click(object sender, EventArgs e)
         {
             OpenSettlementForSelectedClient("REGLEMENT");
         }
 
-        internal void DepositButton_Click(object a, EventArgs b)
+        internal void DepositButton_Click(object sender, EventArgs e)
         {
             OpenSettlementForSelectedClient("VERSEMENT");
         }
 
-        internal void AccountsList_ItemActivate(object a, EventArgs b)
+        internal void AccountsList_ItemActivate(object sender, EventArgs e)
         {
             OpenSettlementForSelectedClient("REGLEMENT");
         }
 
-        internal void Refresh_Requested(object a, EventArgs b)
+        internal void Refresh_Requested(object sender, EventArgs e)
         {
             RefreshAccounts();
         }
 
-        internal void DeletePaymentButton_Click(object a, EventArgs b)
+        internal void DeletePaymentButton_Click(object sender, EventArgs e)
         {
             if (paymentsList.SelectedItems.Count == 0 || paymentsList.SelectedItems[0].Tag is not PayerPaymentEntry selectedPayment)
             {
@@ -248,7 +248,7 @@ public partial class MainForm : Form
             RefreshAccounts();
         }
 
-        internal void AdjustSplitter(object a, EventArgs b)
+        internal void AdjustSplitter(object sender, EventArgs e)
         {
             // 160 is kept for the lower panel. If less than 190 is left for the upper one, the
             // split is left as is. Otherwise 315 is clamped to the room available. A height of 400
@@ -300,12 +300,12 @@ public partial class MainForm : Form
             }
         }
 
-        internal void RefreshButton_Click(object a, EventArgs b)
+        internal void RefreshButton_Click(object sender, EventArgs e)
         {
             LoadBackups();
         }
 
-        internal void RestoreButton_Click(object a, EventArgs b)
+        internal void RestoreButton_Click(object sender, EventArgs e)
         {
             if (listView.SelectedItems.Count == 0)
             {
@@ -326,7 +326,7 @@ public partial class MainForm : Form
             LoadBackups();
         }
 
-        internal void DeleteButton_Click(object a, EventArgs b)
+        internal void DeleteButton_Click(object sender, EventArgs e)
         {
             if (listView.SelectedItems.Count == 0)
             {
@@ -428,17 +428,17 @@ public partial class MainForm : Form
             }
         }
 
-        internal async void MobilisButton_Click(object a, EventArgs b)
+        internal async void MobilisButton_Click(object sender, EventArgs e)
         {
             await SendWithOperatorAsync("MOBILIS");
         }
 
-        internal async void OoredooButton_Click(object a, EventArgs b)
+        internal async void OoredooButton_Click(object sender, EventArgs e)
         {
             await SendWithOperatorAsync("OOREDOO");
         }
 
-        internal async void DjezzyButton_Click(object a, EventArgs b)
+        internal async void DjezzyButton_Click(object sender, EventArgs e)
         {
             await SendWithOperatorAsync("DJEZZY");
         }
@@ -461,32 +461,32 @@ public partial class MainForm : Form
             return (int)Math.Round(value * dpiScale);
         }
 
-        internal async void DjezzyFactureButton_Click(object a, EventArgs b)
+        internal async void DjezzyFactureButton_Click(object sender, EventArgs e)
         {
             await form.SendDjezzyTransferAsync(form.ussdSettings.DjezzyFactureTemplate, "DJEZZY FACTURE");
         }
 
-        internal async void DjezzyRechargeButton_Click(object a, EventArgs b)
+        internal async void DjezzyRechargeButton_Click(object sender, EventArgs e)
         {
             await form.SendDjezzyTransferAsync(form.ussdSettings.OperatorCRechargeTemplate, "DJEZZY RECHARGE");
         }
 
-        internal async void FlexyBonusButton_Click(object a, EventArgs b)
+        internal async void FlexyBonusButton_Click(object sender, EventArgs e)
         {
             await form.SendDjezzyUtilityAsync(form.ussdSettings.DjezzyBonusTemplate, "FLEXY BONUS");
         }
 
-        internal async void DjezzySoldButton_Click(object a, EventArgs b)
+        internal async void DjezzySoldButton_Click(object sender, EventArgs e)
         {
             await form.RefreshOperatorSoldButtonAsync("DJEZZY", showMessageOnError: true);
         }
 
-        internal async void DjezzyVerificationButton_Click(object a, EventArgs b)
+        internal async void DjezzyVerificationButton_Click(object sender, EventArgs e)
         {
             await form.SendDjezzyUtilityAsync(form.ussdSettings.DjezzyVerificationTemplate, "DJEZZY VÉRIFICATION");
         }
 
-        internal async void DjezzyActivButton_Click(object a, EventArgs b)
+        internal async void DjezzyActivButton_Click(object sender, EventArgs e)
         {
             await form.SendDjezzyActivationAsync();
         }
