@@ -217,12 +217,12 @@ public partial class MainForm : Form
             OpenSettlementForSelectedClient("VERSEMENT");
         }
 
-        internal void AccountsList_ItemActivate(object sender, EventArgs e)
+        internal void AccountsList_DoubleClick(object sender, EventArgs e)
         {
             OpenSettlementForSelectedClient("REGLEMENT");
         }
 
-        internal void Refresh_Requested(object sender, EventArgs e)
+        internal void PayerFilter_SelectedIndexChanged(object sender, EventArgs e)
         {
             RefreshAccounts();
         }

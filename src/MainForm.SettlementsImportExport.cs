@@ -101,12 +101,12 @@ public partial class MainForm : Form
         payerFilter.Items.AddRange(payersForFilter.Cast<object>().ToArray());
         payerFilter.SelectedIndex = 0;
         var context = new SettlementManagementContext { owner = this, accountsList = accountsList, paymentsList = paymentsList, summaryLabel = summaryLabel, split = split, payerFilter = payerFilter };
-        payerFilter.SelectedIndexChanged += context.Refresh_Requested;
+        payerFilter.SelectedIndexChanged += context.PayerFilter_SelectedIndexChanged;
 
         totalButton.Click += context.SettlementButton_Click;
         partialButton.Click += context.DepositButton_Click;
         // Double-clicking a client records a full settlement, the same as the total button.
-        accountsList.DoubleClick += context.AccountsList_ItemActivate;
+        accountsList.DoubleClick += context.AccountsList_DoubleClick;
         refreshButton.Click += context.RefreshButton_Click;
         deleteButton.Click += context.DeletePaymentButton_Click;
 
