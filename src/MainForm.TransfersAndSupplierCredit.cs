@@ -345,10 +345,10 @@ public partial class MainForm : Form
             // For MOBILIS the amount next to the configured supplier's label is preferred, since
             // the balance reply can list several amounts; the generic first-amount match below is
             // the fallback.
-            var supplierMift=UssdSettingsStore.MobilisFournisseurs.FirstOrDefault(item=>string.Equals(item.Item2,ussdSettings.MobilisFournisseurCode,StringComparison.OrdinalIgnoreCase)).Item1;
-            if(!string.IsNullOrWhiteSpace(supplierMift))
+            var supplierLabel=UssdSettingsStore.MobilisFournisseurs.FirstOrDefault(item=>string.Equals(item.Value,ussdSettings.MobilisFournisseurCode,StringComparison.OrdinalIgnoreCase)).Label;
+            if(!string.IsNullOrWhiteSpace(supplierLabel))
             {
-                var supplierMatch=Regex.Match(balanceText,"\\b"+Regex.Escape(supplierMift)+"\\s*(?:est)?\\s*[:=]?\\s*\"?(?<amount>\\d+(?:[\\.,]\\d+)?)\"?\\s*(?:DZD|DA|dinar)",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant);
+                var supplierMatch=Regex.Match(balanceText,"\\b"+Regex.Escape(supplierLabel)+"\\s*(?:est)?\\s*[:=]?\\s*\"?(?<amount>\\d+(?:[\\.,]\\d+)?)\"?\\s*(?:DZD|DA|dinar)",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant);
                 if(TryParseDzd(supplierMatch.Groups["amount"].Value,out balance))return true;
             }
         }
