@@ -271,10 +271,6 @@ public partial class MainForm : Form
 
         public MainForm owner;
 
-        public BackupManagerContext()
-        {
-        }
-
         internal void LoadBackups()
         {
             listView.Items.Clear();
@@ -378,10 +374,6 @@ public partial class MainForm : Form
 
         public Form form;
 
-        public SmsDialogContext()
-        {
-        }
-
         internal async Task SendWithOperatorAsync(string selectedOperator)
         {
             var message = messageBox.Text.Trim();
@@ -449,10 +441,6 @@ public partial class MainForm : Form
         public float dpiScale;
 
         public MainForm form;
-
-        public DjezzyButtonHandlers()
-        {
-        }
 
         internal int Scale(int value)
         {
