@@ -91,7 +91,7 @@ public partial class MainForm : Form
                     // numbers. A payment with a blank phone counts if its name matches, ignoring
                     // case. A payment whose phone is set but matches none of the numbers is never
                     // counted by name.
-                    var payerPayments = payments
+                    var clientPayments = payments
                         .Where(payment =>
                             clientPhones.Contains(GetComparablePhoneNumber(payment.PhoneNumber)) ||
                             (string.IsNullOrWhiteSpace(payment.PhoneNumber) &&
@@ -100,7 +100,7 @@ public partial class MainForm : Form
 
                     // This can be negative when a client has paid more than recorded sales. Zero
                     // or negative shows as PAYÉ, and only a positive amount is unpaid.
-                    var outstanding = recordedSales - payerPayments;
+                    var outstanding = recordedSales - clientPayments;
                     totalSales += recordedSales;
 
                     var item = new ListViewItem(client.Name ?? string.Empty)
@@ -111,7 +111,7 @@ public partial class MainForm : Form
                     item.SubItems.Add(string.Join(" | ", GetClientPhoneNumbers(client).Select(FormatPhoneNumberForDisplay)));
                     item.SubItems.Add(DisplayPayer(owner.ResolveDeclaredPayerForClient(client)));
                     item.SubItems.Add($"{recordedSales:N2} DA");
-                    item.SubItems.Add($"{payerPayments:N2} DA");
+                    item.SubItems.Add($"{clientPayments:N2} DA");
                     item.SubItems.Add($"{outstanding:N2} DA");
                     item.SubItems.Add(outstanding > 0 ? "NON PAYÉ" : "PAYÉ");
 
