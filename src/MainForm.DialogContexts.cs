@@ -14,9 +14,9 @@ namespace FlexyUSSDWindows;
 
 public partial class MainForm : Form
 {
-    private sealed partial class aq
+    private sealed partial class SettlementManagementContext
     {
-        public MainForm xe;
+        public MainForm owner;
 
         public ListView accountsList;
 
@@ -32,7 +32,7 @@ public partial class MainForm : Form
         /// The payer filter of the dialog: index 0 "Tous les payeurs" keeps every payer, index 1
         /// "Sans payeur" keeps a blank payer, any other entry keeps that name ignoring case.
         /// </summary>
-        internal bool xg(string payer)
+        internal bool PayerMatchesFilter(string payer)
         {
             return payerFilter.SelectedIndex switch
             {
@@ -52,7 +52,7 @@ public partial class MainForm : Form
             // false sorts before true, so clients whose outstanding balance from
             // CalculateClientOutstandingBalance is above zero come first, then the rest, each
             // group by name.
-            var clients = xe.phonebookEntries
+            var clients = owner.phonebookEntries
                 .Where(MatchesPayerFilter)
                 .OrderBy(client => CalculateClientOutstandingBalance(client, operations, payments) <= 0)
                 .ThenBy(client => client.Name, StringComparer.CurrentCultureIgnoreCase)
@@ -91,7 +91,7 @@ public partial class MainForm : Form
                     // numbers. A payment with a blank phone counts if its name matches, ignoring
                     // case. A payment whose phone is set but matches none of the numbers is never
                     // counted by name.
-                    var payerPayments = payments
+                    var clientPayments = payments
                         .Where(payment =>
                             clientPhones.Contains(GetComparablePhoneNumber(payment.PhoneNumber)) ||
                             (string.IsNullOrWhiteSpace(payment.PhoneNumber) &&
@@ -100,7 +100,7 @@ public partial class MainForm : Form
 
                     // This can be negative when a client has paid more than recorded sales. Zero
                     // or negative shows as PAYÉ, and only a positive amount is unpaid.
-                    var outstanding = recordedSales - payerPayments;
+                    var outstanding = recordedSales - clientPayments;
                     totalSales += recordedSales;
 
                     var item = new ListViewItem(client.Name ?? string.Empty)
@@ -109,9 +109,9 @@ public partial class MainForm : Form
                     };
 
                     item.SubItems.Add(string.Join(" | ", GetClientPhoneNumbers(client).Select(FormatPhoneNumberForDisplay)));
-                    item.SubItems.Add(DisplayPayer(xe.ResolveDeclaredPayerForClient(client)));
+                    item.SubItems.Add(DisplayPayer(owner.ResolveDeclaredPayerForClient(client)));
                     item.SubItems.Add($"{recordedSales:N2} DA");
-                    item.SubItems.Add($"{payerPayments:N2} DA");
+                    item.SubItems.Add($"{clientPayments:N2} DA");
                     item.SubItems.Add($"{outstanding:N2} DA");
                     item.SubItems.Add(outstanding > 0 ? "NON PAYÉ" : "PAYÉ");
 
@@ -133,11 +133,11 @@ public partial class MainForm : Form
                     accountsList.Items.Add(item);
                 }
 
-                var payerOnlyPayments = payments
-                    .Where(payment => xg(payment.Payer))
+                var filteredPayments = payments
+                    .Where(payment => PayerMatchesFilter(payment.Payer))
                     .ToList();
 
-                foreach (var payment in payerOnlyPayments.OrderByDescending(payment => payment.Timestamp))
+                foreach (var payment in filteredPayments.OrderByDescending(payment => payment.Timestamp))
                 {
                     var item = new ListViewItem(payment.Timestamp.ToString("dd/MM/yyyy HH:mm"))
                     {
@@ -155,7 +155,7 @@ public partial class MainForm : Form
 
                 // Reste is total sales of the listed clients minus every payment in the history
                 // list, summed here directly rather than from the per-client matches above.
-                var totalPayments = payerOnlyPayments.Sum(payment => payment.Amount);
+                var totalPayments = filteredPayments.Sum(payment => payment.Amount);
                 summaryLabel.Text = $"Recharges : {totalSales:N2} DA   |   Règlements : {totalPayments:N2} DA   |   Reste : {totalSales - totalPayments:N2} DA";
             }
             finally
@@ -169,12 +169,12 @@ public partial class MainForm : Form
 
         internal bool MatchesPayerFilter(PhonebookEntry client)
         {
-            return xg(xe.ResolveDeclaredPayerForClient(client));
+            return PayerMatchesFilter(owner.ResolveDeclaredPayerForClient(client));
         }
 
         internal bool PaymentMatchesPayerFilter(PayerPaymentEntry payment)
         {
-            return xg(payment.Payer);
+            return PayerMatchesFilter(payment.Payer);
         }
 
         internal PhonebookEntry GetSelectedClient()
@@ -197,37 +197,37 @@ public partial class MainForm : Form
                 return;
             }
 
-            xe.ShowClientSettlementDialog(client, type);
+            owner.ShowClientSettlementDialog(client, type);
             // The list is refreshed whatever the dialog returned.
             RefreshAccounts();
         }
 
-        internal void RefreshButton_Click(object a, EventArgs b)
+        internal void RefreshButton_Click(object sender, EventArgs e)
         {
             RefreshAccounts();
         }
 
-        internal void SettlementButton_Click(object a, EventArgs b)
+        internal void SettlementButton_Click(object sender, EventArgs e)
         {
             OpenSettlementForSelectedClient("REGLEMENT");
         }
 
-        internal void DepositButton_Click(object a, EventArgs b)
+        internal void DepositButton_Click(object sender, EventArgs e)
         {
             OpenSettlementForSelectedClient("VERSEMENT");
         }
 
-        internal void AccountsList_ItemActivate(object a, EventArgs b)
+        internal void AccountsList_DoubleClick(object sender, EventArgs e)
         {
             OpenSettlementForSelectedClient("REGLEMENT");
         }
 
-        internal void Refresh_Requested(object a, EventArgs b)
+        internal void PayerFilter_SelectedIndexChanged(object sender, EventArgs e)
         {
             RefreshAccounts();
         }
 
-        internal void DeletePaymentButton_Click(object a, EventArgs b)
+        internal void DeletePaymentButton_Click(object sender, EventArgs e)
         {
             if (paymentsList.SelectedItems.Count == 0 || paymentsList.SelectedItems[0].Tag is not PayerPaymentEntry selectedPayment)
             {
@@ -248,7 +248,7 @@ public partial class MainForm : Form
             RefreshAccounts();
         }
 
-        internal void AdjustSplitter(object a, EventArgs b)
+        internal void AdjustSplitter(object sender, EventArgs e)
         {
             // 160 is kept for the lower panel. If less than 190 is left for the upper one, the
             // split is left as is. Otherwise 315 is clamped to the room available. A height of 400
@@ -270,10 +270,6 @@ public partial class MainForm : Form
         public ListView listView;
 
         public MainForm owner;
-
-        public BackupManagerContext()
-        {
-        }
 
         internal void LoadBackups()
         {
@@ -300,12 +296,12 @@ public partial class MainForm : Form
             }
         }
 
-        internal void RefreshButton_Click(object a, EventArgs b)
+        internal void RefreshButton_Click(object sender, EventArgs e)
         {
             LoadBackups();
         }
 
-        internal void RestoreButton_Click(object a, EventArgs b)
+        internal void RestoreButton_Click(object sender, EventArgs e)
         {
             if (listView.SelectedItems.Count == 0)
             {
@@ -326,7 +322,7 @@ public partial class MainForm : Form
             LoadBackups();
         }
 
-        internal void DeleteButton_Click(object a, EventArgs b)
+        internal void DeleteButton_Click(object sender, EventArgs e)
         {
             if (listView.SelectedItems.Count == 0)
             {
@@ -378,10 +374,6 @@ public partial class MainForm : Form
 
         public Form form;
 
-        public SmsDialogContext()
-        {
-        }
-
         internal async Task SendWithOperatorAsync(string selectedOperator)
         {
             var message = messageBox.Text.Trim();
@@ -428,31 +420,27 @@ public partial class MainForm : Form
             }
         }
 
-        internal async void MobilisButton_Click(object a, EventArgs b)
+        internal async void MobilisButton_Click(object sender, EventArgs e)
         {
             await SendWithOperatorAsync("MOBILIS");
         }
 
-        internal async void OoredooButton_Click(object a, EventArgs b)
+        internal async void OoredooButton_Click(object sender, EventArgs e)
         {
             await SendWithOperatorAsync("OOREDOO");
         }
 
-        internal async void DjezzyButton_Click(object a, EventArgs b)
+        internal async void DjezzyButton_Click(object sender, EventArgs e)
         {
             await SendWithOperatorAsync("DJEZZY");
         }
     }
 
-    private sealed partial class bp
+    private sealed partial class DjezzyButtonHandlers
     {
         public float dpiScale;
 
         public MainForm form;
-
-        public bp()
-        {
-        }
 
         internal int Scale(int value)
         {
@@ -461,32 +449,32 @@ public partial class MainForm : Form
             return (int)Math.Round(value * dpiScale);
         }
 
-        internal async void DjezzyFactureButton_Click(object a, EventArgs b)
+        internal async void DjezzyFactureButton_Click(object sender, EventArgs e)
         {
             await form.SendDjezzyTransferAsync(form.ussdSettings.DjezzyFactureTemplate, "DJEZZY FACTURE");
         }
 
-        internal async void DjezzyRechargeButton_Click(object a, EventArgs b)
+        internal async void DjezzyRechargeButton_Click(object sender, EventArgs e)
         {
             await form.SendDjezzyTransferAsync(form.ussdSettings.OperatorCRechargeTemplate, "DJEZZY RECHARGE");
         }
 
-        internal async void FlexyBonusButton_Click(object a, EventArgs b)
+        internal async void FlexyBonusButton_Click(object sender, EventArgs e)
         {
             await form.SendDjezzyUtilityAsync(form.ussdSettings.DjezzyBonusTemplate, "FLEXY BONUS");
         }
 
-        internal async void DjezzySoldButton_Click(object a, EventArgs b)
+        internal async void DjezzySoldButton_Click(object sender, EventArgs e)
         {
             await form.RefreshOperatorSoldButtonAsync("DJEZZY", showMessageOnError: true);
         }
 
-        internal async void DjezzyVerificationButton_Click(object a, EventArgs b)
+        internal async void DjezzyVerificationButton_Click(object sender, EventArgs e)
         {
             await form.SendDjezzyUtilityAsync(form.ussdSettings.DjezzyVerificationTemplate, "DJEZZY VÉRIFICATION");
         }
 
-        internal async void DjezzyActivButton_Click(object a, EventArgs b)
+        internal async void DjezzyActivButton_Click(object sender, EventArgs e)
         {
             await form.SendDjezzyActivationAsync();
         }
