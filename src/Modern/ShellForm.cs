@@ -36,7 +36,7 @@ internal class ShellForm : Form
 
     public ShellForm()
     {
-        Text = $"RECHARGE MOBILE — THÈME TALVORIO";
+        Text = "RECHARGE MOBILE — THÈME TALVORIO";
         StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new Size(1440, 900);
         MinimumSize = new Size(1180, 760);
