@@ -303,7 +303,7 @@ internal static class ShellProgram
     /// </summary>
     private static void Draw(Control form, Bitmap image)
     {
-        var allControls = typeof(Control.ControlCollection).GetMethod("GetAllControls", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+        var getAllControls = typeof(Control.ControlCollection).GetMethod("GetAllControls", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
         using var graphics = Graphics.FromImage(image);
         void Paint(Control control, Point at)
         {
@@ -314,7 +314,7 @@ internal static class ShellProgram
             }
             var state = graphics.Save();
             graphics.IntersectClip(new Rectangle(form.PointToClient(control.PointToScreen(Point.Empty)), control.ClientSize));
-            var children = allControls?.Invoke(control.Controls, null) as Control[] ?? control.Controls.Cast<Control>().ToArray();
+            var children = getAllControls?.Invoke(control.Controls, null) as Control[] ?? control.Controls.Cast<Control>().ToArray();
             foreach (var child in children.Reverse().Where(child => child.Visible))
                 Paint(child, form.PointToClient(control.PointToScreen(child.Location)));
             graphics.Restore(state);
