@@ -72,11 +72,11 @@ internal static class AppMessage
             };
             var titleColor = icon == MessageBoxIcon.Error ? ModernTheme.DangerText : accent;
 
-            var band2 = new Panel { Location = new Point(0, 0), Size = new Size(FormWidth, 76), BackColor = band };
+            var bandPanel = new Panel { Location = new Point(0, 0), Size = new Size(FormWidth, 76), BackColor = band };
             // The 44-pixel circle starts at (22,16) and the 22-pixel glyph at (33,27), so the
             // glyph sits centred in the circle (22+11, 16+11). The border line is drawn at
             // Height-1 so that it stays inside the panel.
-            band2.Paint += (_, e) =>
+            bandPanel.Paint += (_, e) =>
             {
                 var g = e.Graphics;
                 g.SmoothingMode = SmoothingMode.AntiAlias;
@@ -84,14 +84,14 @@ internal static class AppMessage
                     g.FillEllipse(fill, new Rectangle(22, 16, 44, 44));
                 ModernIcons.Draw(g, glyph, new RectangleF(33, 27, 22, 22), accent, 2f);
                 using var pen = new Pen(border);
-                g.DrawLine(pen, 0, band2.Height - 1, band2.Width, band2.Height - 1);
+                g.DrawLine(pen, 0, bandPanel.Height - 1, bandPanel.Width, bandPanel.Height - 1);
             };
             // The title starts at x=82, just past the circle's right edge at 66, and ends at 522,
             // inside the 540-pixel form.
             var titleLabel = ModernUi.CreateText(caption, 82, 25, 440, ModernTheme.CardTitle, titleColor);
             titleLabel.Height = 28;
             titleLabel.BackColor = band;
-            band2.Controls.Add(titleLabel);
+            bandPanel.Controls.Add(titleLabel);
 
             const int padding = 24;
             const int textWidth = FormWidth - padding * 2;
@@ -106,7 +106,7 @@ internal static class AppMessage
             // lines and existing CRLFs do not gain an extra CR.
             var textBox = new TextBox
             {
-                Location = new Point(padding, band2.Bottom + 18),
+                Location = new Point(padding, bandPanel.Bottom + 18),
                 Size = new Size(textWidth, textHeight),
                 Multiline = true,
                 ReadOnly = true,
@@ -168,7 +168,7 @@ internal static class AppMessage
                     DialogResult = closeResult;
             };
 
-            Controls.Add(band2);
+            Controls.Add(bandPanel);
             Controls.Add(textBox);
             // The height is the top of the buttons plus their 40-pixel height and a 20-pixel
             // bottom margin.

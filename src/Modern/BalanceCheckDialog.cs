@@ -266,8 +266,8 @@ internal sealed class BalanceCheckDialog : Form
         // stays drawable even for a tiny balance.
         width = Math.Max(12, width);
         using var fill = ModernTheme.RoundedRectangle(new Rectangle(0, 0, width, full.Height), 6);
-        using var brush2 = new SolidBrush(operatorColor);
-        g.FillPath(brush2, fill);
+        using var fillBrush = new SolidBrush(operatorColor);
+        g.FillPath(fillBrush, fill);
     }
 
     /// <summary>Relit le solde de la SIM puis ferme la fenêtre dès qu'il couvre le montant.</summary>
