@@ -257,13 +257,13 @@ internal static class OoredooOffers
                 };
                 container.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
 
-                foreach (var captured in options)
+                foreach (var option in options)
                 {
                     container.RowStyles.Add(new RowStyle(SizeType.Absolute, 40f));
 
                     var button = new FlatActionButton
                     {
-                        Text = captured.Code + " · " + captured.Label,
+                        Text = option.Code + " · " + option.Label,
                         Dock = DockStyle.Fill,
                         Margin = new Padding(0, 0, 0, 6),
                         Height = 34,
@@ -271,8 +271,7 @@ internal static class OoredooOffers
                         Uppercase = false,
                         Font = ModernTheme.Small
                     };
-                    var selected = captured;
-                    button.Click += async (_, _) => await SendAndReportAsync(page, selected.Code, selected.Label);
+                    button.Click += async (_, _) => await SendAndReportAsync(page, option.Code, option.Label);
                     offerButtons.Add(button);
                     container.Controls.Add(button);
                 }
@@ -482,11 +481,10 @@ internal static class OoredooOffers
                     Font = ModernTheme.SmallStrong
                 };
 
-                var captured = offer;
                 button.Click += async (_, _) =>
                 {
-                    var code = captured.Code?.ToString();
-                    var label = captured.Label;
+                    var code = offer.Code?.ToString();
+                    var label = offer.Label;
 
                     // For the free offer, the clerk types the number. Cancelling sends nothing and
                     // leaves the buttons untouched.

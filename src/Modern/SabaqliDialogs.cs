@@ -179,7 +179,7 @@ internal static class SabaqliDialogs
     /// </summary>
     private static Form CreateForm(string title, int width, int height)
     {
-        var form = new Form
+        return new Form
         {
             Text = title,
             ClientSize = new Size(width, height),
@@ -192,7 +192,6 @@ internal static class SabaqliDialogs
             BackColor = ModernTheme.PageBackground,
             Font = ModernTheme.Body
         };
-        return form;
     }
 
     /// <summary>
