@@ -112,15 +112,15 @@ internal static class ModernIcons
                 g.DrawLine(pen, 5.5f, 12f, 18.5f, 12f);
                 break;
             case IconKind.Moon:
-                using (GraphicsPath mp = new())
+                using (GraphicsPath moon = new())
                 {
                     // The second arc has a negative sweep and runs back toward the start of the
                     // first arc, so CloseFigure joins the two into a crescent outline rather than
                     // crossing over the shape.
-                    mp.AddArc(3.5f, 3.5f, 17f, 17f, 60f, 230f);
-                    mp.AddArc(8f, 1.5f, 15f, 15f, 250f, -190f);
-                    mp.CloseFigure();
-                    g.DrawPath(pen, mp);
+                    moon.AddArc(3.5f, 3.5f, 17f, 17f, 60f, 230f);
+                    moon.AddArc(8f, 1.5f, 15f, 15f, 250f, -190f);
+                    moon.CloseFigure();
+                    g.DrawPath(pen, moon);
                 }
                 break;
             case IconKind.Sun:
