@@ -237,7 +237,6 @@ internal sealed class PayerSmsFailureDialog : Form
     private static void Cell(CardPanel panel, int x, string caption, string value, Color color)
     {
         panel.Controls.Add(ModernUi.CreateText(caption, x, 12, 170, ModernTheme.Small, ModernTheme.TextMuted));
-        Label text = ModernUi.CreateText(value, x, 36, 176, ModernTheme.BodyStrong, color);
-        panel.Controls.Add(text);
+        panel.Controls.Add(ModernUi.CreateText(value, x, 36, 176, ModernTheme.BodyStrong, color));
     }
 }
