@@ -258,8 +258,7 @@ internal class ParametresView : UserControl
         if (fournisseurCombo.SelectedItem is string chosen)
         {
             // The code is the text before the first space of the "code — label" item.
-            var code = chosen.Split(' ').FirstOrDefault() ?? settings.MobilisFournisseurCode;
-            settings.MobilisFournisseurCode = code;
+            settings.MobilisFournisseurCode = chosen.Split(' ').FirstOrDefault() ?? settings.MobilisFournisseurCode;
         }
 
         settings.DjezzyUseAdb = adbCheck.Checked;

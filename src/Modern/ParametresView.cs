@@ -386,8 +386,7 @@ internal sealed class ParametresView : UserControl
         {
             // Takes the text before the first space, which is the code part of the item built in
             // BuildPortsCard.
-            string code = selected.Split(' ')[0];
-            settings.MobilisFournisseurCode = code;
+            settings.MobilisFournisseurCode = selected.Split(' ')[0];
         }
 
         settings.DjezzyUseAdb = adbCheck.Checked;
