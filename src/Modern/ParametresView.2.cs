@@ -168,8 +168,8 @@ internal class ParametresView : UserControl
                 fields[index].Left = 16 + column * (width + 20);
                 // This assumes the nth Label in the card is the caption of the nth field, which
                 // depends on captions being added in the same order as fields.
-                var captions = card.Controls.OfType<Label>().ElementAtOrDefault(index);
-                if (captions != null) captions.Left = 16 + column * (width + 20);
+                var caption = card.Controls.OfType<Label>().ElementAtOrDefault(index);
+                if (caption != null) caption.Left = 16 + column * (width + 20);
             }
         };
         return card;
@@ -201,8 +201,8 @@ internal class ParametresView : UserControl
         bindings.Add(new Binding { Box = djezzy, Read = s => s.DjezzyPort, Write = (s, v) => s.DjezzyPort = v });
 
         card.Controls.Add(ModernUi.CreateCaption("Code fournisseur Mobilis", 664, 52));
-        var labelled = ModernUi.CreateCombo(out fournisseurCombo, 220, 38);
-        labelled.Location = new Point(664, 72);
+        var fournisseurField = ModernUi.CreateCombo(out fournisseurCombo, 220, 38);
+        fournisseurField.Location = new Point(664, 72);
         foreach (var (label, code) in UssdSettingsStore.MobilisFournisseurs)
             fournisseurCombo.Items.Add($"{code} — {label}");
 
@@ -218,7 +218,7 @@ internal class ParametresView : UserControl
         card.Controls.Add(mobilisField);
         card.Controls.Add(ooredooField);
         card.Controls.Add(djezzyField);
-        card.Controls.Add(labelled);
+        card.Controls.Add(fournisseurField);
         card.Controls.Add(adbCheck);
         card.Controls.Add(adbField);
 
