@@ -25,7 +25,7 @@ internal class ReglementsView : UserControl
     TextBox amountBox;
     ComboBox typeCombo;
     TextBox noteBox;
-    Label paymentsFooter;
+    Label situationFooter;
 
     /// <summary>
     /// Re-entrancy guard. Clearing and refilling the filter combos fires SelectedIndexChanged.
@@ -260,7 +260,7 @@ internal class ReglementsView : UserControl
             ModernUi.AutoSizeColumns(situationTable, 0, 140);
         };
 
-        paymentsFooter = footer;
+        situationFooter = footer;
         return card;
     }
 
@@ -566,7 +566,7 @@ internal class ReglementsView : UserControl
         // The debtor count only covers local clients. Dues from other apps are counted separately
         // in the footer.
         var indebted = rows.Count(row => row.Due > 0);
-        paymentsFooter.Text = $"{rows.Count} client(s) avec mouvement · {indebted} débiteur(s)"
+        situationFooter.Text = $"{rows.Count} client(s) avec mouvement · {indebted} débiteur(s)"
             + (otherAppDues.Count > 0 ? $" · {otherAppDues.Count} dette(s) autres applis" : string.Empty);
     }
 
@@ -574,14 +574,14 @@ internal class ReglementsView : UserControl
     {
         var start = PeriodStart();
         var filter = payerFilter.SelectedItem as string ?? "Tous les payeurs";
-        // Despite the name, this set holds client names. A payment with a blank ClientName was
+        // This set holds client names. A payment with a blank ClientName was
         // made by a payer as a whole, so it is shown under that payer and "Tous les payeurs".
-        var payerNames = FilteredClients().Select(c => c.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var clientNames = FilteredClients().Select(c => c.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var rows = payments
             .Where(p => p.Timestamp >= start
                      && (string.IsNullOrWhiteSpace(p.ClientName)
                          ? filter == "Tous les payeurs" || string.Equals(p.Payer, filter, StringComparison.OrdinalIgnoreCase)
-                         : payerNames.Contains(p.ClientName)))
+                         : clientNames.Contains(p.ClientName)))
             .OrderByDescending(p => p.Timestamp)
             .Take(300)
             .ToList();
@@ -612,7 +612,7 @@ internal class ReglementsView : UserControl
         // cards therefore do not add up to one another.
         var recharges = scope.Sum(client => ModernUi.Recharges(client, operations));
         var due = scope.Sum(client => ModernUi.Outstanding(client, operations, payments));
-        var payerNames = scope.Select(c => c.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var names = scope.Select(c => c.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Comme RefreshPayments : un reglement du payeur lui-meme (client vide)
         // n'est rattache a aucun client, il doit compter dans le total encaisse
         // de la periode, sinon le KPI ment par rapport a la liste en dessous.
@@ -621,7 +621,7 @@ internal class ReglementsView : UserControl
             .Where(p => p.Timestamp >= start
                      && (string.IsNullOrWhiteSpace(p.ClientName)
                          ? filter == "Tous les payeurs" || string.Equals(p.Payer, filter, StringComparison.OrdinalIgnoreCase)
-                         : payerNames.Contains(p.ClientName)))
+                         : names.Contains(p.ClientName)))
             .Sum(p => p.Amount);
 
         rechargeKpi.Text = ModernUi.Money(recharges) + " DA";

@@ -62,7 +62,7 @@ internal class ReglementsView : UserControl
     private TextBox amountBox = null!;
     private ComboBox typeCombo = null!;
     private TextBox noteBox = null!;
-    private Label paymentsFooter = null!;
+    private Label situationFooter = null!;
     /// <summary>
     /// True while RefreshAll runs. The combo SelectedIndexChanged handlers check it, so that
     /// repopulating the combos does not start a nested refresh.
@@ -317,7 +317,7 @@ internal class ReglementsView : UserControl
         };
         // Keeps the footer label so RefreshSituation can write the client and debtor counts into
         // it.
-        paymentsFooter = footer;
+        situationFooter = footer;
         return card;
     }
 
@@ -627,7 +627,7 @@ internal class ReglementsView : UserControl
         // The counts cover local clients only. Linked-application rows are reported as a separate
         // count when any exist.
         int debtors = rows.Count(row => row.Due > 0);
-        paymentsFooter.Text = $"{rows.Count} client(s) avec mouvement · {debtors} débiteur(s)"
+        situationFooter.Text = $"{rows.Count} client(s) avec mouvement · {debtors} débiteur(s)"
             + (otherRows.Count > 0 ? $" · {otherRows.Count} dette(s) autres applis" : string.Empty);
     }
 
@@ -637,7 +637,7 @@ internal class ReglementsView : UserControl
         // client and were made by the payer filtered on (any payer under "Tous les payeurs").
         DateTime start = PeriodStart();
         string filter = payerFilter.SelectedItem as string ?? "Tous les payeurs";
-        HashSet<string> payerNames = FilteredClients()
+        HashSet<string> clientNames = FilteredClients()
             .Select(client => client.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Newest first and capped at 300 rows, so older payments in a long period are not listed
         // even though RefreshKpis still sums them.
@@ -645,7 +645,7 @@ internal class ReglementsView : UserControl
             .Where(payment => payment.Timestamp >= start)
             .Where(payment => string.IsNullOrWhiteSpace(payment.ClientName)
                 ? filter == "Tous les payeurs" || string.Equals(payment.Payer, filter, StringComparison.OrdinalIgnoreCase)
-                : payerNames.Contains(payment.ClientName))
+                : clientNames.Contains(payment.ClientName))
             .OrderByDescending(payment => payment.Timestamp)
             .Take(300)
             .ToList();
