@@ -470,14 +470,14 @@ internal static class PhonebookActions
         {
             // A full settlement takes due directly; a partial payment is read from the field, and
             // any value ParseAmount reads as zero or less keeps the dialog open with a warning.
-            var valid = fixedAmount ? due : ModernUi.ParseAmount(box.Text);
-            if (valid <= 0)
+            var amount = fixedAmount ? due : ModernUi.ParseAmount(box.Text);
+            if (amount <= 0)
             {
                 OperatorDialogs.ShowWarning(form, "Versement", "Saisissez un montant supérieur à zéro.");
                 return;
             }
 
-            result = valid;
+            result = amount;
             form.DialogResult = DialogResult.OK;
             form.Close();
         };
@@ -900,8 +900,8 @@ internal static class PhonebookActions
         // The pattern needs the whole string: "*585*", digits, a code of one number or two joined
         // by a star, then a final star, digits and "#"; "*585*1*40*2#" yields code "40", and
         // "*585*1*18*3*2#" yields "18*3".
-        var typed = Regex.Match(operation.Ussd ?? string.Empty, @"^\*585\*\d+\*(?<code>\d+(?:\*\d+)?)\*\d+#$");
-        if (!typed.Success)
+        var match = Regex.Match(operation.Ussd ?? string.Empty, @"^\*585\*\d+\*(?<code>\d+(?:\*\d+)?)\*\d+#$");
+        if (!match.Success)
         {
             // A USSD that does not fit the pattern, including PastRechargeUssd, gives a
             // free-credit label built from the amount.
@@ -909,7 +909,7 @@ internal static class PhonebookActions
         }
 
         // Only the part before the first star is used, so "18*3" is looked up as "18".
-        var code = typed.Groups["code"].Value.Split('*')[0];
+        var code = match.Groups["code"].Value.Split('*')[0];
         // Unknown codes still produce a label that shows the code and the amount, so they never
         // group with a named offer.
         var family = code switch
