@@ -117,9 +117,7 @@ internal static class PayerHistory
         // land in the same summary.
         foreach (var pair in settlements.Values)
         {
-            var entry = pair.Entry;
-            var parts = pair.Parts;
-            entry.Detail = string.Join(" · ", parts);
+            pair.Entry.Detail = string.Join(" · ", pair.Parts);
         }
         // A summary is dated by the stamp in its reference, so it can sort apart from the
         // timestamps of its own parts.
