@@ -35,10 +35,9 @@ internal static class PayerThanksSms
     /// </summary>
     private const string FileName = "payer-sms-talvorio.json";
     /// <summary>
-    /// Hard cap applied by BuildMessage. The broadcast dialog checks the same limit as the literal
-    /// 160.
+    /// Hard cap applied by BuildMessage. The broadcast dialog checks the same limit.
     /// </summary>
-    private const int SmsLength = 160;
+    internal const int SmsLength = 160;
     public const string SmsType = "Remerciement payeur";
 
     private static string GetPath() => ApplicationDataPaths.GetFilePath(FileName);
@@ -513,7 +512,7 @@ internal sealed class PayerSmsBroadcastDialog : Form
         // Every listed row is measured, checked or not, each with its own name and due. One row
         // over 160 characters turns the counter red and disables sending, while the counter shows
         // only the sample's length.
-        var tooLong = rows.Any(row => MessageFor(row, DateTime.Now).Length > 160);
+        var tooLong = rows.Any(row => MessageFor(row, DateTime.Now).Length > PayerThanksSms.SmsLength);
         counter.ForeColor = tooLong ? ModernTheme.Danger : ModernTheme.TextMuted;
         counter.Text = $"{chosen.Count} payeur(s) coché(s) · {message.Length}/160 caractères" + (tooLong ? " · trop long pour un SMS" : string.Empty);
         // Sending needs no batch running, at least one checked payer, a port, no over-long message
