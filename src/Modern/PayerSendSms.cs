@@ -417,8 +417,8 @@ internal sealed class PayerSmsBroadcastDialog : Form
         settingsCard.Controls.Add(ModernUi.CreateCaption("Message — {payeur}, {reste}, {date}, {heure} et {signature} sont remplacés pour chaque payeur", 16, 292));
         // CreateField returns the container control and hands out the TextBox itself through
         // template.
-        var textBox = ModernUi.CreateField(out template, 656, string.Empty, 60);
-        textBox.Location = new Point(16, 314);
+        var templateField = ModernUi.CreateField(out template, 656, string.Empty, 60);
+        templateField.Location = new Point(16, 314);
         template.Multiline = true;
         template.Height = 46;
         template.Text = DefaultTemplate;
@@ -436,7 +436,7 @@ internal sealed class PayerSmsBroadcastDialog : Form
         settingsCard.Controls.Add(checkAll);
         settingsCard.Controls.Add(checkDebtors);
         settingsCard.Controls.Add(checkNone);
-        settingsCard.Controls.Add(textBox);
+        settingsCard.Controls.Add(templateField);
         settingsCard.Controls.Add(defaultButton);
         settingsCard.Controls.Add(counter);
         settingsCard.Controls.Add(previewCard);
