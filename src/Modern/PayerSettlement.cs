@@ -527,14 +527,14 @@ internal static class PayerSettlement
         card.Resize += (_, _) =>
         {
             int indent = 16;
-            int sizeWidth = card.Width - (indent * 2);
-            settleAll.Left = indent + sizeWidth - settleAll.Width;
+            int width = card.Width - (indent * 2);
+            settleAll.Left = indent + width - settleAll.Width;
             amountField.Width = Math.Max(140, settleAll.Left - 10 - amountField.Left);
-            noteField.Width = sizeWidth;
-            preview.Width = sizeWidth;
+            noteField.Width = width;
+            preview.Width = width;
             preview.Height = Math.Max(120, card.Height - preview.Top - 16 - 42 - 44 - 30);
             summary.Location = new Point(16, preview.Bottom + 12);
-            validate.Location = new Point(16 + sizeWidth - validate.Width, card.Height - 16 - 42);
+            validate.Location = new Point(16 + width - validate.Width, card.Height - 16 - 42);
             cancel.Location = new Point(validate.Left - 10 - cancel.Width, validate.Top);
             smsOption.Location = new Point(16, validate.Top - 34);
             ModernUi.AutoSizeColumns(preview, 1, 160);
