@@ -239,8 +239,8 @@ internal static class SharedPayers
                         Payer = client.Payer,
                         Client = client.Name,
                         Phone = ModernUi.ClientNumbers(client).FirstOrDefault() ?? "",
-                        Date = slice.Item1,
-                        Amount = slice.Item2
+                        Date = slice.Date,
+                        Amount = slice.Remaining
                     })).ToList(),
             Transfers = LoadTransfers(),
             ImportedTransferIds = ownPayments
