@@ -204,10 +204,10 @@ internal static class PayerSettlement
         var charges = operations
             .Where(operation => phones.Contains(ModernUi.Comparable(operation.PhoneNumber)))
             .Select(operation => (
-                (DateTime?)operation.Timestamp,
-                ModernUi.ParseAmount(operation.SentAmount) + operation.ServiceFeeDzd))
-            .Where(recharge => recharge.Item2 > 0)
-            .OrderBy(recharge => recharge.Item1)
+                Date: (DateTime?)operation.Timestamp,
+                Amount: ModernUi.ParseAmount(operation.SentAmount) + operation.ServiceFeeDzd))
+            .Where(recharge => recharge.Amount > 0)
+            .OrderBy(recharge => recharge.Date)
             .ToList();
         // Ce que le total de l'annuaire compte en plus des opérations connues devient une
         // recharge sans date, placée en tête.
@@ -218,9 +218,9 @@ internal static class PayerSettlement
         // undated charge put first. With a total of 5000 and operations summing to 3200, a 1800
         // charge is placed at the head. Service fees are left out of this difference but are added
         // to each dated charge.
-        decimal excelRecharged = client.TotalSentAmount - operationTotal;
-        if (excelRecharged > 0)
-            charges.Insert(0, ((DateTime?)null, excelRecharged));
+        decimal beforeHistory = client.TotalSentAmount - operationTotal;
+        if (beforeHistory > 0)
+            charges.Insert(0, ((DateTime?)null, beforeHistory));
 
         decimal credit = ModernUi.Payments(client, payments);
         var unpaid = new List<(DateTime? Date, decimal Remaining)>();
