@@ -12,7 +12,7 @@ using System.Linq;
 
 namespace FlexyUSSDWindows.Modern
 {
-    // Payeurs proposés aux clients pour lesquels tu rédiges un courrier.
+    // Noms de payeurs proches et rattachements des clients à un payeur, d'une application à l'autre.
     static class PayerIdentity
     {
         /// <summary>

@@ -73,7 +73,7 @@ internal sealed class SharedLedger
     public string App { get; set; } = "";
 
     /// <summary>
-    /// Časovo označení posledního zápisu (UTC).
+    /// When the ledger was last written.
     /// </summary>
     public DateTime UpdatedAt { get; set; }
 
