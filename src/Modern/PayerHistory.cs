@@ -137,15 +137,15 @@ internal static class PayerHistory
         // An unparseable stamp falls back to the timestamp of the line being processed.
         var date = DateTime.TryParseExact(match.Groups["date"].Value, "dd/MM/yyyy HH:mm",
             CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) ? parsed : fallback;
-        var settlement = (new PayerHistoryEntry
+        var settlement = (Entry: new PayerHistoryEntry
         {
             Date = date,
             Reference = reference,
             Operation = "Règlement du payeur",
             Amount = ModernUi.ParseAmount(match.Groups["amount"].Value),
-        }, new List<string>());
+        }, Parts: new List<string>());
         settlements[reference] = settlement;
-        entries.Add(settlement.Item1);
+        entries.Add(settlement.Entry);
         return settlement;
     }
 
