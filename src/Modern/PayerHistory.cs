@@ -117,9 +117,7 @@ internal static class PayerHistory
         // land in the same summary.
         foreach (var pair in settlements.Values)
         {
-            var entry = pair.Entry;
-            var parts = pair.Parts;
-            entry.Detail = string.Join(" · ", parts);
+            pair.Entry.Detail = string.Join(" · ", pair.Parts);
         }
         // A summary is dated by the stamp in its reference, so it can sort apart from the
         // timestamps of its own parts.
@@ -139,15 +137,15 @@ internal static class PayerHistory
         // An unparseable stamp falls back to the timestamp of the line being processed.
         var date = DateTime.TryParseExact(match.Groups["date"].Value, "dd/MM/yyyy HH:mm",
             CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) ? parsed : fallback;
-        var settlement = (new PayerHistoryEntry
+        var settlement = (Entry: new PayerHistoryEntry
         {
             Date = date,
             Reference = reference,
             Operation = "Règlement du payeur",
             Amount = ModernUi.ParseAmount(match.Groups["amount"].Value),
-        }, new List<string>());
+        }, Parts: new List<string>());
         settlements[reference] = settlement;
-        entries.Add(settlement.Item1);
+        entries.Add(settlement.Entry);
         return settlement;
     }
 

@@ -35,10 +35,9 @@ internal static class PayerThanksSms
     /// </summary>
     private const string FileName = "payer-sms-talvorio.json";
     /// <summary>
-    /// Hard cap applied by BuildMessage. The broadcast dialog checks the same limit as the literal
-    /// 160.
+    /// Hard cap applied by BuildMessage. The broadcast dialog checks the same limit.
     /// </summary>
-    private const int SmsLength = 160;
+    internal const int SmsLength = 160;
     public const string SmsType = "Remerciement payeur";
 
     private static string GetPath() => ApplicationDataPaths.GetFilePath(FileName);
@@ -418,8 +417,8 @@ internal sealed class PayerSmsBroadcastDialog : Form
         settingsCard.Controls.Add(ModernUi.CreateCaption("Message — {payeur}, {reste}, {date}, {heure} et {signature} sont remplacés pour chaque payeur", 16, 292));
         // CreateField returns the container control and hands out the TextBox itself through
         // template.
-        var textBox = ModernUi.CreateField(out template, 656, string.Empty, 60);
-        textBox.Location = new Point(16, 314);
+        var templateField = ModernUi.CreateField(out template, 656, string.Empty, 60);
+        templateField.Location = new Point(16, 314);
         template.Multiline = true;
         template.Height = 46;
         template.Text = DefaultTemplate;
@@ -437,7 +436,7 @@ internal sealed class PayerSmsBroadcastDialog : Form
         settingsCard.Controls.Add(checkAll);
         settingsCard.Controls.Add(checkDebtors);
         settingsCard.Controls.Add(checkNone);
-        settingsCard.Controls.Add(textBox);
+        settingsCard.Controls.Add(templateField);
         settingsCard.Controls.Add(defaultButton);
         settingsCard.Controls.Add(counter);
         settingsCard.Controls.Add(previewCard);
@@ -513,7 +512,7 @@ internal sealed class PayerSmsBroadcastDialog : Form
         // Every listed row is measured, checked or not, each with its own name and due. One row
         // over 160 characters turns the counter red and disables sending, while the counter shows
         // only the sample's length.
-        var tooLong = rows.Any(row => MessageFor(row, DateTime.Now).Length > 160);
+        var tooLong = rows.Any(row => MessageFor(row, DateTime.Now).Length > PayerThanksSms.SmsLength);
         counter.ForeColor = tooLong ? ModernTheme.Danger : ModernTheme.TextMuted;
         counter.Text = $"{chosen.Count} payeur(s) coché(s) · {message.Length}/160 caractères" + (tooLong ? " · trop long pour un SMS" : string.Empty);
         // Sending needs no batch running, at least one checked payer, a port, no over-long message
