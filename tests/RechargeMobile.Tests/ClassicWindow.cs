@@ -95,7 +95,7 @@ public sealed class ClassicWindow : IDisposable
         }
     }
 
-    /// <summary>Drops the answers a failed test left.</summary>
+    /// <summary>Drops the answers a failed test left and closes the dialogs it left open.</summary>
     public void Reset()
     {
         lock (answers)
@@ -104,6 +104,18 @@ public sealed class ClassicWindow : IDisposable
         }
 
         failure = null;
+        CloseLeftDialogs();
+    }
+
+    /// <summary>
+    /// Closes the window's dialogs that are still shown and waits until their modal loops are over:
+    /// a dialog left open by a failed test would keep its loop running under every later one.
+    /// </summary>
+    private void CloseLeftDialogs()
+    {
+        var left = Ui(() => Application.OpenForms.Cast<Form>().Where(open => open != form && !open.InvokeRequired && open.Visible).ToList());
+        Ui(() => left.ForEach(dialog => dialog.Close()));
+        WaitFor(() => left.All(dialog => !dialog.Modal), 40, "the dialogs left open");
     }
 
     /// <summary>Waits until every queued answer has been given, then throws what an answer threw.</summary>
@@ -252,6 +264,7 @@ public sealed class ClassicWindow : IDisposable
     {
         if (thread.IsAlive && form is { IsHandleCreated: true })
         {
+            CloseLeftDialogs();
             Ui(() => Form.Close());
             thread.Join(TimeSpan.FromSeconds(30));
         }
